@@ -1,0 +1,11 @@
+namespace CALTADEX.Service.Logger
+{
+    public enum CallerProcess
+    {
+        Default,
+        Service,
+        Tray,
+        Driver,
+        Remediator
+    }
+}

@@ -1,0 +1,8 @@
+namespace CALTADEX.Service.Logger.Cleanup
+{
+    public enum DeleteBy
+    {
+        CreationDate,
+        DateFromName
+    }
+}

@@ -1,0 +1,9 @@
+namespace CALTADEX.Service.Logger
+{
+	public enum LogLevel
+	{
+		Error,
+		Warning,
+		Info
+	}
+}

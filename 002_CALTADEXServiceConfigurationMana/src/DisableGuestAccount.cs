@@ -1,0 +1,296 @@
+using System;
+using System.Linq;
+using CALTADEX.Service.ConfigurationManager;
+using CALTADEX.Service.Common.Models;
+using System.DirectoryServices;
+using CALTADEX.Service.Utilities;
+using CALTADEX.Service.Common;
+using CALTADEX.Service.Logger;
+using System.Security;
+using EvroRia.Service.Common.Data;
+using EvroRia.Service.Common.Constants;
+using EvroRia.Service.Common.Helpers;
+namespace CALTADEX.Service.ConfigurationManager
+{
+    public class DisableGuestAccount : ITWPolicyRepository
+    {
+        private readonly IEvroRiaAction _evroRiaAction;
+
+        private readonly IGlobalOps _globalOps;
+
+        private string _validationPassedMessage;
+
+        private string _monitorAppliedMessage;
+
+        private string _monitorCouldNotBeAppliedMessage;
+
+        private string _monitorReleaseMessage;
+
+        private string _monitorFixedMessage;
+
+        /// <summary>
+        /// Gets or sets the policy.
+        /// </summary>
+        public ITWPolicy Policy { get; set; }
+
+        // Ref Variables:
+        private string _CurrentName = string.Empty;
+
+        private string _FailureCause = string.Empty;
+
+        private string _policyStatusName = string.Empty;
+
+        private int _policyStatus = 0;
+
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="DisableGuestAccount"/> class.
+        /// </summary>
+        /// <param name="evroRiaAction">The evroria action.</param>
+        /// <param name="globalOps">The global ops.</param>
+        public DisableGuestAccount(IEvroRiaAction evroRiaAction, IGlobalOps globalOps)
+        {
+            _evroRiaAction = evroRiaAction;
+            _globalOps = globalOps;
+        }
+
+        /// <summary>
+        /// Processes the policy change.
+        /// </summary>
+        /// <returns></returns>
+        public bool ProcessPolicyChange()
+        {
+            bool returnResult = false;
+
+            try
+            {
+                SetMonitorObjects();
+                switch (Policy.State)
+                {
+                    case 0: // Not Enforced/Forced Off
+                        returnResult = true;
+                        break;
+
+                    case 1: // Policy is Forced ON, perform validation checks:
+                        if (ValidateMonitorIsActive())
+                        {
+                            returnResult = true;
+                            if (_policyStatus == 1 /*Active Policy was changed to Forced On - so therefor valid since its already setup*/)
+                            {
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
+                                _policyStatus = 2;
+                            }
+                            else
+                            {
+                                ReturnResponse(_validationPassedMessage);
+                            }
+                        }
+                        else // Validation failed, monitor is not active, so we apply the monitor response
+                        {
+                            if (ApplyMonitorSettings() == true)
+                            {
+                                returnResult = true;
+                                if (_policyStatus == 3 /*Triggers Issue - so Apply was run SECONDTIME since snapshot - aka Fixed*/)
+                                {
+                                    ReturnResponse(_monitorFixedMessage, true); // Return response to server
+                                }
+                            }
+                            else
+                            {
+                                ReturnResponse(_monitorCouldNotBeAppliedMessage);
+                            }
+                        }
+                        break;
+
+                    case -1: // Release previously applied policies
+                        bool releaseSet = false;
+                        if (ReleaseMonitorSettings(out releaseSet) == false)
+                        {
+                            ReturnResponse(_monitorCouldNotBeAppliedMessage);
+                        }
+                        break;
+                }
+            }
+
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+            }
+
+            return returnResult;
+        }
+
+        private void SetMonitorObjects()
+        {
+            try
+            {
+                // Status Messages
+                _validationPassedMessage = "^^^^The " + Policy.PolicyName + " Policy/Configuration has been validated, monitor operating correctly.^^^^";
+                _monitorAppliedMessage = "The " + Policy.PolicyName + " Policy Configuration was applied to device: " + CALTADEX.Service.Utilities.SysInfo.HostName + ".";
+                _monitorCouldNotBeAppliedMessage = "This device is assigned the " + Policy.PolicyName + " policy configuration, but it can not be applied.";
+                _monitorReleaseMessage = "The " + Policy.PolicyName + " Policy Configuration has been removed from this device:.";
+                _monitorFixedMessage = "The Monitor for the " + Policy.PolicyName + " Policy Configuration detected a change, the policy was reapplied/fixed for this device:. ";
+
+                // Status Object
+                _policyStatusName = string.Format("Policy{0}_Status", Policy.TWConfigurationID);
+                _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
+                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                {
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
+                    _policyStatus = 1;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+            }
+
+        }
+
+        private void SetPolicyStatus(int policyStatus)
+        {
+            try
+            {
+            }
+
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+            }
+        }
+
+        /// <summary>
+        /// Validates the monitor is active.
+        /// </summary>
+        /// <returns></returns>
+        private bool ValidateMonitorIsActive()
+        {
+            bool validateMonitor = true;
+
+            // Get the Disabled Name:
+            if (_CurrentName.IsNullOrEmpty())
+            {
+                _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+            }
+
+            if (_CurrentName.IsNullOrEmpty())
+            {
+                return false;
+            }
+
+            if (ConfigMgrHelper.UserIsEnabled(_CurrentName) == true)
+            {
+                validateMonitor = false;
+            }
+
+            return validateMonitor;
+        }
+
+        /// <summary>
+        /// Applies the monitor settings.
+        /// </summary>
+        /// <returns></returns>
+        private bool ApplyMonitorSettings()
+        {
+            bool applyResult = false;
+
+            try
+            {
+                // Get the Disabled Name:
+                if (_CurrentName.IsNullOrEmpty())
+                {
+                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+                }
+                if (_CurrentName.IsNullOrEmpty())
+                {
+                    return false;
+                }
+
+                applyResult = (ConfigMgrHelper.UpdateUserAccount(_CurrentName, false) == 1) ? true : false;
+
+                if (applyResult == true)
+                {
+                    if (_policyStatus == 1)
+                    {
+                        _policyStatus = 2; // First time running apply
+                    }
+                    else if (_policyStatus == 2)
+                    {
+                        _policyStatus = 3; // Second time running, meaning it stopped working after being set
+                    }
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
+                }
+            }
+
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+            }
+
+            return applyResult;
+        }
+
+        /// <summary>
+        /// Releases the monitor settings.
+        /// </summary>
+        /// <returns></returns>
+        private bool ReleaseMonitorSettings(out bool releaseSet)
+        {
+            bool result = false;
+            releaseSet = false;
+
+            try
+            {
+                if (_policyStatus == 4 /*off policy, already released*/)
+                {
+                    return true;
+                }
+
+                // Get the Disabled Name:
+                if (_CurrentName.IsNullOrEmpty())
+                {
+                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+                }
+
+                result = (ConfigMgrHelper.UpdateUserAccount(_CurrentName, false) == 1) ? true : false;
+                if (result == true)
+                {
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
+                    _policyStatus = 4;
+                    releaseSet = true;
+                }
+                _CurrentName = string.Empty;
+            }
+
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+            }
+
+            return result;
+        }
+
+        private void ReturnResponse(string ReturnMessage, bool publishToUnifiedAudit = false)
+        {
+            try
+            {
+                if (publishToUnifiedAudit == true)
+                {
+                    _evroRiaAction.policyid = Policy.TWPolicyID.ToString();
+                    _evroRiaAction.policyName = Policy.PolicyName;
+                    _evroRiaAction.applicationName = Policy.AppName;
+                    _evroRiaAction.processName = Policy.ProcessName;
+                    _evroRiaAction.fullpath = ReturnMessage;
+					_evroRiaAction.notes = string.Empty;
+
+					TLConfigurationManager.AddToActionQueue((EvroRiaAction)_evroRiaAction);
+                }
+            }
+
+            catch (Exception ex)
+            {
+                Log.Exception(ex);
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
+{
+    public interface IDecryptUtil
+    {
+        string DecryptString(string targetString, string keyString);
+    }
+}

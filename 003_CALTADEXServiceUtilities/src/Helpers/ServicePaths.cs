@@ -1,0 +1,10 @@
+using CALTADEX.Service.Utility;
+
+namespace CALTADEX.Service.Utilities.Helpers
+{
+    public class ServicePaths
+    {
+        public static string OpsPoliciesTxt { get => $"{SysInfo.AssemblyPath}\\opspolicies.txt"; }
+        public static string ConfigurationTxt { get => $"{SysInfo.AssemblyPath}\\configurations.txt"; }
+    }
+}

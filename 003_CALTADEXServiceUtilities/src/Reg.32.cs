@@ -1,0 +1,49 @@
+using Microsoft.Win32;
+using System;
+using CALTADEX.Service.Logger;
+
+namespace CALTADEX.Service.Utilities
+{
+    public partial class Reg
+    {
+
+        public static int DisablePowershellHook
+        {
+            get
+            {
+                int value = 0;
+
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(_evroRiaParameterKey, false))
+                    {
+                        if (key != null)
+                        {
+                            Int32.TryParse(Convert.ToString(key.GetValue("DisablePowershellHook", "0")), out value);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex, "DisablePowershellHook");
+                }
+
+                return value;
+            }
+            set
+            {
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey(_evroRiaParameterKey))
+                    {
+                        key.SetValue("DisablePowershellHook", value, RegistryValueKind.DWord);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex, "DisablePowershellHook");
+                }
+            }
+        }
+    }
+}

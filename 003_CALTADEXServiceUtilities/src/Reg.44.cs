@@ -1,0 +1,59 @@
+using Microsoft.Win32;
+using System;
+using CALTADEX.Service.Logger;
+
+namespace CALTADEX.Service.Utilities
+{
+
+    public partial class Reg
+    {
+
+        public static String ExcludeProcesses
+        {
+            get
+            {
+                String value = "";
+
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EvroRia", false))
+                    {
+                        if (key != null)
+                        {
+                            value = (String)key.GetValue("ExcludeProcesses", "");
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex, "ExcludeProcesses");
+                }
+
+                return value;
+            }
+            set
+            {
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
+                    {
+                        String currentValue = "";
+
+                        if (key != null)
+                        {
+                            currentValue = (String)key.GetValue("ExcludeProcesses", "");
+                        }
+                        if (currentValue != value)
+                        {
+                            key.SetValue("ExcludeProcesses", value, RegistryValueKind.String);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex, "ExcludeProcesses");
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using Microsoft.Win32;
+using System;
+using CALTADEX.Service.Logger;
+
+
+namespace CALTADEX.Service.Utilities
+{
+
+    public partial class Reg
+    {
+
+        public static int UseLegacyBaseline
+        {
+            get
+            {
+                int value = 0;
+
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EvroRia", false))
+                    {
+                        if (key != null)
+                        {
+                            Int32.TryParse(Convert.ToString(key.GetValue("UseLegacyBaseline", "0")), out value);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex, "UseLegacyBaseline");
+                }
+
+                return value;
+            }
+            set
+            {
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
+                    {
+                        int currentValue = 0;
+
+                        if (key != null)
+                        {
+                            Int32.TryParse(Convert.ToString(key.GetValue("UseLegacyBaseline", "0")), out currentValue);
+                        }
+
+                        if (currentValue != value)
+                        {
+                            key.SetValue("UseLegacyBaseline", value, RegistryValueKind.DWord);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex, "UseLegacyBaseline");
+                }
+            }
+        }
+    }
+}

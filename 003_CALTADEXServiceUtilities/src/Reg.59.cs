@@ -1,0 +1,59 @@
+using Microsoft.Win32;
+using System;
+using CALTADEX.Service.Logger;
+
+
+namespace CALTADEX.Service.Utilities
+{
+    public partial class Reg
+    {
+
+        public static int PreventStop
+        {
+            get
+            {
+                int value = 0;
+
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EvroRia"))
+                    {
+                        if (key != null)
+                        {
+                            Int32.TryParse(Convert.ToString(key.GetValue("PreventStop", "0")), out value);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex, "PreventStop");
+                }
+
+                return value;
+            }
+            set
+            {
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
+                    {
+                        int currentValue = 0;
+                        if (key != null)
+                        {
+                            Int32.TryParse(Convert.ToString(key.GetValue("PreventStop", "0")), out currentValue);
+                        }
+
+                        if (currentValue != value)
+                        {
+                            key.SetValue("PreventStop", value, RegistryValueKind.DWord);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception(ex, "PreventStop");
+                }
+            }
+        }
+    }
+}
