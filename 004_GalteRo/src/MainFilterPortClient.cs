@@ -4,7 +4,7 @@ using DriverApi.User.Main;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
-using CALTADEX.Service.Utilities.WinApi;
+using static DriverApi.Constants;
 
 namespace GalteRo
 {

@@ -7,14 +7,15 @@ using System.Text;
 using System.Security.AccessControl;
 using System.Net;
 using CALTADEX.Service.Common;
-using EvroRiaApi;
+using static GalteRo.EvroRiaApi;
 using DriverApi;
 using DriverApi.Kernel;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using DriverApi.User.Main;
 using KernelOperationResult = DriverApi.Kernel.OperationResult;
-using UserOperationResult = EvroRiaApi.OperationResult;
+using UserOperationResult = GalteRo.EvroRiaApi.OperationResult;
+using Tribool = DriverApi.Kernel.Tribool;
 using CALTADEX.Service.Utilities;
 using System.Security.Principal;
 
@@ -316,10 +317,10 @@ namespace GalteRo
                         ProcessName		= kernelPathToUserPath(e.ProcessPath),
                         UserName		= _sidCache.GetSidFriendlyName(e.UserSid),
                         FileSize		= 0,
-                        TLDigest		= DriverApi.kEmptyTLDigest,                
-                        MD5Digest		= DriverApi.kEmptyMD5Digest,
-                        SHA1Digest		= DriverApi.kEmptySHA1Digest,
-                        SHA256Digest	= DriverApi.kEmptySHA256Digest,
+                        TLDigest		= DriverApi.Constants.kEmptyTLDigest,                
+                        MD5Digest		= DriverApi.Constants.kEmptyMD5Digest,
+                        SHA1Digest		= DriverApi.Constants.kEmptySHA1Digest,
+                        SHA256Digest	= DriverApi.Constants.kEmptySHA256Digest,
                         Certificates	= dataToCertificateCollection(null),
                         PemCerts		= certificateCollectionToPEM(null),
                     }
@@ -344,9 +345,9 @@ namespace GalteRo
                             UserName		= _sidCache.GetSidFriendlyName(e.UserSid),
                             FileSize		= e.FileSize,
                             TLDigest		= toTLDigest(e.TLDigestBegin, e.TLDigestEnd, e.FileSize),
-                            MD5Digest		= DriverApi.kEmptyMD5Digest,
-                            SHA1Digest		= DriverApi.kEmptySHA1Digest,
-                            SHA256Digest	= DriverApi.kEmptySHA256Digest,
+                            MD5Digest		= DriverApi.Constants.kEmptyMD5Digest,
+                            SHA1Digest		= DriverApi.Constants.kEmptySHA1Digest,
+                            SHA256Digest	= DriverApi.Constants.kEmptySHA256Digest,
                             Certificates	= certs,
                             PemCerts		= certificateCollectionToPEM(certs),
                         };
