@@ -259,7 +259,6 @@ namespace GalteRo
 			_receiver = new Thread(ReceiveMessages) { IsBackground = true, Name = "DriverMessages" };
 			_receiver.Start();
 			_client.Start();
-			Cache.IsRunning = true;
 		}
 
 		public void Close()
