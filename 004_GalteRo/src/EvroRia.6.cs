@@ -24,7 +24,7 @@ using System.Security.AccessControl;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Utilities;
-using Evroria.Service.ConfigurationManager;
+using CALTADEX.Service.ConfigurationManager;
 using System.Diagnostics.PerformanceData;
 using System.IO.Pipes;
 using System.Security.Authentication.ExtendedProtection;

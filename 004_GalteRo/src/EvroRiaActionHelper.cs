@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using CALTADEX.Service.Common;
-using CALTADEX.Service.Common.Cache;
+using static CALTADEX.Service.Common.Cache;
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Utilities;
 

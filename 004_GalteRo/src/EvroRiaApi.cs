@@ -1,9 +1,10 @@
 /*
  * The service's user-mode client of the filter driver. Settings go to the driver through
  * MainFilterPortClient, converted by ObjectMapper. Open starts a thread that receives the driver's
- * messages, maps each to its user-mode data and hands it to the service's handlers in EvroRia; the
- * decision they return is the reply. A decision slower than the request timeout raises onTimeout,
- * and driver error reports raise onErrorMessage.
+ * messages, maps each to its user-mode data and raises the matching event; for a file operation,
+ * process start, network or registry operation the handler's answer (blocked or not) is the reply,
+ * and with no handler the operation is let through. A decision slower than the request timeout
+ * raises onTimeout.
  */
 using System;
 using System.Collections.Generic;
@@ -243,6 +244,11 @@ namespace GalteRo
 
 		public event Action<object> onTimeout;
 		public event Action<OnErrorMessageData> onErrorMessage;
+		public event Action<OnFileChangedData> onFileChanged;
+		public event Func<OnFileOperationData, bool> onFileOperation;
+		public event Func<OnProcessCreatedData, bool> onProcessCreated;
+		public event Func<OnNetworkOperationData, bool> onNetworkOperation;
+		public event Func<OnRegistryOperationData, bool> onRegistryOperation;
 
 		private const int BufferSize = 64 * 1024;
 		private readonly MainFilterPortClient _client = new MainFilterPortClient();
@@ -353,24 +359,24 @@ namespace GalteRo
 						{
 							case RequestType.FileOperatedV14: case RequestType.FileOperatedV18: case RequestType.FileOperatedV21: case RequestType.FileOperatedV22: case RequestType.FileOperatedV24:
 								OnFileOperationData fileOperation = _mapper.toUser(fileOperated);
-								Decide(messageId, fileOperation.FilePath, () => EvroRia.OnFileOperation(fileOperation));
+								Decide(messageId, fileOperation.FilePath, () => onFileOperation?.Invoke(fileOperation));
 								break;
 							case RequestType.ProcessCreatedV14: case RequestType.ProcessCreatedV27:
 								OnProcessCreatedData process = _mapper.toUser(processCreated);
-								Decide(messageId, process.ProcessPath, () => EvroRia.OnProcessCreated(process));
+								Decide(messageId, process.ProcessPath, () => onProcessCreated?.Invoke(process));
 								break;
 							case RequestType.NetworkOperatedV13: case RequestType.NetworkOperatedV17: case RequestType.NetworkOperatedV20: case RequestType.NetworkOperatedV22: case RequestType.NetworkOperatedV24:
 								OnNetworkOperationData network = _mapper.toUser(networkOperated);
-								Decide(messageId, network.ProcessName, () => EvroRia.OnNetworkOperation(network));
+								Decide(messageId, network.ProcessName, () => onNetworkOperation?.Invoke(network));
 								break;
 							case RequestType.RegistryOperatedV3: case RequestType.RegistryOperatedV22: case RequestType.RegistryOperatedV24:
 								OnRegistryOperationData registry = _mapper.toUser(registryOperated);
-								Decide(messageId, registry.RegistryPath, () => EvroRia.OnRegistryOperation(registry));
+								Decide(messageId, registry.RegistryPath, () => onRegistryOperation?.Invoke(registry));
 								break;
 							case RequestType.FileChangedV14:
 								OnFileChangedData changes = _mapper.toUser(fileChanged);
 								changes.changes = changes.changes.ToList();
-								ThreadPool.QueueUserWorkItem(_ => EvroRia.OnChangedFiles(changes));
+								ThreadPool.QueueUserWorkItem(_ => onFileChanged?.Invoke(changes));
 								break;
 							case RequestType.ElevationConsentV14: case RequestType.ElevationConsentV16: case RequestType.ElevationConsentV25:
 								_client.ReplyMessage(messageId, _mapper.toKernel(ElevationAction.Default));
@@ -396,7 +402,7 @@ namespace GalteRo
 		}
 
 		/// <summary>Runs the service's decision off the receive thread and replies with it; an error permits.</summary>
-		private void Decide(ulong messageId, string path, Func<bool> isBlocked)
+		private void Decide(ulong messageId, string path, Func<bool?> isBlocked)
 		{
 			ThreadPool.QueueUserWorkItem(_ =>
 			{
@@ -404,7 +410,7 @@ namespace GalteRo
 				Stopwatch watch = Stopwatch.StartNew();
 				try
 				{
-					blocked = isBlocked();
+					blocked = isBlocked() ?? false;
 				}
 				catch (Exception ex)
 				{

@@ -18,7 +18,7 @@ using CALTADEX.Service.Common;
 using CALTADEX.Service.Logger;
 using CALTADEX.Service.Utilities;
 using CALTADEX.Service.Utilities.Helpers;
-using CALTADEX.Service.Utilities.UploadService;
+using static CALTADEX.Service.Utilities.UploadService;
 using static GalteRo.EvroRiaApi;
 
 namespace SolbeDor
