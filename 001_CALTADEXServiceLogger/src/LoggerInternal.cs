@@ -22,7 +22,7 @@ namespace CALTADEX.Service.Logger
 
 		private readonly string _assemblyName = typeof(LoggerInternal).Assembly.GetName().Name;
 		private readonly ServiceGateway _serviceGateway;
-        private readonly LoggerCleanup _loggerCleanup;
+        private LoggerCleanup _loggerCleanup;
 
         private Configuration _configuration;
 
@@ -46,6 +46,7 @@ namespace CALTADEX.Service.Logger
 			{
 				_configuration = configuration;
 				_serviceGateway.Configure(configuration);
+				_loggerCleanup = new LoggerCleanup(configuration);
 			}
 		}
 
