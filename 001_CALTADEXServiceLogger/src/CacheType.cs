@@ -8,6 +8,7 @@ namespace CALTADEX.Service.Logger
 	public enum CacheType
 	{
 		Source,
-		Message
+		Message,
+		None
 	}
 }

@@ -76,7 +76,7 @@ namespace CALTADEX.Service.Logger
 		/// <summary>
 		/// Send a message to the service API and write it to the log file with the selected log level
 		/// </summary>
-		public static void Custom(LogLevel logLevel, string message, bool caching, CacheType cacheType = CacheType.Source, bool saveSTForNonException = false, [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = -1, [CallerFilePath] string filePath = "") => LogInternal(message, GetSource(memberName, lineNumber, filePath), logLevel, caching: caching, cacheType: cacheType, saveSTForNonException: saveSTForNonException);
+		public static void Custom(LogLevel logLevel, string message, bool caching = true, CacheType cacheType = CacheType.Source, bool saveSTForNonException = false, [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = -1, [CallerFilePath] string filePath = "") => LogInternal(message, GetSource(memberName, lineNumber, filePath), logLevel, caching: caching, cacheType: cacheType, saveSTForNonException: saveSTForNonException);
 
 		/// <summary>
 		/// Delete logs older than the specified interval

@@ -2,6 +2,8 @@ namespace CALTADEX.Service.Logger
 {
 	public enum LogLevel
 	{
+		None = -2,
+		Exception = -1,
 		Error,
 		Warning,
 		Info

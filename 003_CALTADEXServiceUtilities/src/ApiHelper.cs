@@ -415,7 +415,7 @@ namespace CALTADEX.Service.Utilities
         /// <summary>
         /// Gets the Target Api Url.
         /// </summary>
-        public static string GetTargetApiUrl(TargetApi targetApi)
+        public static string GetTargetApiUrl(TargetApi targetApi = TargetApi.Api)
         {
             string serverUrl = string.Empty;
 

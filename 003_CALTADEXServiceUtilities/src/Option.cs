@@ -1,6 +1,6 @@
 namespace CALTADEX.Service.Utilities
 {
-    using CALTADEX.Service.Common.Cache;
+    using static CALTADEX.Service.Common.Cache;
 
     public static class Option
     {

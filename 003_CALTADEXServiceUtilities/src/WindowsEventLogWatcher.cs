@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using CALTADEX.Service.Common;
+using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Logger;
 
 namespace CALTADEX.Service.Utilities

@@ -7,7 +7,7 @@ using System.Security.AccessControl;
 using System.Text;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Logger;
-using CALTADEX.Service.Utility;
+using CALTADEX.Service.Utilities;
 
 namespace CALTADEX.Service.Utilities.Helpers {
     public class Rest {

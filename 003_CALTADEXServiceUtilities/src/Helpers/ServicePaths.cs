@@ -1,4 +1,4 @@
-using CALTADEX.Service.Utility;
+using CALTADEX.Service.Utilities;
 
 namespace CALTADEX.Service.Utilities.Helpers
 {

@@ -1,9 +1,9 @@
 using System;
-using Common;
-using Common.Models;
-using Logger;
+using CALTADEX.Service.Common;
+using CALTADEX.Service.Common.Models;
+using CALTADEX.Service.Logger;
 
-namespace Utilities
+namespace CALTADEX.Service.Utilities
 {
     public class EventLogHelper
     {

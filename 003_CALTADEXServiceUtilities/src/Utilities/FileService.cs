@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.IO.Compression;
-using Logger;
+using CALTADEX.Service.Logger;
 
-namespace Utilities
+namespace CALTADEX.Service.Utilities
 {
     public class FileService
     {

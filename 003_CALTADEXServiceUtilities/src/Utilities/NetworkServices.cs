@@ -1,6 +1,6 @@
-using Common;
-using Common.Models;
-using Logger;
+using CALTADEX.Service.Common;
+using CALTADEX.Service.Common.Models;
+using CALTADEX.Service.Logger;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -12,9 +12,9 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using Utilities.Helpers;
+using CALTADEX.Service.Utilities.Helpers;
 
-namespace Utilities
+namespace CALTADEX.Service.Utilities
 {
     public class NetworkServices
     {

@@ -1,0 +1,7 @@
+namespace CALTADEX.Service.Common.Models
+{
+	public class ChromiumExtensionMessage
+	{
+		public string message { get; set; }
+	}
+}

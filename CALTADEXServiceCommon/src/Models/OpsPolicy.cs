@@ -1,0 +1,14 @@
+using System;
+
+namespace CALTADEX.Service.Common.Models
+{
+	/// <summary>
+	/// An ops policy, stored whole as JSON in Ops.db.
+	/// </summary>
+	public class OpsPolicy
+	{
+		public Guid OpsPolicyId { get; set; }
+		public string PolicyName { get; set; }
+		public bool Enabled { get; set; }
+	}
+}

@@ -1,0 +1,9 @@
+namespace CALTADEX.Service.Common.Models
+{
+	public enum Protocol
+	{
+		None,
+		TCP,
+		UDP
+	}
+}
