@@ -41,6 +41,7 @@ namespace SolbeDor
             EvroRia.evroRia = new EvroRiaApi();
             EvroRia.evroRia.onTimeout += EvroRia_onTimeout;
             EvroRia.evroRia.onErrorMessage += EvroRia_onErrorMessage;
+            EvroRia.evroRia.onFileChanged += EvroRia.OnChangedFiles;
             EvroRia.TerminalSessionWatcher.onSessionCreate += OnSessionCreate;
 
             // Raises the thread pool's minimum to 8 worker threads and 1 IO thread, so the several
@@ -368,6 +369,7 @@ namespace SolbeDor
                 EvroRia.TerminalSessionWatcher.onSessionCreate -= OnSessionCreate;
                 EvroRia.evroRia.onTimeout -= EvroRia_onTimeout;
                 EvroRia.evroRia.onErrorMessage -= EvroRia_onErrorMessage;
+                EvroRia.evroRia.onFileChanged -= EvroRia.OnChangedFiles;
             }
             catch { }
 
@@ -384,6 +386,7 @@ namespace SolbeDor
                 EvroRia.TerminalSessionWatcher.onSessionCreate -= OnSessionCreate;
                 EvroRia.evroRia.onTimeout -= EvroRia_onTimeout;
                 EvroRia.evroRia.onErrorMessage -= EvroRia_onErrorMessage;
+                EvroRia.evroRia.onFileChanged -= EvroRia.OnChangedFiles;
             }
             catch { }
 
