@@ -5,7 +5,7 @@ namespace CALTADEX.Service.Common.Models
 	/// <summary>
 	/// An action seen on the computer (a file run, a device used...), as the service reports it.
 	/// </summary>
-	public class EvroRiaAction
+	public partial class EvroRiaAction
 	{
 		public string actionType { get; set; }
 		public int actionid { get; set; }

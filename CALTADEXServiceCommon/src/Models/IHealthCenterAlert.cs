@@ -5,5 +5,8 @@ namespace CALTADEX.Service.Common.Models
 	/// </summary>
 	public interface IHealthCenterAlert
 	{
+		int Severity { get; set; }
+		string Summary { get; set; }
+		string Detail { get; set; }
 	}
 }

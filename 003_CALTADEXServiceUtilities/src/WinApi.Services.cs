@@ -1,0 +1,34 @@
+using System.Diagnostics;
+using CALTADEX.Service.Logger;
+
+namespace CALTADEX.Service.Utilities
+{
+	public static partial class WinApi
+	{
+		/// <summary>
+		/// Stops and deletes a Windows service (sc.exe); true when sc deleted it.
+		/// </summary>
+		public static bool Uninstall(string serviceName)
+		{
+			ServiceControl("stop \"" + serviceName + "\"");
+			return ServiceControl("delete \"" + serviceName + "\"");
+		}
+
+		private static bool ServiceControl(string arguments)
+		{
+			try
+			{
+				using (var process = Process.Start(new ProcessStartInfo("sc.exe", arguments) { UseShellExecute = false, CreateNoWindow = true }))
+				{
+					process.WaitForExit();
+					return process.ExitCode == 0;
+				}
+			}
+			catch (System.Exception ex)
+			{
+				Log.Warning($"sc {arguments} failed: {ex.Message}");
+				return false;
+			}
+		}
+	}
+}

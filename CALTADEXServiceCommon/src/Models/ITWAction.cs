@@ -1,0 +1,9 @@
+namespace CALTADEX.Service.Common.Models
+{
+	/// <summary>
+	/// A configuration manager action command.
+	/// </summary>
+	public interface ITWAction
+	{
+	}
+}

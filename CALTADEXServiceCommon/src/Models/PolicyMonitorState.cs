@@ -1,0 +1,12 @@
+namespace CALTADEX.Service.Common.Models
+{
+	/// <summary>
+	/// A policy's State: 0 not applied, 1 applied, -1 released.
+	/// </summary>
+	public enum PolicyMonitorState
+	{
+		Enabled = 0,
+		Validate = 1,
+		Release = -1
+	}
+}
