@@ -47,6 +47,8 @@ namespace CALTADEX.Service.Logger
 
 		public static void Error(string message, bool saveSTForNonException = false, CallerProcess process = CallerProcess.Default, [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = -1, [CallerFilePath] string filePath = "") => LogInternal(message, GetSource(memberName, lineNumber, filePath, process), LogLevel.Error, caching: true, saveSTForNonException: saveSTForNonException);
 
+		public static void Error(string message, CallerProcess subProcess, string functionLocationOverride, int lineNoOverride, [CallerFilePath] string filePath = "") => LogInternal(message, GetSource(functionLocationOverride, lineNoOverride, filePath, subProcess), LogLevel.Error);
+
 		public static void Exception(Exception ex, [CallerMemberName] string memberName = "", [CallerLineNumber] int lineNumber = -1, [CallerFilePath] string filePath = "") => LogInternal(ex.Message, GetSource(memberName, lineNumber, filePath), LogLevel.Error, ex.StackTrace);
 
 		/// <summary>

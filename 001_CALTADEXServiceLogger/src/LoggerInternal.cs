@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CALTADEX.Service.Logger.Cleanup;
-using CALTADEX.Service.Logger.Extensions;
 using CALTADEX.Service.Logger.Helpers;
 using CALTADEX.Service.Logger.Models;
 

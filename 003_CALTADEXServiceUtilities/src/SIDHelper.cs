@@ -4,7 +4,7 @@ using CALTADEX.Service.Logger;
 
 namespace CALTADEX.Service.Utilities
 {
-	public static partial class SIDHelper
+	public partial class SIDHelper
 	{
 		/// <summary>
 		/// The SID of an account name (user or DOMAIN\user); empty when the account is not known.

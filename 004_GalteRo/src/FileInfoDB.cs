@@ -287,7 +287,7 @@ namespace GalteRo
         {
             if (!File.Exists(_fileInfoDBFullPath))
             {
-                Log.Warning("FileInfo Database is Missing", sendCrashReport: false);
+                Log.Warning("FileInfo Database is Missing");
                 return false;
             }
 

@@ -125,7 +125,7 @@ namespace GalteRo
         {
             if (!File.Exists(_fileInstallDBFullPath))
             {
-                Log.Warning("FileInstall Database is Missing", sendCrashReport: false);
+                Log.Warning("FileInstall Database is Missing");
                 return false;
             }
 

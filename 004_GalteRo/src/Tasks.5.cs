@@ -43,7 +43,7 @@ namespace GalteRo
                     NotificationType = trayNotification.NotificationType,
                     Payload = trayNotification.Payload
                 };
-                Task.Factory.StartNew(() => TrayHelper.SendPushNotificationToTray(notification, sendActions: true));
+                Task.Factory.StartNew(() => TrayHelper.SendPushNotificationToTray(notification, updateLastSent: true));
             }
             _processingTrayNotifictionQueue = false;
         }

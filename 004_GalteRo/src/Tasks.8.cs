@@ -229,7 +229,7 @@ namespace GalteRo
             {
                 Baseline.ProcessingBaseline = false;
             }
-            Log.Info("Base files upload - FileScanner", useCache: false);
+            Log.InfoNoCache("Base files upload - FileScanner");
         }
 
         public static void USBDetectionHandler(object sender, EventArrivedEventArgs e)

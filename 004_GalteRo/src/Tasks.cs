@@ -351,7 +351,7 @@ namespace GalteRo
                             break;
                     }
                 }
-                Log.InfoNoCache("Service Actions Received: " + string.Join(",", actions), useCache: false);
+                Log.InfoNoCache("Service Actions Received: " + string.Join(",", actions));
             }
             catch (Exception ex)
             {

@@ -1,8 +1,8 @@
 using System;
 
-namespace CALTADEX.Service.Logger.Extensions
+namespace CALTADEX.Service.Logger
 {
-	internal static class StringExtensions
+	public static class StringExtensions
 	{
 		public static string Truncate(this string str, int length, bool addEllipsis = false)
 		{

@@ -10,5 +10,7 @@ namespace CALTADEX.Service.Common.Models
 		public Guid PolicyId { get; set; }
 		public int PolicyTypeId { get; set; }
 		public bool IsEnabled { get; set; }
-	}
+	
+		public TLOpsPolicy TLOpsPolicy { get; set; } = new TLOpsPolicy();
+}
 }

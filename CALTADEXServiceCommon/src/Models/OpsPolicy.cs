@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 
 namespace CALTADEX.Service.Common.Models
@@ -10,5 +11,8 @@ namespace CALTADEX.Service.Common.Models
 		public Guid OpsPolicyId { get; set; }
 		public string PolicyName { get; set; }
 		public bool Enabled { get; set; }
-	}
+	
+		public List<OpsPolicyCondition> OpsPolicyConditions { get; set; } = new List<OpsPolicyCondition>();
+		public List<OpsPolicyAction> OpsPolicyActions { get; set; } = new List<OpsPolicyAction>();
+}
 }

@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
 using System;
 
 namespace CALTADEX.Service.Common.Models
@@ -13,5 +15,21 @@ namespace CALTADEX.Service.Common.Models
 		public string Value { get; set; }
 		public int TransactionType { get; set; }
 		public long RelatedOpsPolicyExclusionId { get; set; }
-	}
+	
+		public long OpsTLPolicyExclusionVersion { get; set; }
+
+		/// <summary>
+		/// The comparison of the exclusion; 1 (equal to) unless the server gives another.
+		/// </summary>
+		public int OpsConditionOperator { get; set; } = 1;
+
+		[JsonIgnore]
+		public string ExclusionTarget => Value;
+
+		/// <summary>
+		/// The ops policies the exclusion applies to; empty for all.
+		/// </summary>
+		[JsonIgnore]
+		public List<Guid> OpsPolicyIdList => OpsPolicyId == Guid.Empty ? new List<Guid>() : new List<Guid> { OpsPolicyId };
+}
 }

@@ -1,3 +1,4 @@
+using System;
 namespace CALTADEX.Service.Common.Models
 {
 	/// <summary>
@@ -8,5 +9,7 @@ namespace CALTADEX.Service.Common.Models
 		public string Url { get; set; }
 		public bool BypassOnLocal { get; set; }
 		public string[] BypassList { get; set; }
-	}
+	
+		public DateTime LastUpdated { get; set; }
+}
 }

@@ -12,5 +12,7 @@ namespace CALTADEX.Service.Common.Models
 		public Guid OpsPolicyId { get; set; }
 		public int TransactionType { get; set; }
 		public long RelatedPublishedTLOpsPolicyId { get; set; }
-	}
+	
+		public int OpsPolicyTLVersion { get; set; }
+}
 }

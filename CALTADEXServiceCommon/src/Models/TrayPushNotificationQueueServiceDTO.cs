@@ -9,5 +9,7 @@ namespace CALTADEX.Service.Common.Models
 		public string Username { get; set; }
 		public string Notification { get; set; }
 		public string Payload { get; set; }
-	}
+	
+		public int NotificationType { get; set; }
+}
 }
