@@ -3,7 +3,6 @@ using System;
 using CALTADEX.Service.Common.Models;
 using System.Collections.Generic;
 
-using CALTADEX.Service.Configuration;
 using CALTADEX.Service.Utilities;
 using CALTADEX.Service.Logger;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 
-using CALTADEX.Service.Configuration;
 using CALTADEX.Service.Utilities;
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Logger;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Utilities;
-using CALTADEX.Service.Configuration;
 using CALTADEX.Service.Logger;
 
 namespace CALTADEX.Service.ConfigurationManager

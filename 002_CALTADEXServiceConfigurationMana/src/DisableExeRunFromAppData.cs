@@ -6,9 +6,6 @@ using System.DirectoryServices;
 using CALTADEX.Service.Utilities;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Logger;
-using EvroRia.Service.Common.Data;
-using EvroRia.Service.Common.Constants;
-using EvroRia.Service.Common.Helpers;
 namespace CALTADEX.Service.ConfigurationManager
 {
     public class DisableExeRunFromAppData : ITWPolicyRepository

@@ -7,9 +7,6 @@ using CALTADEX.Service.Utilities;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Logger;
 using System.Security;
-using EvroRia.Service.Common.Data;
-using EvroRia.Service.Common.Constants;
-using EvroRia.Service.Common.Helpers;
 namespace CALTADEX.Service.ConfigurationManager
 {
     public class DisableGuestAccount : ITWPolicyRepository

@@ -12,7 +12,6 @@ using System.Linq;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Logger;
-using CALTADEX.Service.Utilities.Models.Registry;
 using CALTADEX.Service.Utilities;
 using System.Dynamic;
 using System.Diagnostics.Eventing.Reader;
@@ -20,8 +19,6 @@ using System.Security.Principal;
 using System.IO;
 using System.Management;
 using System.DirectoryServices;
-using CALTADEX.Service.Common.Models.WDAC;
-using CALTADEX.Service.Common.Models.Policies;
 using CALTADEX.Service.ConfigurationManager.UtilityObjects;
 using System.Globalization;
 

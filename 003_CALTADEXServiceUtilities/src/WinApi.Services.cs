@@ -14,7 +14,10 @@ namespace CALTADEX.Service.Utilities
 			return ServiceControl("delete \"" + serviceName + "\"");
 		}
 
-		private static bool ServiceControl(string arguments)
+		/// <summary>
+		/// Runs sc.exe with the arguments; true when it exited with 0.
+		/// </summary>
+		public static bool ServiceControl(string arguments)
 		{
 			try
 			{

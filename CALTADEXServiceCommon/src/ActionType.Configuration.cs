@@ -1,0 +1,7 @@
+namespace CALTADEX.Service.Common
+{
+	public partial class ActionType
+	{
+		public static readonly ActionType Configuration = new ActionType("configuration");
+	}
+}
