@@ -27,7 +27,7 @@ namespace CALTADEX.Service.Common
 		public string Value { get; }
 		public int Id { get; }
 
-		private ActionType(string value, int id)
+		private ActionType(string value, int id = -1)
 		{
 			Value = value;
 			Id = id;
