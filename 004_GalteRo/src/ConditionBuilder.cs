@@ -12,7 +12,7 @@ namespace GalteRo
 {
     public class ConditionBuilder
     {
-        public static bool ProcessCondition(OpsConditionMatch matchType, OpsItem opsItem, List<OpsPolicyCondition> opsConditions)
+        public static bool ProcessCondition(OpsConditionMatch matchType, OpsItem opsItem, IEnumerable<OpsPolicyCondition> opsConditions)
         {
             var isMatch = false;
 

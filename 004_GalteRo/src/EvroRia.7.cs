@@ -12,7 +12,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using CALTADEX.Service.Common;
-using CALTADEX.Service.Common.Mappers;
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Logger;
 using CALTADEX.Service.Utilities;
@@ -485,7 +484,7 @@ namespace GalteRo
         {
             return item.ActionType.IsNotIn((int)ActionType.Install, 
                 (int)ActionType.Execute, (int)ActionType.Elevate) 
-                || Cache.ApplicationRisks.Any(r => r.Value.MatchingApplicationIds.Contains(item.EvroRiaHash))
+                || Cache.ApplicationRisks.Any(r => r.Value.MatchingApplicationIds.Contains(item.EvroRiaHash.ToSafeGuid()))
                 || Cache.CoreFileHash.ContainsKey(item.EvroRiaHash);
         }
     }

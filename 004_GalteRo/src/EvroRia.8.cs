@@ -320,21 +320,21 @@ namespace GalteRo
                     case OpsActionType.EnableApplicationPolicy:
                     case OpsActionType.DisableApplicationPolicy:
 
-                        ApplicationPolicy application = Cache.ApplicationPolicies.FirstOrDefault(x => x.PolicyId == policyID);
+                        ApplicationPolicy application = Cache.ApplicationPolicies.FirstOrDefault(x => x.PolicyId.ToSafeGuid() == policyID);
                         policyName.Value = application != null ? application.PolicyName : string.Empty;
                         break;
 
                     case OpsActionType.EnableStoragePolicy:
                     case OpsActionType.DisableStoragePolicy:
 
-                        StoragePolicy storage = Cache.StoragePolicies.FirstOrDefault(x => x.PolicyId == policyID);
+                        StoragePolicy storage = Cache.StoragePolicies.FirstOrDefault(x => x.PolicyId.ToSafeGuid() == policyID);
                         policyName.Value = storage != null ? storage.PolicyName : string.Empty;
                         break;
 
                     case OpsActionType.EnableNetworkControlPolicy:
                     case OpsActionType.DisableNetworkControlPolicy:
 
-                        NetworkAccessPolicy network = Cache.NetworkAccessPolicies.FirstOrDefault(x => x.PolicyId == policyID);
+                        NetworkAccessPolicy network = Cache.NetworkAccessPolicies.FirstOrDefault(x => x.PolicyId.ToSafeGuid() == policyID);
                         policyName.Value = network != null ? network.Name : string.Empty;
                         break;
                 }

@@ -45,6 +45,8 @@ namespace CALTADEX.Service.Common
 		/// </summary>
 		public static ActionType FindByID(int id) => _all.FirstOrDefault(a => a.Id == id) ?? None;
 
+		public static ActionType FindByValue(string value) => _all.FirstOrDefault(a => string.Equals(a.Value, value, System.StringComparison.OrdinalIgnoreCase)) ?? None;
+
 		/// <summary>
 		/// True for the file actions whose ops results may be cached by file path.
 		/// </summary>

@@ -66,7 +66,7 @@ namespace CALTADEX.Service.Common
 		public static string OpsRegistryConditionsPattern { get; set; }
 		public static List<OpsPolicyOccurences> OpsOccurrences { get; set; } = new List<OpsPolicyOccurences>();
 		public static ConcurrentDictionary<Guid, int> OpsThreatLevels { get; set; } = new ConcurrentDictionary<Guid, int>();
-		public static ConcurrentDictionary<string, DateTime> OpsConditionCheckinCache { get; set; } = new ConcurrentDictionary<string, DateTime>();
+		public static Dictionary<string, DateTime> OpsConditionCheckinCache { get; set; } = new Dictionary<string, DateTime>();
 		public static ConcurrentQueue<OpsItem> ThreatOpsQueue { get; set; } = new ConcurrentQueue<OpsItem>();
 		public static ConcurrentDictionary<Guid, DateTime> ThreatOpsMatchedPoliciesCache { get; set; } = new ConcurrentDictionary<Guid, DateTime>();
 

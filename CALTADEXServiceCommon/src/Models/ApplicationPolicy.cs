@@ -12,6 +12,7 @@ namespace CALTADEX.Service.Common.Models
 		public string PolicyId { get; set; }
 		public string PolicyName { get; set; }
 		public string ApplicationId { get; set; }
+		public string ApplicationName { get; set; }
 		public List<string> ApplicationIds { get; set; } = new List<string>();
 		public string RFPath { get; set; } = string.Empty;
 		public string RFHash { get; set; }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using CALTADEX.Service.Common;
+using Newtonsoft.Json;
 
 namespace CALTADEX.Service.Common.Models
 {
@@ -48,6 +49,12 @@ namespace CALTADEX.Service.Common.Models
 		public ExecutableObject ParentProcess { get; set; }
 		public Protocol Protocol { get; set; }
 		public string DomainName { get; set; }
+
+		/// <summary>
+		/// The action type named by actionType; None when the name is not known.
+		/// </summary>
+		[JsonIgnore]
+		public ActionType ActionType => Common.ActionType.FindByValue(actionType);
 
 		/// <summary>
 		/// The file name of fullpath unless one was set.

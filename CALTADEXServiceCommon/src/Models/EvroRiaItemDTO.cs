@@ -1,4 +1,5 @@
 using System;
+using CALTADEX.Service.Common;
 
 namespace CALTADEX.Service.Common.Models
 {
@@ -22,6 +23,23 @@ namespace CALTADEX.Service.Common.Models
 
 		public EvroRiaItemDTO()
 		{
+		}
+
+		/// <summary>
+		/// The item an ops policy matched.
+		/// </summary>
+		public EvroRiaItemDTO(OpsItem item)
+		{
+			actionType = ActionType.FindByID(item.ActionType).Value;
+			fullpath = item.FullPath;
+			hash = item.EvroRiaHash;
+			sha256 = item.SHA256;
+			processName = item.ProcessPath;
+			username = item.Username;
+			deviceType = item.DeviceType;
+			serialNumber = item.DeviceSerialNumber;
+			notes = item.Notes;
+			datetime = item.DateTime;
 		}
 
 		public EvroRiaItemDTO(EvroRiaAction action)

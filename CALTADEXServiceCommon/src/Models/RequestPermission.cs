@@ -7,5 +7,9 @@ namespace CALTADEX.Service.Common.Models
 	{
 		public string RequestID { get; set; }
 		public EvroRiaAction Action { get; set; }
+		public bool SendNotification { get; set; }
+		public int StatusId { get; set; }
+		public string RequestorReason { get; set; }
+		public string RequestorEmailAddress { get; set; }
 	}
 }
