@@ -39,7 +39,7 @@ namespace CALTADEX.Service.Utilities
                 {
                     using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
                     {
-                        key.SetValue("CMMonitorLastChecked", value, RegistryValueKind.String);
+                        key.SetValue("CMMonitorLastChecked", value.ToString(), RegistryValueKind.String);
                     }
                 }
                 catch (Exception ex)

@@ -56,7 +56,7 @@ namespace CALTADEX.Service.Utilities
 
                         if (currentValue != value)
                         {
-                            key.SetValue("UploadedActionsLastCleared", value, RegistryValueKind.String);
+                            key.SetValue("UploadedActionsLastCleared", value.ToString(), RegistryValueKind.String);
                         }
                     }
                 }

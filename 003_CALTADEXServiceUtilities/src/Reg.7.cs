@@ -47,7 +47,7 @@ namespace CALTADEX.Service.Utilities
                 {
                     using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
                     {
-                        key.SetValue("LastOpsExclusionCheck", value, RegistryValueKind.String);
+                        key.SetValue("LastOpsExclusionCheck", value.ToString(), RegistryValueKind.String);
                         _lastOpsExclusionCheck = value.ToSafeDateTime();
                     }
                 }

@@ -46,7 +46,7 @@ namespace CALTADEX.Service.Utilities
                 {
                     using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
                     {
-                        key.SetValue("LastTLPolicyChecked", value, RegistryValueKind.String);
+                        key.SetValue("LastTLPolicyChecked", value.ToString(), RegistryValueKind.String);
                         _lastTLPolicyChecked = value.ToSafeDateTime();
                     }
                 }
