@@ -229,5 +229,78 @@ namespace Security.Tests
 			}
 		}
 		#endregion
+
+		#region SQLite
+		[Fact]
+		public void OpsDbCreatesItsDatabaseAndStoresReadsAndDeletesRows()
+		{
+			var policy = Guid.NewGuid();
+			var dbFile = Path.Combine(SysInfo.AssemblyPath, "Ops.db");
+			try
+			{
+				OpsDB.StartDatabase();
+				Assert.True(File.Exists(dbFile));
+
+				Assert.True(OpsDB.InsertOpsAlert(policy, 3));
+				Assert.Equal(3, OpsDB.GetPolicyThreatLevel(policy));
+				Assert.True(OpsDB.InsertOccurrences(policy, DateTime.UtcNow.AddHours(-2)));
+				Assert.True(OpsDB.InsertOccurrences(policy, DateTime.UtcNow));
+				Assert.Equal(2, OpsDB.GetOccurrences(policy.ToString()));
+				Assert.True(OpsDB.DeleteExpiredOccurrences(DateTime.UtcNow.AddHours(-1)));
+				Assert.Equal(1, OpsDB.GetOccurrences(policy.ToString()));
+
+				Assert.True(OpsDB.AlterOpsExclusionsBatch(new[] { new OpsPolicyExclusion { OpsPolicyId = policy, OpsConditionId = 4, Value = "x.exe", TransactionType = 1 } }));
+				Assert.Equal("x.exe", OpsDB.GetAllOpsExclusion().Single(e => e.OpsPolicyId == policy).Value);
+				Assert.True(OpsDB.AlterOpsExclusionsBatch(new[] { new OpsPolicyExclusion { OpsPolicyId = policy, OpsConditionId = 4, TransactionType = 2 } }));
+				Assert.Empty(OpsDB.GetAllOpsExclusion());
+
+				Assert.True(OpsDB.ResolveOpsActions());
+				Assert.Equal(0, OpsDB.GetPolicyThreatLevel(policy));
+				Assert.Empty(OpsDB.GetAllOccurrences());
+			}
+			finally
+			{
+				OpsDB.CloseDatabaseConnections();
+				SQLiteConnection.ClearAllPools();
+				File.Delete(dbFile);
+			}
+		}
+
+		[Fact]
+		public void DeniedActionQueueStoresActionsAndDeletesThemOnceUploaded()
+		{
+			using (var server = new StubServer(r => (200, "ok")))
+			{
+				UseApiServer(server);
+				DeniedActionQueue.DeniedActionQueueDBFullPath = Path.Combine(_dir, "DeniedActionQueue.db");
+				DeniedActionQueue.DeniedActionQueueConnectionString = $"Data Source={DeniedActionQueue.DeniedActionQueueDBFullPath};Version=3;";
+				DeniedActionQueue.DeniedActionQueueSQLConnection = null;
+				DeniedActionQueue.DeniedActionQueueSQLInsertConnection = null;
+				var exe = Path.Combine(_dir, "run.exe");
+				File.WriteAllText(exe, "MZ");
+				try
+				{
+					DeniedActionQueue.StartDeniedActionQueueDatabase();
+					var action = new EvroRiaAction { actionType = ActionType.Execute.Value, actionid = 1, fullpath = exe, hash = "h1", processName = "p", username = "u" };
+					DeniedActionQueue.InsertDeniedAction(action);
+					DeniedActionQueue.InsertDeniedAction(action);
+					DeniedActionQueue.UploadDeniedActionQueue();
+
+					var sent = JsonConvert.DeserializeObject<List<EvroRiaItemDTO>>(server.Requests.Single().Body);
+					Assert.Equal("/api/ServiceActions", server.Requests.Single().Path);
+					Assert.Equal(exe, sent.Single().fullpath);
+					Assert.Equal(Sha256Hex(Encoding.ASCII.GetBytes("MZ")), sent.Single().sha256);
+
+					DeniedActionQueue.UploadDeniedActionQueue();
+					Assert.Single(server.Requests);
+				}
+				finally
+				{
+					DeniedActionQueue.CloseDeniedActionQueueConnections();
+					SQLiteConnection.ClearAllPools();
+				}
+			}
+		}
+		#endregion
 	}
 }

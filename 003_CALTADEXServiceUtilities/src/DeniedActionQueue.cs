@@ -165,13 +165,13 @@ namespace CALTADEX.Service.Utilities
                     {
                         cmd.Parameters.AddWithValue("@actionType", action.actionType);
                         cmd.Parameters.AddWithValue("@actionid", action.actionid);
-                        cmd.Parameters.AddWithValue("@fullpath", action.fullpath);
-                        cmd.Parameters.AddWithValue("@hash", action.hash);
-                        cmd.Parameters.AddWithValue("@processName", action.processName);
-                        cmd.Parameters.AddWithValue("@username", action.username);
-                        cmd.Parameters.AddWithValue("@deviceType", action.deviceType);
-                        cmd.Parameters.AddWithValue("@serialNumber", action.serialNumber);
-                        cmd.Parameters.AddWithValue("@notes", action.notes);
+                        cmd.Parameters.AddWithValue("@fullpath", action.fullpath ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@hash", action.hash ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@processName", action.processName ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@username", action.username ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@deviceType", action.deviceType ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@serialNumber", action.serialNumber ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@notes", action.notes ?? string.Empty);
                         cmd.Parameters.AddWithValue("@Json", json);
                         cmd.ExecuteNonQuery();
                     }

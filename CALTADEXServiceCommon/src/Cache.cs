@@ -46,7 +46,13 @@ namespace CALTADEX.Service.Common
 		public static List<string> OpsEventLogName { get; set; } = new List<string>();
 		public static List<int> OpsConditionEventIds { get; set; } = new List<int>();
 		public static List<int> ConfigExculsionEventIds { get; set; } = new List<int>();
-		public static ConcurrentQueue<EventRecordWrittenEventArgs> EventLogQueue { get; set; } = new ConcurrentQueue<EventRecordWrittenEventArgs>();
+		public static ConcurrentQueue<EventRecordWrittenEventArgs> EventLogQueue { get => EventLogState.Queue; set => EventLogState.Queue = value; }
+
+		// Held apart so that Cache loads where the event log types are missing (Mono); only EventLogQueue's users need them.
+		private static class EventLogState
+		{
+			public static ConcurrentQueue<EventRecordWrittenEventArgs> Queue = new ConcurrentQueue<EventRecordWrittenEventArgs>();
+		}
 		#endregion
 
 		#region Ops
