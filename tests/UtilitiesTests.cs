@@ -95,7 +95,7 @@ namespace Security.Tests
 	public class UtilitiesTests : IDisposable
 	{
 		private const string RegPath = @"SOFTWARE\EvroRia";
-		private static readonly string[] TouchedValues = { "ComputerId", "ComputerAuthKey", "ProxyURL", "ProxySetting", "APIServers", "PolicyVersion", "LastMemoryDump", "OpsExclusionPolicyVersion" };
+		private static readonly string[] TouchedValues = { "ComputerId", "ComputerAuthKey", "ProxyURL", "ProxySetting", "APIServers", "PolicyVersion", "LastMemoryDump", "OpsExclusionPolicyVersion", "CoreAPIServers", "AppsAPIServers" };
 		private readonly Dictionary<string, (object value, RegistryValueKind kind)> _savedReg = new Dictionary<string, (object, RegistryValueKind)>();
 		private readonly string _dir = Path.Combine(Path.GetTempPath(), "utiltest" + Guid.NewGuid().ToString("N"));
 
@@ -130,6 +130,8 @@ namespace Security.Tests
 			Reg.ProxyURLCache = null;
 			WebResponseValidator.PrivateKey = null;
 			ApiHelper.APIServerList = new List<APIServer>();
+			ApiHelper.CoreAPIServerList = new List<APIServer>();
+			ApiHelper.AppsAPIServerList = new List<APIServer>();
 			ApiHelper.UseProxyForUpload = false;
 			try { Directory.Delete(_dir, true); } catch { }
 		}
@@ -272,15 +274,11 @@ namespace Security.Tests
 			using (var server = new StubServer(r => (200, "ok")))
 			{
 				UseApiServer(server);
-				DeniedActionQueue.DeniedActionQueueDBFullPath = Path.Combine(_dir, "DeniedActionQueue.db");
-				DeniedActionQueue.DeniedActionQueueConnectionString = $"Data Source={DeniedActionQueue.DeniedActionQueueDBFullPath};Version=3;";
-				DeniedActionQueue.DeniedActionQueueSQLConnection = null;
-				DeniedActionQueue.DeniedActionQueueSQLInsertConnection = null;
+				StartDeniedActionQueue();
 				var exe = Path.Combine(_dir, "run.exe");
 				File.WriteAllText(exe, "MZ");
 				try
 				{
-					DeniedActionQueue.StartDeniedActionQueueDatabase();
 					var action = new EvroRiaAction { actionType = ActionType.Execute.Value, actionid = 1, fullpath = exe, hash = "h1", processName = "p", username = "u" };
 					DeniedActionQueue.InsertDeniedAction(action);
 					DeniedActionQueue.InsertDeniedAction(action);
@@ -301,6 +299,220 @@ namespace Security.Tests
 				}
 			}
 		}
+
+		private void StartDeniedActionQueue()
+		{
+			DeniedActionQueue.DeniedActionQueueDBFullPath = Path.Combine(_dir, "DeniedActionQueue.db");
+			DeniedActionQueue.DeniedActionQueueConnectionString = $"Data Source={DeniedActionQueue.DeniedActionQueueDBFullPath};Version=3;";
+			DeniedActionQueue.DeniedActionQueueSQLConnection = null;
+			DeniedActionQueue.DeniedActionQueueSQLInsertConnection = null;
+			DeniedActionQueue.StartDeniedActionQueueDatabase();
+		}
+
+		[Fact]
+		public void DeniedActionsStayQueuedWhenTheUploadFails()
+		{
+			using (var server = new StubServer(r => (500, "")))
+			{
+				UseApiServer(server);
+				StartDeniedActionQueue();
+				try
+				{
+					DeniedActionQueue.InsertDeniedAction(new EvroRiaAction { actionType = "usb", serialNumber = "S1" });
+					DeniedActionQueue.UploadDeniedActionQueue();
+					server.Handler = r => (200, "");
+					DeniedActionQueue.UploadDeniedActionQueue();
+
+					var requests = server.Requests.ToArray();
+					Assert.Equal(2, requests.Length);
+					Assert.Equal("S1", JsonConvert.DeserializeObject<List<EvroRiaItemDTO>>(requests[1].Body).Single().serialNumber);
+				}
+				finally
+				{
+					DeniedActionQueue.CloseDeniedActionQueueConnections();
+					SQLiteConnection.ClearAllPools();
+				}
+			}
+		}
 		#endregion
+
+		#region Upload and update
+		[Fact]
+		public void UploadServiceVerifiesThenUploadsAFile()
+		{
+			var file = Path.Combine(_dir, "dump.zip");
+			var present = Path.Combine(_dir, "present.zip");
+			File.WriteAllText(file, "dump-bytes");
+			File.WriteAllText(present, "already-there");
+			var presentSha = Sha256Hex(Encoding.ASCII.GetBytes("already-there"));
+			using (var server = new StubServer(r => (200, r.Headers.Get("sha256") == presentSha ? "filepresent" : "upload")))
+			{
+				Reg.ProxyURL = server.Url;
+				ApiHelper.UseProxyForUpload = true;
+
+				Assert.Equal(Sha256Hex(Encoding.ASCII.GetBytes("dump-bytes")), UploadService.UploadFile(file));
+				Assert.Equal(presentSha, UploadService.UploadFile(present));
+
+				var requests = server.Requests.ToArray();
+				Assert.Equal(3, requests.Length);
+				Assert.EndsWith("/verify.ashx", requests[0].Path);
+				Assert.Equal("cid-1", requests[0].Query.Get("computerid"));
+				Assert.Equal("auth-1", requests[0].Query.Get("authkey"));
+				Assert.Equal("POST", requests[1].Method);
+				Assert.EndsWith("/upload.ashx", requests[1].Path);
+				Assert.Contains("dump-bytes", requests[1].Body);
+				Assert.EndsWith("/verify.ashx", requests[2].Path);
+			}
+		}
+
+		private static StubServer UpdateServer(string listedContent, string servedContent) =>
+			new StubServer(r =>
+				r.Path.EndsWith("/api/GetFileListSha256") ? (200, JsonConvert.SerializeObject(new Dictionary<string, string> { { "CALTADEX.Service.Logger.dll", Sha256Hex(Encoding.UTF8.GetBytes(listedContent)) } })) :
+				r.Path.EndsWith($"/repository/9.9/{SysInfo.CPU}/CALTADEX.Service.Logger.dll") ? (200, servedContent) : (404, ""));
+
+		private void RunUpdate(StubServer server, Action<EvroRiaFile, string> check)
+		{
+			var tmp = Path.Combine(SysInfo.AssemblyPath, "tltmpnewCALTADEX_Service_Logger_dll.tmp");
+			UseApiServer(server);
+			Cache.ComputerSettings.UpdatePath = "9.9";
+			try
+			{
+				ServiceUpdate.ProcessUpdate();
+				check(ServiceHelper.EvroRiaFiles.Single(f => f.RunningFileName == "CALTADEX.Service.Logger.dll"), tmp);
+			}
+			finally
+			{
+				Cache.ComputerSettings.UpdatePath = null;
+				File.Delete(tmp);
+			}
+		}
+
+		[Fact]
+		public void ServiceUpdateDownloadsAFileWhoseSha256DiffersAndChecksItsHash()
+		{
+			using (var server = UpdateServer("new logger build", "new logger build"))
+				RunUpdate(server, (logger, tmp) =>
+				{
+					Assert.Equal("new logger build", File.ReadAllText(tmp));
+					Assert.Equal(Sha256Hex(Encoding.UTF8.GetBytes("new logger build")), logger.TmpNewFileSha256);
+					Assert.True(ServiceUpdate.ValidateEvroRiaFiles(true));
+					Assert.Contains(server.Requests, r => r.Path.EndsWith("/api/GetFileListSha256") && r.Headers.Get("UpdatePath") == "9.9" && r.Query.Get("ComputerId") == "cid-1");
+				});
+		}
+
+		[Fact]
+		public void ServiceUpdateDeletesADownloadWithAnotherHashAndLogsAFailedDownload()
+		{
+			using (var server = UpdateServer("listed build", "tampered build"))
+				RunUpdate(server, (logger, tmp) =>
+				{
+					Assert.False(File.Exists(tmp));
+					Assert.True(string.IsNullOrEmpty(logger.TmpNewFileSha256));
+					Assert.Contains("Server url: " + server.Url, LoggerTests.WaitForLog(Path.Combine(_dir, "logs"), t => t.Contains("Server url: ")));
+				});
+		}
+		#endregion
+
+		#region Tray pipes
+		private static readonly Lazy<bool> PipeServers = new Lazy<bool>(() =>
+		{
+			foreach (ThreadStart loop in new ThreadStart[] { TrayHelper.CreateRealtimeActionNamedPipe, TrayHelper.CreatePolicyNamedPipeDeniedFiles, TrayHelper.StartRapidCheckin })
+				new Thread(loop) { IsBackground = true }.Start();
+			return true;
+		});
+
+		// Mono's Unix pipes drop a connection made while the previous server instance closes; the request is then asked again.
+		private static string AskPipe(string name, string request, bool readReply = true)
+		{
+			for (var attempt = 1; ; attempt++)
+			{
+				try
+				{
+					using (var client = new NamedPipeClientStream(".", name, PipeDirection.InOut))
+					{
+						client.Connect(10000);
+						var writer = new StreamWriter(client) { AutoFlush = true };
+						writer.WriteLine(request);
+						return readReply ? new StreamReader(client).ReadLine() ?? throw new IOException("no reply") : null;
+					}
+				}
+				catch (IOException) when (attempt < 5)
+				{
+					Thread.Sleep(200);
+				}
+			}
+		}
+
+		[Fact]
+		public void TrayPipeServersAnswerTheTraysRequests()
+		{
+			_ = PipeServers.Value;
+			Cache.DeniedItems["old"] = new EvroRiaAction { actionType = "execute", fullpath = "old.exe", datetime = DateTime.UtcNow.AddHours(-1) };
+			Cache.DeniedItems["new"] = new EvroRiaAction { actionType = "execute", fullpath = "new.exe", datetime = DateTime.UtcNow };
+			Cache.DeniedItems["usb"] = new EvroRiaAction { actionType = "usb", fullpath = "E:", datetime = DateTime.UtcNow };
+			Cache.RealtimeActionQueue.Enqueue(new EvroRiaAction { fullpath = "realtime.exe" });
+			try
+			{
+				Assert.Equal(3, JsonConvert.DeserializeObject<Dictionary<string, EvroRiaAction>>(AskPipe("EvroRiaDeniedFiles", "DeniedFiles")).Count);
+				Assert.Equal("old.exe", JsonConvert.DeserializeObject<Dictionary<string, EvroRiaAction>>(AskPipe("EvroRiaDeniedFiles", "DeniedFiles|2|1|execute")).Single().Value.fullpath);
+
+				Assert.Equal("realtime.exe", JsonConvert.DeserializeObject<List<EvroRiaAction>>(AskPipe("EvroRiaGetRealtimeActionQueue", "GetRealtimeQueue")).Single().fullpath);
+				Assert.True(Cache.GetRealtimeActions);
+				Assert.Empty(Cache.RealtimeActionQueue);
+
+				AskPipe("EvroRiaRapidCheckin", "ConcludeAfterMinutes:7", readReply: false);
+				Eventually(() => Cache.RapidCheckInDateTime > DateTime.UtcNow.AddMinutes(6));
+				Assert.InRange(Cache.RapidCheckInDateTime, DateTime.UtcNow.AddMinutes(6), DateTime.UtcNow.AddMinutes(7));
+			}
+			finally
+			{
+				Cache.DeniedItems.Clear();
+				Cache.GetRealtimeActions = false;
+				Cache.RapidCheckInDateTime = DateTime.MinValue;
+			}
+		}
+		#endregion
+
+		#region Network
+		[Fact]
+		public void SetProxyAppliesTheStoredProxy()
+		{
+			var saved = WebRequest.DefaultWebProxy;
+			try
+			{
+				Reg.ProxySetting = JsonConvert.SerializeObject(new ProxySetting { Url = "http://127.0.0.1:3128", BypassList = new[] { @"bypassed\.test" } });
+				NetworkServices.SetProxy();
+				Assert.Equal(new Uri("http://127.0.0.1:3128/"), WebRequest.DefaultWebProxy.GetProxy(new Uri("http://api.example.test/")));
+				Assert.True(WebRequest.DefaultWebProxy.IsBypassed(new Uri("http://bypassed.test/")));
+			}
+			finally
+			{
+				WebRequest.DefaultWebProxy = saved;
+			}
+		}
+
+		[Fact]
+		public void IPAddressRangeMatchesAddressesWithinItsBounds()
+		{
+			var range = new IPAddressRange(IPAddress.Parse("10.0.5.0"), IPAddress.Parse("10.1.0.255"));
+			Assert.True(range.IsInRange(IPAddress.Parse("10.0.200.1")));
+			Assert.True(range.IsInRange(IPAddress.Parse("10.1.0.255")));
+			Assert.False(range.IsInRange(IPAddress.Parse("10.0.4.255")));
+			Assert.False(range.IsInRange(IPAddress.Parse("10.1.1.0")));
+			Assert.True(NetworkServices.IsMulticastIP(new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900), ProtocolType.Udp));
+			Assert.False(NetworkServices.IsMulticastIP(new IPEndPoint(IPAddress.Parse("240.0.0.1"), 1900), ProtocolType.Udp));
+		}
+		#endregion
+
+		[Fact]
+		public void ApiUrlsUpdateTakesAServerAddedToTheList()
+		{
+			var first = new APIServer { name = "http://first.test/", cost = 10 };
+			var added = new APIServer { name = "http://added.test/", cost = 1 };
+			ApiHelper.APIServerList = new List<APIServer> { first };
+			ApiHelper.APIUrlsUpdate(new ComputerSetting { APIServers = new List<APIServer> { new APIServer { name = first.name, cost = first.cost }, added } });
+			Assert.Equal(added.name, ApiHelper.GetAPIServer());
+			Assert.Contains(added, Reg.APIServers);
+		}
 	}
 }

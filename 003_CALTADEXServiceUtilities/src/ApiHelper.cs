@@ -518,7 +518,7 @@ namespace CALTADEX.Service.Utilities
                     cs.APIServers.Add(a);
                 }
 
-                if (!APIServerList.Any() || APIServerList.Except(cs.APIServers).Count() > 0)
+                if (!APIServerList.Any() || APIServerList.Except(cs.APIServers).Count() > 0 || cs.APIServers.Except(APIServerList).Any())
                 {
                     APIServerList = cs.APIServers;
                     Reg.APIServers = APIServerList; // Write to registry incase we recieved a bad configuration next startup
@@ -539,7 +539,7 @@ namespace CALTADEX.Service.Utilities
                     cs.CoreAPIServers.Add(a);
                 }
 
-                if (!CoreAPIServerList.Any() || CoreAPIServerList.Except(cs.CoreAPIServers).Count() > 0)
+                if (!CoreAPIServerList.Any() || CoreAPIServerList.Except(cs.CoreAPIServers).Count() > 0 || cs.CoreAPIServers.Except(CoreAPIServerList).Any())
                 {
                     CoreAPIServerList = cs.CoreAPIServers;
                     Reg.CoreAPIServers = CoreAPIServerList; // Write to registry incase we recieved a bad configuration next startup
@@ -560,7 +560,7 @@ namespace CALTADEX.Service.Utilities
                     cs.AppsAPIServers.Add(a);
                 }
 
-                if (!AppsAPIServerList.Any() || AppsAPIServerList.Except(cs.AppsAPIServers).Count() > 0)
+                if (!AppsAPIServerList.Any() || AppsAPIServerList.Except(cs.AppsAPIServers).Count() > 0 || cs.AppsAPIServers.Except(AppsAPIServerList).Any())
                 {
                     AppsAPIServerList = cs.AppsAPIServers;
                     Reg.AppsAPIServers = AppsAPIServerList; // Write to registry incase we recieved a bad configuration next startup

@@ -213,7 +213,7 @@ namespace CALTADEX.Service.Utilities
                         }
 
                         // Upload the Json
-                        ActionHelper.UploadActions(json_list);
+                        if (!ActionHelper.UploadActions(json_list)) return;
                         
                         // Delete the list from the database
 

@@ -200,6 +200,21 @@ namespace CALTADEX.Service.Utilities
             return pipeSecurity;
         }
 
+        /// <summary>
+        /// A message-mode pipe server open to authenticated users; where the platform has neither (Mono on Unix), a byte-mode one, which the line readers handle alike.
+        /// </summary>
+        private static NamedPipeServerStream CreatePipeServer(string pipeName)
+        {
+            try
+            {
+                return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.None, 512, 512, CreatePipeSecurity(), HandleInheritability.None);
+            }
+            catch (Exception ex) when (ex is NotImplementedException || ex is PlatformNotSupportedException)
+            {
+                return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Byte, PipeOptions.None, 512, 512);
+            }
+        }
+
         #region PolicyDeniedFiles
 
         public static void CreatePolicyNamedPipeDeniedFiles()  //Run on the Service for the Tray to receive the Policies
@@ -210,8 +225,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = CreatePipeSecurity();
-                    var pipeServer = new NamedPipeServerStream("EvroRiaDeniedFiles", PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.None, 512, 512, pipeSecurity, HandleInheritability.None);
+                    var pipeServer = CreatePipeServer("EvroRiaDeniedFiles");
 
                     pipeServer.WaitForConnection();
                     var reader = new StreamReader(pipeServer);
@@ -268,8 +282,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = CreatePipeSecurity();
-                    var pipeServer = new NamedPipeServerStream("EvroRiaGetRiskCenterQueue", PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.None, 512, 512, pipeSecurity, HandleInheritability.None);
+                    var pipeServer = CreatePipeServer("EvroRiaGetRiskCenterQueue");
 
                     pipeServer.WaitForConnection();
 
@@ -315,8 +328,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = CreatePipeSecurity();
-                    var pipeServer = new NamedPipeServerStream("EvroRiaGetRealtimeActionQueue", PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.None, 512, 512, pipeSecurity, HandleInheritability.None);
+                    var pipeServer = CreatePipeServer("EvroRiaGetRealtimeActionQueue");
 
                     pipeServer.WaitForConnection();
 
@@ -374,8 +386,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = CreatePipeSecurity();
-                    var pipeServer = new NamedPipeServerStream("EvroRiaRapidCheckin", PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.None, 512, 512, pipeSecurity, HandleInheritability.None);
+                    var pipeServer = CreatePipeServer("EvroRiaRapidCheckin");
 
                     pipeServer.WaitForConnection();
                     string line;
@@ -411,8 +422,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = CreatePipeSecurity();
-                    var pipeServer = new NamedPipeServerStream("EvroRiaNotificationReceived", PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.None, 512, 512, pipeSecurity, HandleInheritability.None);
+                    var pipeServer = CreatePipeServer("EvroRiaNotificationReceived");
 
                     pipeServer.WaitForConnection();
                     string line;
@@ -481,8 +491,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = CreatePipeSecurity();
-                    var pipeServer = new NamedPipeServerStream("EvroRiaEndVDILearning", PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.None, 512, 512, pipeSecurity, HandleInheritability.None);
+                    var pipeServer = CreatePipeServer("EvroRiaEndVDILearning");
 
                     pipeServer.WaitForConnection();
                     string line;

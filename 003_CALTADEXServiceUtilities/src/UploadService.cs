@@ -60,7 +60,7 @@ namespace CALTADEX.Service.Utilities
             var startUploadUrl = string.Empty;
             try
             {
-                startUploadUrl = ApiHelper.GetTargetApiUrl(TargetApi.Storage) + "/verify.ashx?" + Reg.ComputerId + "&authkey=" + Reg.ComputerAuthKey;
+                startUploadUrl = ApiHelper.GetTargetApiUrl(TargetApi.Storage) + "/verify.ashx?computerid=" + Reg.ComputerId + "&authkey=" + Reg.ComputerAuthKey;
 
                 using (var client = new WebClient())
                 {

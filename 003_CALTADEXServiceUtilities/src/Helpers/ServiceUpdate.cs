@@ -442,7 +442,7 @@ namespace CALTADEX.Service.Utilities.Helpers
             }
             catch (Exception ex)
             {
-                var resolvedIPAddress = Dns.GetHostAddresses(url).FirstOrDefault();
+                var resolvedIPAddress = Dns.GetHostAddresses(new Uri(url).Host).FirstOrDefault();
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("Server url: " + serverHTTPLocation);
                 if (resolvedIPAddress != null) sb.Append($" IPAddress is: {resolvedIPAddress}");
