@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Data.SQLite;
 using System.IO;
 using System.IO.Pipes;
@@ -30,16 +31,7 @@ namespace Security.Tests
 		internal sealed class Request
 		{
 			public string Method, Path, Body;
-			public NameValueCollectionLite Query, Headers;
-		}
-
-		internal sealed class NameValueCollectionLite : Dictionary<string, string>
-		{
-			public NameValueCollectionLite(System.Collections.Specialized.NameValueCollection c) : base(StringComparer.OrdinalIgnoreCase)
-			{
-				foreach (string k in c.AllKeys) if (k != null) this[k] = c[k];
-			}
-			public string Get(string key) => TryGetValue(key, out var v) ? v : null;
+			public NameValueCollection Query, Headers;
 		}
 
 		private readonly HttpListener _listener = new HttpListener();
@@ -72,8 +64,8 @@ namespace Security.Tests
 						Method = ctx.Request.HttpMethod,
 						Path = ctx.Request.Url.AbsolutePath,
 						Body = body,
-						Query = new NameValueCollectionLite(ctx.Request.QueryString),
-						Headers = new NameValueCollectionLite(ctx.Request.Headers)
+						Query = ctx.Request.QueryString,
+						Headers = ctx.Request.Headers
 					};
 					Requests.Enqueue(req);
 					var (status, text) = Handler(req);
@@ -195,6 +187,17 @@ namespace Security.Tests
 			ApiHelper.MarkAPIOffline("http://cheap-b.test/");
 			Assert.Equal("http://dear.test/", ApiHelper.GetTargetApiUrl(TargetApi.Api));
 		}
+
+		[Fact]
+		public void ApiUrlsUpdateTakesAServerAddedToTheList()
+		{
+			var first = new APIServer { name = "http://first.test/", cost = 10 };
+			var added = new APIServer { name = "http://added.test/", cost = 1 };
+			ApiHelper.APIServerList = new List<APIServer> { first };
+			ApiHelper.APIUrlsUpdate(new ComputerSetting { APIServers = new List<APIServer> { new APIServer { name = first.name, cost = first.cost }, added } });
+			Assert.Equal(added.name, ApiHelper.GetAPIServer());
+			Assert.Contains(added, Reg.APIServers);
+		}
 		#endregion
 
 		#region Rest
@@ -294,11 +297,12 @@ namespace Security.Tests
 				}
 				finally
 				{
-					DeniedActionQueue.CloseDeniedActionQueueConnections();
-					SQLiteConnection.ClearAllPools();
+					StopDeniedActionQueue();
 				}
 			}
 		}
+
+		private static readonly string DefaultDeniedQueuePath = DeniedActionQueue.DeniedActionQueueDBFullPath;
 
 		private void StartDeniedActionQueue()
 		{
@@ -307,6 +311,16 @@ namespace Security.Tests
 			DeniedActionQueue.DeniedActionQueueSQLConnection = null;
 			DeniedActionQueue.DeniedActionQueueSQLInsertConnection = null;
 			DeniedActionQueue.StartDeniedActionQueueDatabase();
+		}
+
+		private static void StopDeniedActionQueue()
+		{
+			DeniedActionQueue.CloseDeniedActionQueueConnections();
+			SQLiteConnection.ClearAllPools();
+			DeniedActionQueue.DeniedActionQueueDBFullPath = DefaultDeniedQueuePath;
+			DeniedActionQueue.DeniedActionQueueConnectionString = $"Data Source={DefaultDeniedQueuePath};Version=3;";
+			DeniedActionQueue.DeniedActionQueueSQLConnection = new SQLiteConnection(DeniedActionQueue.DeniedActionQueueConnectionString);
+			DeniedActionQueue.DeniedActionQueueSQLInsertConnection = new SQLiteConnection(DeniedActionQueue.DeniedActionQueueConnectionString);
 		}
 
 		[Fact]
@@ -329,8 +343,7 @@ namespace Security.Tests
 				}
 				finally
 				{
-					DeniedActionQueue.CloseDeniedActionQueueConnections();
-					SQLiteConnection.ClearAllPools();
+					StopDeniedActionQueue();
 				}
 			}
 		}
@@ -503,16 +516,5 @@ namespace Security.Tests
 			Assert.False(NetworkServices.IsMulticastIP(new IPEndPoint(IPAddress.Parse("240.0.0.1"), 1900), ProtocolType.Udp));
 		}
 		#endregion
-
-		[Fact]
-		public void ApiUrlsUpdateTakesAServerAddedToTheList()
-		{
-			var first = new APIServer { name = "http://first.test/", cost = 10 };
-			var added = new APIServer { name = "http://added.test/", cost = 1 };
-			ApiHelper.APIServerList = new List<APIServer> { first };
-			ApiHelper.APIUrlsUpdate(new ComputerSetting { APIServers = new List<APIServer> { new APIServer { name = first.name, cost = first.cost }, added } });
-			Assert.Equal(added.name, ApiHelper.GetAPIServer());
-			Assert.Contains(added, Reg.APIServers);
-		}
 	}
 }
