@@ -272,6 +272,44 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void OpsDbMigratesAnOlderDatabaseAndKeepsItsRows()
+		{
+			var policy = Guid.NewGuid();
+			var dbFile = Path.Combine(SysInfo.AssemblyPath, "Ops.db");
+			try
+			{
+				SQLiteConnection.CreateFile(dbFile);
+				using (var cn = new SQLiteConnection($"Data Source={dbFile};Version=3;"))
+				using (var cmd = new SQLiteCommand(@"CREATE TABLE Occurrences([OpsPolicyId] TEXT, [DateTime] TEXT);
+					CREATE TABLE OpsAlert([OpsPolicyId] TEXT PRIMARY KEY, [ThreatLevel] INT, [DateTime] TEXT);
+					CREATE TABLE OpsActionPolicy([OpsActionPolicyId] INTEGER PRIMARY KEY AUTOINCREMENT, [PolicyId] TEXT, [PolicyTypeId] INT, [IsEnabled] INT);
+					CREATE INDEX IDX_OpsActionPolicy_PolicyId ON OpsActionPolicy([PolicyId]);
+					INSERT INTO OpsAlert VALUES (@OpsPolicyId, 4, @DateTime);", cn))
+				{
+					cn.Open();
+					cmd.Parameters.AddWithValue("@OpsPolicyId", policy.ToString());
+					cmd.Parameters.AddWithValue("@DateTime", DateTime.UtcNow);
+					cmd.ExecuteNonQuery();
+				}
+
+				OpsDB.StartDatabase();
+
+				Assert.Equal(4, OpsDB.GetPolicyThreatLevel(policy));
+				Assert.True(OpsDB.ValidateDatabaseV2() && OpsDB.ValidateDatabaseV3() && OpsDB.ValidateDatabaseV4() && OpsDB.ValidateDatabaseV5());
+				Assert.True(OpsDB.InsertOpsTLPolicy(new TLOpsPolicy { PublishedTLOpsPolicyId = 9, OpsPolicyId = policy, OpsPolicy = new OpsPolicy { OpsPolicyId = policy, PolicyName = "p" } }));
+				Assert.Equal("p", OpsDB.GetAllTLOpsPolicies().Single().PolicyName);
+				Assert.True(OpsDB.DeleteOpsTLPolicy(9));
+				Assert.Empty(OpsDB.GetAllTLOpsPolicies());
+			}
+			finally
+			{
+				OpsDB.CloseDatabaseConnections();
+				SQLiteConnection.ClearAllPools();
+				File.Delete(dbFile);
+			}
+		}
+
+		[Fact]
 		public void DeniedActionQueueStoresActionsAndDeletesThemOnceUploaded()
 		{
 			using (var server = new StubServer(r => (200, "ok")))
