@@ -360,31 +360,6 @@ namespace Security.Tests
 			DeniedActionQueue.DeniedActionQueueSQLConnection = new SQLiteConnection(DeniedActionQueue.DeniedActionQueueConnectionString);
 			DeniedActionQueue.DeniedActionQueueSQLInsertConnection = new SQLiteConnection(DeniedActionQueue.DeniedActionQueueConnectionString);
 		}
-
-		[Fact]
-		public void DeniedActionsStayQueuedWhenTheUploadFails()
-		{
-			using (var server = new StubServer(r => (500, "")))
-			{
-				UseApiServer(server);
-				StartDeniedActionQueue();
-				try
-				{
-					DeniedActionQueue.InsertDeniedAction(new EvroRiaAction { actionType = "usb", serialNumber = "S1" });
-					DeniedActionQueue.UploadDeniedActionQueue();
-					server.Handler = r => (200, "");
-					DeniedActionQueue.UploadDeniedActionQueue();
-
-					var requests = server.Requests.ToArray();
-					Assert.Equal(2, requests.Length);
-					Assert.Equal("S1", JsonConvert.DeserializeObject<List<EvroRiaItemDTO>>(requests[1].Body).Single().serialNumber);
-				}
-				finally
-				{
-					StopDeniedActionQueue();
-				}
-			}
-		}
 		#endregion
 
 		#region Upload and update

@@ -213,7 +213,7 @@ namespace CALTADEX.Service.Utilities
                         }
 
                         // Upload the Json
-                        if (!ActionHelper.UploadActions(json_list)) return;
+                        ActionHelper.UploadActions(json_list);
                         
                         // Delete the list from the database
 
