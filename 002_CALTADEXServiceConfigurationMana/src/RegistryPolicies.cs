@@ -90,6 +90,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         {
                             if (_policyStatus.IsIn(new[] { 1, 4 }))
                             {
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
                                 _policyStatus = 2;
                             }
                             else if (_policyStatus == 3)

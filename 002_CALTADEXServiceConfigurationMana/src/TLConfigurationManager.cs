@@ -87,7 +87,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 tlactionLog.username = Cache.CurrentUserName;
                 tlactionLog.datetime = DateTime.UtcNow;
                 tlactionLog.logAction = true;
-                ActionHelper.AddToActionQueue((EvroRiaAction)tlactionLog);
+                ActionHelper.AddToActionQueue(((EvroRiaAction)tlactionLog).Copy());
             }
             catch (Exception ex)
             {

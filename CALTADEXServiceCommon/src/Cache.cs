@@ -46,7 +46,12 @@ namespace CALTADEX.Service.Common
 		public static List<string> OpsEventLogName { get; set; } = new List<string>();
 		public static List<int> OpsConditionEventIds { get; set; } = new List<int>();
 		public static List<int> ConfigExculsionEventIds { get; set; } = new List<int>();
-		public static ConcurrentQueue<EventRecordWrittenEventArgs> EventLogQueue { get; set; } = new ConcurrentQueue<EventRecordWrittenEventArgs>();
+		// kept out of Cache's own fields: a runtime without EventRecordWrittenEventArgs (Mono) could not load Cache at all
+		public static ConcurrentQueue<EventRecordWrittenEventArgs> EventLogQueue { get => EventLogQueueHolder.Queue; set => EventLogQueueHolder.Queue = value; }
+		private static class EventLogQueueHolder
+		{
+			internal static ConcurrentQueue<EventRecordWrittenEventArgs> Queue = new ConcurrentQueue<EventRecordWrittenEventArgs>();
+		}
 		#endregion
 
 		#region Ops

@@ -249,7 +249,7 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                 }
                 else
                 {
-                    regkey.SetValue(valueName, valueData, regValueKind);
+                    regkey.SetValue(valueName, AsKind(valueData, regValueKind), regValueKind);
                 }
                  
                 bReturn = true;
@@ -423,7 +423,7 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                     }
                 }
 
-                regKey.SetValue(valueName, value, regValueKind);
+                regKey.SetValue(valueName, AsKind(value, regValueKind), regValueKind);
 
                 regKey.Close();
                 regKey.Dispose();
@@ -524,6 +524,21 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                 bReturn = false;
             }
             return bReturn;
+        }
+
+        /// <summary>
+        /// The data in the form the value kind takes (number for DWORD/QWORD, text for string kinds), as RegistryKey.SetValue converts it on Windows.
+        /// </summary>
+        private static object AsKind(object data, RegistryValueKind kind)
+        {
+            switch (kind)
+            {
+                case RegistryValueKind.DWord: return Convert.ToInt32(data);
+                case RegistryValueKind.QWord: return Convert.ToInt64(data);
+                case RegistryValueKind.String:
+                case RegistryValueKind.ExpandString: return data?.ToString();
+                default: return data;
+            }
         }
     }
 }

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CALTADEX.Service.Common;
+using CALTADEX.Service.Common.Models;
+using CALTADEX.Service.ConfigurationManager;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Security.Tests
+{
+	[Collection("ConfigurationManager")]
+	public class ConfigurationManagerTests
+	{
+		private const string StatusKey = @"SOFTWARE\EvroRia\ConfigurationManager";
+
+		private static RegistryKey Machine => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+
+		private static TWPolicy RegistryPolicy(string keyPath, int configurationId)
+		{
+			using (var status = Machine.CreateSubKey(StatusKey))
+				status.DeleteValue($"Policy{configurationId}_Status", false);
+
+			return new TWPolicy
+			{
+				TWPolicyID = 7, TWConfigurationID = configurationId, TWConfigurationTypeID = 1, State = 1, Status = 1,
+				PolicyName = "Test registry " + keyPath,
+				RegistryValues =
+				{
+					new RegistryValue { HiveName = "HKEY_LOCAL_MACHINE", KeyPath = keyPath, ValueName = "Level", ValueType = "REG_SZ", ValueData = "2", DefaultData = "0" },
+					new RegistryValue { HiveName = "HKEY_LOCAL_MACHINE", KeyPath = keyPath, ValueName = "Banner", ValueType = "REG_SZ", ValueData = "hello", DefaultData = "" }
+				}
+			};
+		}
+
+		private static object Value(string keyPath, string name)
+		{
+			using (var key = Machine.OpenSubKey(keyPath))
+				return key?.GetValue(name);
+		}
+
+		[Fact]
+		public void RegistryPolicyIsAppliedMonitoredAndReleased()
+		{
+			var keyPath = @"SOFTWARE\SecurityTests\cm" + Guid.NewGuid().ToString("N");
+			var policy = RegistryPolicy(keyPath, 9001);
+			try
+			{
+				Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
+				Assert.Equal("2", Value(keyPath, "Level"));
+				Assert.Equal("hello", Value(keyPath, "Banner"));
+				Assert.Equal("2", Value(StatusKey, "Policy9001_Status"));
+
+				using (var key = Machine.OpenSubKey(keyPath, true))
+					key.SetValue("Banner", "changed");
+				Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
+				Assert.Equal("hello", Value(keyPath, "Banner"));
+				Assert.Contains(Cache.ActionQueue.ToArray(), a => a.policyName == policy.PolicyName && a.fullpath.Contains("Old Value:changed New Value:hello"));
+
+				policy.State = -1;
+				Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
+				Assert.Equal("0", Value(keyPath, "Level"));
+				Assert.Null(Value(keyPath, "Banner"));
+				Assert.Equal("4", Value(StatusKey, "Policy9001_Status"));
+			}
+			finally
+			{
+				Machine.DeleteSubKeyTree(keyPath, false);
+			}
+		}
+
+		[Fact]
+		public void ActionCommandIsRecordedAsAConfigurationAction()
+		{
+			var start = DateTime.UtcNow.AddSeconds(-1);
+			Assert.True(TLConfigurationManager.ProcessConfigurationManagerActionCommands(1));
+			Assert.Contains(Cache.ActionQueue.ToArray(), a => a.actionType == ActionType.Configuration.Value && a.datetime >= start && a.logAction);
+		}
+	}
+}
