@@ -239,6 +239,9 @@ namespace CALTADEX.Service.ConfigurationManager
                         case 3:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(BriteRenAdministratorPasswordSystem));
                             break;
+                        case 4:
+                            tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(DisableLocalAdministratorAccount));
+                            break;
                         case 5:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(DisableGuestAccount));
                             break;
@@ -248,6 +251,9 @@ namespace CALTADEX.Service.ConfigurationManager
                         case 8:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(ConfigureMaximumLocalPasswordAge));
                             break;
+                        case 9:
+                            tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(EnforceLocalPasswordComplexity));
+                            break;
                         case 10:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(ConfigureWindowsScreenSaver));
                             break;
@@ -256,6 +262,9 @@ namespace CALTADEX.Service.ConfigurationManager
                             break;
                         case 12:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(EnforceUserAccessControlSettings));
+                            break;
+                        case 14:
+                            tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(DisableWindowsInstaller));
                             break;
                         case 15:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(DisableKeylogger));
@@ -268,6 +277,9 @@ namespace CALTADEX.Service.ConfigurationManager
                             break;
                         case 18:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(DisableUPnP));
+                            break;
+                        case 21:
+                            tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(DisableTerminalServerServices));
                             break;
                         case 24:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(DisableWritetoOpticalDevices));
@@ -307,6 +319,9 @@ namespace CALTADEX.Service.ConfigurationManager
                             break;
                         case 57:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(DisableBrowserDeveloperToolsAccess));
+                            break;
+                        case 58:
+                            tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(ConfigureMemoryDump));
                             break;
                     }
                 }

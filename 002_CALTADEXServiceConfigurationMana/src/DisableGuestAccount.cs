@@ -30,6 +30,11 @@ namespace CALTADEX.Service.ConfigurationManager
         /// </summary>
         public ITWPolicy Policy { get; set; }
 
+        /// <summary>
+        /// The built-in account the policy keeps disabled (ConfigMgrHelper.GetBuiltInAccountName).
+        /// </summary>
+        protected virtual string AccountType => "Guest";
+
         // Ref Variables:
         private string _CurrentName = string.Empty;
 
@@ -167,7 +172,7 @@ namespace CALTADEX.Service.ConfigurationManager
             // Get the Disabled Name:
             if (_CurrentName.IsNullOrEmpty())
             {
-                _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+                _CurrentName = ConfigMgrHelper.GetBuiltInAccountName(AccountType);
             }
 
             if (_CurrentName.IsNullOrEmpty())
@@ -196,7 +201,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 // Get the Disabled Name:
                 if (_CurrentName.IsNullOrEmpty())
                 {
-                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName(AccountType);
                 }
                 if (_CurrentName.IsNullOrEmpty())
                 {
@@ -246,7 +251,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 // Get the Disabled Name:
                 if (_CurrentName.IsNullOrEmpty())
                 {
-                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName(AccountType);
                 }
 
                 result = (ConfigMgrHelper.UpdateUserAccount(_CurrentName, false) == 1) ? true : false;

@@ -47,7 +47,9 @@ namespace CALTADEX.Service.Utilities
 			{ DOSType.AuditPol_Set_All, new[] { "auditpol.exe", "/set /subcategory:\"{0}\" /success:enable /failure:enable" } },
 			{ DOSType.AuditPol_Set_None, new[] { "auditpol.exe", "/set /subcategory:\"{0}\" /success:disable /failure:disable" } },
 			{ DOSType.Cipher_FreeSpace, new[] { "cmd.exe", "/c start cipher /w:{0}" } },
-			{ DOSType.ManageBde_Status, new[] { "manage-bde.exe", "-status {0}" } }
+			{ DOSType.ManageBde_Status, new[] { "manage-bde.exe", "-status {0}" } },
+			{ DOSType.SecEdit_Export, new[] { "secedit.exe", "/export /cfg \"{0}\" /areas SECURITYPOLICY" } },
+			{ DOSType.SecEdit_Configure, new[] { "secedit.exe", "/configure /db \"{0}\" /cfg \"{1}\" /areas SECURITYPOLICY" } }
 		};
 
 		/// <summary>

@@ -16,6 +16,8 @@ namespace CALTADEX.Service.Common.Models
 		AuditPol_Set_All = 23,
 		AuditPol_Set_None = 24,
 		Cipher_FreeSpace = 30,
-		ManageBde_Status = 31
+		ManageBde_Status = 31,
+		SecEdit_Export = 40,
+		SecEdit_Configure = 41
 	}
 }

@@ -1,0 +1,16 @@
+using CALTADEX.Service.Common.Models;
+using CALTADEX.Service.ConfigurationManager.UtilityObjects;
+
+namespace CALTADEX.Service.ConfigurationManager
+{
+    /// <summary>
+    /// Sets the Windows Installer (msiexec) policy values the policy's RegistryValues hold, monitors and releases them as RegistryPolicies does.
+    /// </summary>
+    public class DisableWindowsInstaller : RegistryPolicies
+    {
+        public DisableWindowsInstaller(IRegistryUtil registryUtil, IEvroRiaAction evroRiaAction, IGlobalOps globalOps, IOSUtil oSUtil)
+            : base(registryUtil, evroRiaAction, globalOps, oSUtil)
+        {
+        }
+    }
+}
