@@ -46,11 +46,12 @@ namespace CALTADEX.Service.Common
 		public static List<string> OpsEventLogName { get; set; } = new List<string>();
 		public static List<int> OpsConditionEventIds { get; set; } = new List<int>();
 		public static List<int> ConfigExculsionEventIds { get; set; } = new List<int>();
-		// kept out of Cache's own fields: a runtime without EventRecordWrittenEventArgs (Mono) could not load Cache at all
-		public static ConcurrentQueue<EventRecordWrittenEventArgs> EventLogQueue { get => EventLogQueueHolder.Queue; set => EventLogQueueHolder.Queue = value; }
-		private static class EventLogQueueHolder
+		public static ConcurrentQueue<EventRecordWrittenEventArgs> EventLogQueue { get => EventLogState.Queue; set => EventLogState.Queue = value; }
+
+		// Held apart so that Cache loads where the event log types are missing (Mono); only EventLogQueue's users need them.
+		private static class EventLogState
 		{
-			internal static ConcurrentQueue<EventRecordWrittenEventArgs> Queue = new ConcurrentQueue<EventRecordWrittenEventArgs>();
+			public static ConcurrentQueue<EventRecordWrittenEventArgs> Queue = new ConcurrentQueue<EventRecordWrittenEventArgs>();
 		}
 		#endregion
 
