@@ -10,14 +10,14 @@ namespace CALTADEX.Service.Utilities
 		/// </summary>
 		public static bool Uninstall(string serviceName)
 		{
-			ServiceControl("stop \"" + serviceName + "\"");
-			return ServiceControl("delete \"" + serviceName + "\"");
+			RunServiceControl("stop \"" + serviceName + "\"");
+			return RunServiceControl("delete \"" + serviceName + "\"");
 		}
 
 		/// <summary>
 		/// Runs sc.exe with the arguments; true when it exited with 0.
 		/// </summary>
-		public static bool ServiceControl(string arguments)
+		public static bool RunServiceControl(string arguments)
 		{
 			try
 			{

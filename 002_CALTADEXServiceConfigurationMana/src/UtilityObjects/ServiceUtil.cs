@@ -24,7 +24,7 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
         /// </summary>
         public bool InstallDiagtrack()
         {
-            return ServiceExists("diagtrack") || WinApi.ServiceControl("create diagtrack binPath= \"%SystemRoot%\\System32\\svchost.exe -k utcsvc -p\" start= auto obj= LocalSystem DisplayName= \"Connected User Experiences and Telemetry\"");
+            return ServiceExists("diagtrack") || WinApi.RunServiceControl("create diagtrack binPath= \"%SystemRoot%\\System32\\svchost.exe -k utcsvc -p\" start= auto obj= LocalSystem DisplayName= \"Connected User Experiences and Telemetry\"");
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
         /// </summary>
         public bool InstallDmwappushservice()
         {
-            return ServiceExists("dmwappushservice") || WinApi.ServiceControl("create dmwappushservice binPath= \"%SystemRoot%\\System32\\svchost.exe -k netsvcs -p\" start= demand obj= LocalSystem DisplayName= \"Device Management Wireless Application Protocol (WAP) Push message Routing Service\"");
+            return ServiceExists("dmwappushservice") || WinApi.RunServiceControl("create dmwappushservice binPath= \"%SystemRoot%\\System32\\svchost.exe -k netsvcs -p\" start= demand obj= LocalSystem DisplayName= \"Device Management Wireless Application Protocol (WAP) Push message Routing Service\"");
         }
 
         /// <summary>
