@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.ConfigurationManager;
+using CALTADEX.Service.Logger;
+using CALTADEX.Service.Logger.Models;
 using Microsoft.Win32;
 using Xunit;
 
@@ -13,6 +16,10 @@ namespace Security.Tests
 	public class ConfigurationManagerTests
 	{
 		private const string StatusKey = @"SOFTWARE\EvroRia\ConfigurationManager";
+
+		// the logger's default folder is the lower-cased assembly folder, a second bin/debug under MONO_IOMAP
+		public ConfigurationManagerTests() =>
+			Log.Configure(new Configuration("http://127.0.0.1:1", "api", "cid", "key") { LogsDirectoryPath = Path.Combine(Path.GetTempPath(), "cmtest" + Guid.NewGuid().ToString("N")), IsDebugMode = false });
 
 		private static RegistryKey Machine => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
