@@ -9,6 +9,7 @@ using CALTADEX.Service.Logger;
 using CALTADEX.Service.Logger.Models;
 using Microsoft.Win32;
 using Xunit;
+using Configuration = CALTADEX.Service.Logger.Models.Configuration;
 
 namespace Security.Tests
 {

@@ -18,6 +18,7 @@ using CALTADEX.Service.Logger.Models;
 using CALTADEX.Service.Utilities;
 using CALTADEX.Service.Utilities.Helpers;
 using Microsoft.Win32;
+using Configuration = CALTADEX.Service.Logger.Models.Configuration;
 using Newtonsoft.Json;
 using Xunit;
 

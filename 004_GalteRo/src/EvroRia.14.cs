@@ -55,7 +55,7 @@ namespace GalteRo
         {
             lock (_storagePolicyLock)
             {
-                var groups = UserService.GetAdGroups(action.username);
+                var groups = GetGroupsForUsername(action.username);
 
                 Parallel.ForEach(Cache.StoragePolicies.GetEnabledCache(action.fullpath), policy =>
                 {

@@ -8,7 +8,8 @@ namespace CALTADEX.Service.Common
 	/// </summary>
 	public partial class ActionType
 	{
-		private static readonly List<ActionType> _all = new List<ActionType>();
+		// filled by the constructor: the fields of the other partial files may be set up before this file's
+		private static List<ActionType> _all;
 
 		public static readonly ActionType None = new ActionType("none", 0);
 		public static readonly ActionType Execute = new ActionType("execute", 1);
@@ -31,7 +32,7 @@ namespace CALTADEX.Service.Common
 		{
 			Value = value;
 			Id = id;
-			_all.Add(this);
+			(_all ??= new List<ActionType>()).Add(this);
 		}
 
 		public override string ToString() => Value;
