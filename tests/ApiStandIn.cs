@@ -55,7 +55,7 @@ namespace Security.Tests
 
 		private static string FindRoot()
 		{
-			var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+			var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(ApiStandIn).Assembly.Location));
 			while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Security.slnx"))) dir = dir.Parent;
 			return dir?.FullName;
 		}
