@@ -84,6 +84,41 @@ namespace GalteRo
             }
         }
 
+        /// <summary>
+        /// Answers the driver's file operation: an execute is decided by the application policies (IsPermitAccess); a denied one
+        /// is queued for upload, kept for the tray's denied files and reported to the user's tray. Returns whether it is blocked.
+        /// </summary>
+        public static bool OnFileOperation(EvroRiaApi.OnFileOperationData data)
+        {
+            if (!data.Operation.HasFlag(OperationType.Execute))
+                return false;
+
+            var ta = new EvroRiaAction();
+            ta.datetime = DateTime.UtcNow;
+            ta.fullpath = CleanPath(data.FilePath).ToLower();
+            ta.processName = CleanPath(data.ProcessName).ToLower();
+            ta.username = data.UserName;
+            ta.size = data.FileSize;
+            ta.hash = GenerateUniqueSignature(ConvertByteArrayToString(data.TLDigest), ta.fullpath, ta.processName).ToUpper();
+            ta.sha256 = ConvertByteArrayToString(data.SHA256Digest);
+            ta.sha1 = ConvertByteArrayToString(data.SHA1Digest);
+            ta.md5 = ConvertByteArrayToString(data.MD5Digest);
+            ta.certs = GetEvroRiaCerts(data.Certificates, Tribool.kUnknown);
+            ta.remotePresence = data.RemotePresence;
+            ta.actionType = ActionType.Execute.Value;
+
+            ta = IsPermitAccess(ta, true);
+            if (Cache.GetRealtimeActions)
+                Cache.RealtimeActionQueue.Enqueue(ta);
+            if (ta.actionid != (int)ActionID.Deny || ta.monitorOnly)
+                return false;
+
+            ActionHelper.AddToActionQueue(ta);
+            Cache.DeniedItems[ta.hash + ta.username] = ta;
+            Task.Factory.StartNew(() => CreateTrayReport(ta));
+            return true;
+        }
+
         private static void UpdateDriverRingfencedProcessesAsync()
         {
             Task.Factory.StartNew(() => UpdateDriverRingfencedProcesses());

@@ -42,6 +42,7 @@ namespace SolbeDor
             EvroRia.evroRia.onTimeout += EvroRia_onTimeout;
             EvroRia.evroRia.onErrorMessage += EvroRia_onErrorMessage;
             EvroRia.evroRia.onFileChanged += EvroRia.OnChangedFiles;
+            EvroRia.evroRia.onFileOperation += EvroRia.OnFileOperation;
             EvroRia.TerminalSessionWatcher.onSessionCreate += OnSessionCreate;
 
             // Raises the thread pool's minimum to 8 worker threads and 1 IO thread, so the several
@@ -370,6 +371,7 @@ namespace SolbeDor
                 EvroRia.evroRia.onTimeout -= EvroRia_onTimeout;
                 EvroRia.evroRia.onErrorMessage -= EvroRia_onErrorMessage;
                 EvroRia.evroRia.onFileChanged -= EvroRia.OnChangedFiles;
+                EvroRia.evroRia.onFileOperation -= EvroRia.OnFileOperation;
             }
             catch { }
 
@@ -387,6 +389,7 @@ namespace SolbeDor
                 EvroRia.evroRia.onTimeout -= EvroRia_onTimeout;
                 EvroRia.evroRia.onErrorMessage -= EvroRia_onErrorMessage;
                 EvroRia.evroRia.onFileChanged -= EvroRia.OnChangedFiles;
+                EvroRia.evroRia.onFileOperation -= EvroRia.OnFileOperation;
             }
             catch { }
 

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CALTADEX.Service.Common;
+using CALTADEX.Service.Common.Models;
+using CALTADEX.Service.Logger;
+using CALTADEX.Service.Utilities;
+using GalteRo;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Configuration = CALTADEX.Service.Logger.Models.Configuration;
+
+namespace Security.Tests
+{
+	/// <summary>
+	/// Application control as the service joins it: driver requests decided by the policies, the tray's pipes.
+	/// </summary>
+	[Collection("Service")]
+	public class ServiceAppControlTests : IDisposable
+	{
+		private static readonly string[] TouchedValues = { "ComputerId", "ComputerAuthKey", "APIServers", "CoreAPIServers", "AppsAPIServers" };
+		private readonly Dictionary<string, object> _savedReg = new Dictionary<string, object>();
+		private readonly string _dir = Path.Combine(Path.GetTempPath(), "appctl" + Guid.NewGuid().ToString("N"));
+
+		public ServiceAppControlTests()
+		{
+			Directory.CreateDirectory(_dir);
+			Log.Configure(new Configuration("http://127.0.0.1:1", "api", "cid", "key") { LogsDirectoryPath = Path.Combine(_dir, "logs"), IsDebugMode = false });
+			using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia"))
+				foreach (var name in TouchedValues)
+					_savedReg[name] = key.GetValue(name);
+		}
+
+		public void Dispose()
+		{
+			using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia"))
+				foreach (var name in TouchedValues)
+					if (_savedReg[name] == null) key.DeleteValue(name, false); else key.SetValue(name, _savedReg[name]);
+			Reg._computerId = null;
+			Reg.ComputerAuthKeyCache = null;
+			WebResponseValidator.PrivateKey = null;
+			ApiHelper.SetupURLs();
+			try { Directory.Delete(_dir, true); } catch { }
+		}
+
+		private static void UseApi(ApiStandIn api)
+		{
+			var servers = JsonConvert.SerializeObject(new[] { new { name = api.Url, cost = 10 } });
+			using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia"))
+			{
+				foreach (var name in new[] { "APIServers", "CoreAPIServers", "AppsAPIServers" }) key.SetValue(name, servers);
+				key.SetValue("ComputerId", "4f1c2a7e-0b6d-4c3e-9a58-2d7e1b0c9f31");
+				key.SetValue("ComputerAuthKey", "local-auth-key");
+			}
+			Reg._computerId = null;
+			Reg.ComputerAuthKeyCache = null;
+			WebResponseValidator.PrivateKey = "local-private-key";
+			ApiHelper.SetupURLs();
+		}
+
+		private static T Within<T>(Func<T> find, Func<T, bool> done)
+		{
+			var value = find();
+			for (var i = 0; i < 150 && !done(value); i++) { Thread.Sleep(100); value = find(); }
+			return value;
+		}
+
+		[Fact]
+		public void ExecuteRequestsAreAnsweredByTheApplicationPoliciesAndADenialReachesTrayAndServer()
+		{
+			var input = Path.Combine(_dir, "driver.jsonl");
+			File.WriteAllText(input, "");
+			Environment.SetEnvironmentVariable("DRIVERAPI_INPUT", input);
+			using (var api = new ApiStandIn())
+			{
+				UseApi(api);
+				_ = new SolbeDor.SolbeDor();
+				EvroRia.BindToDriver();
+				try
+				{
+					const string user = "S-1-5-21-7-7-7-1001";
+					var tray = Task.Run(() =>
+					{
+						using (var pipe = new NamedPipeServerStream("EvroRia" + user, PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
+						{
+							pipe.WaitForConnection();
+							return new StreamReader(pipe).ReadLine();
+						}
+					});
+					EvroRia.AppFiles["appctl"] = new ApplicationFileV2 { ApplicationId = "appctl", FullPath = @"\\srv\share\allowed.exe" };
+					Cache.ApplicationPolicies.Add(new ApplicationPolicy { ApplicationId = "appctl", PolicyId = Guid.NewGuid().ToString(), RFUsers = user });
+					foreach (var (id, file) in new[] { (7, "tool.exe"), (8, "allowed.exe") })
+						File.AppendAllText(input, JsonConvert.SerializeObject(new { Type = "FileOperatedV24", MessageId = id, OpenFilePath = @"\Device\Mup\srv\share\" + file, ProcessPath = @"\Device\Mup\srv\share\cmd.exe", UserSid = user, OperationFlags = 4, FileSize = 10 }) + "\n");
+
+					var replies = Within(() => File.ReadAllLines(input + ".out").Select(JObject.Parse).Where(l => (string)l["Reply"] == "FileOperatedV24").ToDictionary(l => (int)l["MessageId"], l => (int)l["Data"]["IsBlocked"]), r => r.Count == 2);
+					Assert.Equal(1, replies[7]);
+					Assert.Equal(0, replies[8]);
+
+					Assert.True(tray.Wait(15000));
+					Assert.Equal(@"\\srv\share\tool.exe", JsonConvert.DeserializeObject<EvroRiaAction>(tray.Result).fullpath);
+					Assert.Single(Cache.ActionQueue, a => a.fullpath.StartsWith(@"\\srv\share\"));
+
+					ActionHelper.UploadActionQueue();
+					Assert.Contains("tool.exe", api.Received("api/ServiceActions"));
+					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath.StartsWith(@"\\srv\share\"));
+				}
+				finally
+				{
+					EvroRia.evroRia.Close();
+					Cache.DeniedItems.Clear();
+					EvroRia.AppFiles.TryRemove("appctl", out _);
+					Cache.ApplicationPolicies.RemoveAll(p => p.ApplicationId == "appctl");
+				}
+			}
+		}
+	}
+}
