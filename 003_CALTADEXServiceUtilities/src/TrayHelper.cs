@@ -215,6 +215,19 @@ namespace CALTADEX.Service.Utilities
             }
         }
 
+        /// <summary>
+        /// Waits for a client on the instance made ready before, and makes the next one ready at once, so a tray that connects while this one is answered is kept (Mono's Unix pipes drop it when no instance of the name is open).
+        /// </summary>
+        private static NamedPipeServerStream AcceptPipeClient(string pipeName)
+        {
+            var pipeServer = _nextPipeServers.TryRemove(pipeName, out var next) ? next : CreatePipeServer(pipeName);
+            pipeServer.WaitForConnection();
+            _nextPipeServers[pipeName] = CreatePipeServer(pipeName);
+            return pipeServer;
+        }
+
+        private static readonly ConcurrentDictionary<string, NamedPipeServerStream> _nextPipeServers = new ConcurrentDictionary<string, NamedPipeServerStream>();
+
         #region PolicyDeniedFiles
 
         public static void CreatePolicyNamedPipeDeniedFiles()  //Run on the Service for the Tray to receive the Policies
@@ -225,9 +238,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    var pipeServer = CreatePipeServer("EvroRiaDeniedFiles");
-
-                    pipeServer.WaitForConnection();
+                    var pipeServer = AcceptPipeClient("EvroRiaDeniedFiles");
                     var reader = new StreamReader(pipeServer);
                     var writer = new StreamWriter(pipeServer);
                     string line;
@@ -282,9 +293,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    var pipeServer = CreatePipeServer("EvroRiaGetRiskCenterQueue");
-
-                    pipeServer.WaitForConnection();
+                    var pipeServer = AcceptPipeClient("EvroRiaGetRiskCenterQueue");
 
                     StreamReader reader = new StreamReader(pipeServer);
                     StreamWriter writer = new StreamWriter(pipeServer);
@@ -328,9 +337,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    var pipeServer = CreatePipeServer("EvroRiaGetRealtimeActionQueue");
-
-                    pipeServer.WaitForConnection();
+                    var pipeServer = AcceptPipeClient("EvroRiaGetRealtimeActionQueue");
 
                     StreamReader reader = new StreamReader(pipeServer);
                     StreamWriter writer = new StreamWriter(pipeServer);
@@ -386,9 +393,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    var pipeServer = CreatePipeServer("EvroRiaRapidCheckin");
-
-                    pipeServer.WaitForConnection();
+                    var pipeServer = AcceptPipeClient("EvroRiaRapidCheckin");
                     string line;
                     int conclude = 5;
                     var reader = new StreamReader(pipeServer);
@@ -422,9 +427,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    var pipeServer = CreatePipeServer("EvroRiaNotificationReceived");
-
-                    pipeServer.WaitForConnection();
+                    var pipeServer = AcceptPipeClient("EvroRiaNotificationReceived");
                     string line;
                     var reader = new StreamReader(pipeServer);
                     while ((line = reader.ReadLine()) != null)
@@ -491,9 +494,7 @@ namespace CALTADEX.Service.Utilities
             {
                 try
                 {
-                    var pipeServer = CreatePipeServer("EvroRiaEndVDILearning");
-
-                    pipeServer.WaitForConnection();
+                    var pipeServer = AcceptPipeClient("EvroRiaEndVDILearning");
                     string line;
                     var reader = new StreamReader(pipeServer);
                     while ((line = reader.ReadLine()) != null)
