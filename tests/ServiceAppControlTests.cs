@@ -119,5 +119,54 @@ namespace Security.Tests
 				}
 			}
 		}
+
+		private static readonly Lazy<bool> PipeServers = new Lazy<bool>(() =>
+		{
+			Task.Factory.StartNew(() => TrayHelper.MonitorNotificationReceived());
+			Task.Factory.StartNew(() => TrayHelper.EndVDILearningNamedPipe());
+			Task.Factory.StartNew(() => TrayHelper.CreateRiskCenterNamedPipe());
+			return true;
+		});
+
+		/// <summary>Sends a line as the tray does and reads the reply line when one is awaited.</summary>
+		private static string Ask(string pipeName, string line, bool readReply)
+		{
+			using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+			{
+				client.Connect(10000);
+				new StreamWriter(client) { AutoFlush = true }.WriteLine(line);
+				return readReply ? new StreamReader(client).ReadLine() : null;
+			}
+		}
+
+		[Fact]
+		public void TrayPipesHandOverTheRiskCenterQueueAndPassNotificationsAndVdiRecyclesToTheServer()
+		{
+			_ = PipeServers.Value;
+			using (var api = new ApiStandIn())
+			{
+				UseApi(api);
+				Cache.RiskCenterQueue.Enqueue(new EvroRiaAction { fullpath = "risk.exe" });
+				Assert.Equal("risk.exe", JsonConvert.DeserializeObject<List<EvroRiaAction>>(Ask("EvroRiaGetRiskCenterQueue", "GetQueue", true)).Single().fullpath);
+				Assert.Empty(Cache.RiskCenterQueue);
+
+				Ask("EvroRiaNotificationReceived", "EvroRiaNotificationReceived|42", false);
+				Assert.Contains("PATCH", Within(() => api.Received("api/TrayPushNotification/UpdateLastTrayReceived/42"), r => r.Length > 0));
+
+				var completed = Task.Run(() =>
+				{
+					using (var pipe = new NamedPipeServerStream("EvroRiaEndVDILearningCompleted", PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
+					{
+						pipe.WaitForConnection();
+						return new StreamReader(pipe).ReadLine();
+					}
+				});
+				var maintenanceId = Guid.NewGuid();
+				Ask("EvroRiaEndVDILearning", $"EndVDILearning|{maintenanceId}|False|{Guid.NewGuid()}|App", false);
+				Assert.True(completed.Wait(15000));
+				Assert.Equal("EndVDILearningCompleted", completed.Result);
+				Assert.Contains(maintenanceId.ToString(), Within(() => api.Received("api/VDI/Recycle"), r => r.Length > 0));
+			}
+		}
 	}
 }
