@@ -99,8 +99,8 @@ namespace GalteRo
 
         /// <summary>
         /// True only when at least one of the four feature flags is on, no run is in progress, and
-        /// the databases are loaded. The Minutes component returned by Difference for now against
-        /// LastBaseline must also be at least 5.
+        /// the databases are loaded. At least 5 minutes must also have passed since
+        /// LastBaseline.
         /// </summary>
         private static bool CanRunBaseline
         {
@@ -111,7 +111,7 @@ namespace GalteRo
                     CALTADEX.Service.Common.TLService.HasDefaultDeny ||
                     CALTADEX.Service.Common.TLService.HasRingFencing) &&
                     !ProcessingBaseline &&
-                    CALTADEX.Service.Common.ExtensionMethods.Difference(DateTime.UtcNow, LastBaseline).Minutes >= 5 &&
+                    CALTADEX.Service.Common.ExtensionMethods.Difference(DateTime.UtcNow, LastBaseline).TotalMinutes >= 5 &&
                     CALTADEX.Service.Common.Cache.DatabasesLoaded;
             }
         }
