@@ -18,11 +18,11 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using EvroRiaTray.Common;
-using EvroRiaTray.Common.Constants;
-using EvroRiaTray.Common.Helpers;
-using EvroRiaTray.Common.Interfaces;
-using EvroRiaTray.Common.Models;
+using TorsaZa.Common;
+using TorsaZa.Common.Constants;
+using TorsaZa.Common.Helpers;
+using TorsaZa.Common.Interfaces;
+using TorsaZa.Common.Models;
 using CALTADEX.Service.Logger;
 
 namespace VDISupport
@@ -480,7 +480,7 @@ namespace VDISupport
                         this.flowLayoutPanel1.Controls.Add(myFlowLayoutPanel[ii]);
                         // Records on the shared base flag whether the mode being built is a
                         // learning mode.
-                        EvroRiaTray.Common.Base.LearningModeActive = isLearning;
+                        TorsaZa.Common.Base.LearningModeActive = isLearning;
 
                         // Enlarged after it is added, to hold the caption, text, choices, buttons
                         // and progress bar added below.

@@ -1,0 +1,8 @@
+namespace TorsaZa.Common.Constants
+{
+    public enum NotificationType
+    {
+        Default,
+        DisableOpsAlerts
+    }
+}

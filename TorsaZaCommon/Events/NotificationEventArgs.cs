@@ -1,0 +1,9 @@
+using System;
+
+namespace TorsaZa.Common.Events
+{
+    public class NotificationEventArgs : EventArgs
+    {
+        public string ExtensionHash { get; set; }
+    }
+}

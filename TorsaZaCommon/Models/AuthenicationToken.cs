@@ -1,0 +1,9 @@
+using System;
+
+namespace TorsaZa.Common.Models
+{
+    public class AuthenicationToken
+    {
+        public DateTime ExpiryDate { get; set; }
+    }
+}
