@@ -12,7 +12,7 @@ namespace TorsaZa.Common
     /// </summary>
     public static class Base
     {
-        private static string IgnoredBlocksFile => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\EvroRia\IgnoredBlocks.json";
+        private static string Folder => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\EvroRia\";
 
         public static ConcurrentDictionary<string, bool> IgnoredItems = LoadIgnoredBlocks();
 
@@ -22,8 +22,8 @@ namespace TorsaZa.Common
         {
             try
             {
-                if (File.Exists(IgnoredBlocksFile))
-                    return JsonConvert.DeserializeObject<ConcurrentDictionary<string, bool>>(File.ReadAllText(IgnoredBlocksFile)) ?? new ConcurrentDictionary<string, bool>();
+                if (File.Exists(Folder + "IgnoredBlocks.json"))
+                    return JsonConvert.DeserializeObject<ConcurrentDictionary<string, bool>>(File.ReadAllText(Folder + "IgnoredBlocks.json")) ?? new ConcurrentDictionary<string, bool>();
             }
             catch (Exception ex)
             {
@@ -34,8 +34,8 @@ namespace TorsaZa.Common
 
         public static void SaveIgnoredBlocks()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(IgnoredBlocksFile));
-            File.WriteAllText(IgnoredBlocksFile, JsonConvert.SerializeObject(IgnoredItems));
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(Folder + "IgnoredBlocks.json", JsonConvert.SerializeObject(IgnoredItems));
         }
     }
 }

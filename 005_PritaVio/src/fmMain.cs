@@ -66,34 +66,38 @@ namespace PritaVio
 
         /// <summary>
         /// Serves the pipe name + user one client at a time and queues each line it writes; on the
-        /// shutdown pipe (no queue) the line ShutDownTray closes the tray.
+        /// shutdown pipe (no queue) the line ShutDownTray closes the tray. The next instance waits
+        /// before the current one closes, so a client that connects in between is not lost.
         /// </summary>
         private void Listen(string pipeName, ConcurrentQueue<string> queue)
         {
             new Thread(() =>
             {
+                NamedPipeServerStream server = null;
                 while (!_shutDown)
                 {
                     try
                     {
-                        using (var server = new NamedPipeServerStream(pipeName + UserName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances))
+                        server = server ?? new NamedPipeServerStream(pipeName + UserName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
+                        server.WaitForConnection();
+                        var next = new NamedPipeServerStream(pipeName + UserName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
+                        using (var reader = new StreamReader(server))
                         {
-                            server.WaitForConnection();
-                            using (var reader = new StreamReader(server))
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
                             {
-                                string line;
-                                while ((line = reader.ReadLine()) != null)
-                                {
-                                    if (queue != null)
-                                        queue.Enqueue(line);
-                                    else if (line == "ShutDownTray")
-                                        _shutDown = true;
-                                }
+                                if (queue != null)
+                                    queue.Enqueue(line);
+                                else if (line == "ShutDownTray")
+                                    _shutDown = true;
                             }
                         }
+                        server = next;
                     }
                     catch (Exception ex)
                     {
+                        server?.Dispose();
+                        server = null;
                         Log.Exception(ex);
                         Thread.Sleep(1000);
                     }

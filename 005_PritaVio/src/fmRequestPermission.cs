@@ -13,10 +13,10 @@ namespace PritaVio
     public class fmRequestPermission : Form
     {
         private readonly EvroRiaAction _action;
-        private readonly TextBox txtReason = new TextBox { Multiline = true, Width = 360, Height = 60 };
-        private readonly TextBox txtEmail = new TextBox { Width = 360 };
-        private readonly Button btnSend = new Button { Text = "Send Request", Width = 110 };
-        private readonly Button btnCancel = new Button { Text = "Cancel", Width = 80 };
+        private readonly TextBox txtReason = new TextBox { Name = "txtReason", Multiline = true, Width = 360, Height = 60 };
+        private readonly TextBox txtEmail = new TextBox { Name = "txtEmail", Width = 360 };
+        private readonly Button btnSend = new Button { Name = "btnSend", Text = "Send Request", Width = 110 };
+        private readonly Button btnCancel = new Button { Name = "btnCancel", Text = "Cancel", Width = 80 };
 
         public fmRequestPermission(EvroRiaAction action)
         {

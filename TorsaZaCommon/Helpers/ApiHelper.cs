@@ -1,11 +1,12 @@
-using System.Linq;
+using CALTADEX.Service.Utilities;
 using TorsaZa.Common.Constants;
 using Service = CALTADEX.Service.Utilities;
 
 namespace TorsaZa.Common.Helpers
 {
     /// <summary>
-    /// The tray reaches the same API servers as the service, read from the same registry values.
+    /// The tray reaches the API servers the service chose, read again on each call from the
+    /// registry value the service keeps up to date.
     /// </summary>
     public static class ApiHelper
     {
@@ -13,16 +14,14 @@ namespace TorsaZa.Common.Helpers
         {
             get
             {
-                if (!Service.ApiHelper.APIServerList.Any())
-                    Service.ApiHelper.SetupURLs();
+                Service.ApiHelper.APIServerList = Reg.APIServers;
                 return Service.ApiHelper.APIUrl;
             }
         }
 
         public static string GetTargetApiUrl(TargetApi targetApi)
         {
-            if (!Service.ApiHelper.APIServerList.Any())
-                Service.ApiHelper.SetupURLs();
+            Service.ApiHelper.APIServerList = Reg.APIServers;
             return Service.ApiHelper.GetTargetApiUrl(CALTADEX.Service.Common.TargetApi.EvroRiaAPI);
         }
     }
