@@ -22,8 +22,8 @@ namespace GalteRo
 	{
 		public static void CheckEvroRiaOverride()
 		{
-			string directory = CALTADEX.Service.Utilities.SysInfo.ProgramData + @"\threatlocker";
-			string file = CALTADEX.Service.Utilities.SysInfo.ProgramData + @"\threatlocker\override.txt";
+			string directory = CALTADEX.Service.Utilities.SysInfo.ProgramData + @"\EvroRia";
+			string file = CALTADEX.Service.Utilities.SysInfo.ProgramData + @"\EvroRia\override.txt";
 
 			try
 			{
