@@ -233,9 +233,6 @@ namespace CALTADEX.Service.ConfigurationManager
                 {
                     switch (policy.TWConfigurationID)
                     {
-                        case 1:
-                            tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(RenameLocalAdminAccount));
-                            break;
                         case 2:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(SetLocalAdministratorPassword));
                             break;

@@ -7,9 +7,6 @@ using CALTADEX.Service.Utilities;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Logger;
 using System.Security;
-using EvroRia.Service.Common.Data;
-using EvroRia.Service.Common.Constants;
-using EvroRia.Service.Common.Helpers;
 namespace CALTADEX.Service.ConfigurationManager
 {
     public class DisableGuestAccount : ITWPolicyRepository
@@ -32,6 +29,11 @@ namespace CALTADEX.Service.ConfigurationManager
         /// Gets or sets the policy.
         /// </summary>
         public ITWPolicy Policy { get; set; }
+
+        /// <summary>
+        /// The built-in account the policy keeps disabled (ConfigMgrHelper.GetBuiltInAccountName).
+        /// </summary>
+        protected virtual string AccountType => "Guest";
 
         // Ref Variables:
         private string _CurrentName = string.Empty;
@@ -170,7 +172,7 @@ namespace CALTADEX.Service.ConfigurationManager
             // Get the Disabled Name:
             if (_CurrentName.IsNullOrEmpty())
             {
-                _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+                _CurrentName = ConfigMgrHelper.GetBuiltInAccountName(AccountType);
             }
 
             if (_CurrentName.IsNullOrEmpty())
@@ -199,7 +201,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 // Get the Disabled Name:
                 if (_CurrentName.IsNullOrEmpty())
                 {
-                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName(AccountType);
                 }
                 if (_CurrentName.IsNullOrEmpty())
                 {
@@ -249,7 +251,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 // Get the Disabled Name:
                 if (_CurrentName.IsNullOrEmpty())
                 {
-                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName("Guest");
+                    _CurrentName = ConfigMgrHelper.GetBuiltInAccountName(AccountType);
                 }
 
                 result = (ConfigMgrHelper.UpdateUserAccount(_CurrentName, false) == 1) ? true : false;

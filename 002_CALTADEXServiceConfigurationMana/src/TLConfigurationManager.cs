@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -86,7 +87,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 tlactionLog.username = Cache.CurrentUserName;
                 tlactionLog.datetime = DateTime.UtcNow;
                 tlactionLog.logAction = true;
-                ActionHelper.AddToActionQueue((EvroRiaAction)tlactionLog);
+                ActionHelper.AddToActionQueue(((EvroRiaAction)tlactionLog).Copy());
             }
             catch (Exception ex)
             {
