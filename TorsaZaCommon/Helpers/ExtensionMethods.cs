@@ -1,16 +1,17 @@
 using System;
+using Service = CALTADEX.Service.Common;
 
 namespace TorsaZa.Common.Helpers
 {
+    /// <summary>
+    /// The service's own checks, for the tray's callers.
+    /// </summary>
     public static class ExtensionMethods
     {
-        /// <summary>
-        /// True for a missing hash or one of zeros only, as the service reports an unhashed file.
-        /// </summary>
-        public static bool IsEmptyHash(string hash) => string.IsNullOrWhiteSpace(hash) || hash.Trim('0').Length == 0;
+        public static bool IsEmptyHash(string hash) => Service.ExtensionMethods.IsEmptySha256(hash);
 
-        public static bool IsEmptySha256(string sha256) => IsEmptyHash(sha256);
+        public static bool IsEmptySha256(string sha256) => Service.ExtensionMethods.IsEmptySha256(sha256);
 
-        public static Guid ToSafeGuid(this string value) => Guid.TryParse(value, out var guid) ? guid : Guid.Empty;
+        public static Guid ToSafeGuid(this string value) => Service.ExtensionMethods.ToSafeGuid(value);
     }
 }
