@@ -275,29 +275,27 @@ namespace Security.Tests
         [Fact]
         public void RealtimeActionLogFillsItsGridFromTheServicePipe()
         {
-            var served = false;
-            Background(() =>
+            Background(CALTADEX.Service.Utilities.TrayHelper.CreateRealtimeActionNamedPipe);
+            CALTADEX.Service.Common.Cache.RealtimeActionQueue.Enqueue(new CALTADEX.Service.Common.Models.EvroRiaAction { username = User, actionType = "execute", actionid = 2, fullpath = "/opt/tools/realtime.exe", datetime = DateTime.UtcNow });
+            // Mono's Unix pipes reset a connection made while a server instance closes, which ends
+            // the window's reader; the window is then opened again.
+            for (var attempt = 1; ; attempt++)
             {
-                while (true)
+                MenuClick("Realtime Action Log");
+                var form = Wait(() => Open<RealtimeActionLog>().FirstOrDefault(), "realtime log");
+                var grid = Find<DataGridView>(form, "dgvRealtimeActionLog");
+                try
                 {
-                    using (var server = new NamedPipeServerStream("EvroRiaGetRealtimeActionQueue", PipeDirection.InOut, 1))
-                    {
-                        server.WaitForConnection();
-                        var line = new StreamReader(server).ReadLine();
-                        var writer = new StreamWriter(server);
-                        writer.WriteLine(line == "EndRealtimeQueue" ? "OK" : served ? "[]" : "[" + Blocked("/opt/tools/realtime.exe").Replace("}", ",\"datetime\":\"2026-01-02T03:04:05Z\"}") + "]");
-                        writer.Flush();
-                        served = true;
-                        if (line == "EndRealtimeQueue")
-                            return;
-                    }
+                    Until(() => OnUi(form, () => grid.Rows.Count > 0 && (string)grid.Rows[0].Cells["Details"].Value == "/opt/tools/realtime.exe"), "grid row", 8);
+                    break;
                 }
-            });
-            MenuClick("Realtime Action Log");
-            var form = Wait(() => Open<RealtimeActionLog>().FirstOrDefault(), "realtime log");
-            var grid = Find<DataGridView>(form, "dgvRealtimeActionLog");
-            Until(() => OnUi(form, () => grid.Rows.Count > 0 && (string)grid.Rows[0].Cells["Details"].Value == "/opt/tools/realtime.exe"), "grid row");
-            OnUi(form, () => form.Close());
+                catch (TimeoutException) when (attempt < 3) { }
+                finally
+                {
+                    OnUi(form, () => form.Close());
+                }
+            }
+            Until(() => !CALTADEX.Service.Common.Cache.GetRealtimeActions, "EndRealtimeQueue");
         }
 
         [Fact]
