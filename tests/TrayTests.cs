@@ -165,7 +165,10 @@ namespace Security.Tests
             using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
                 key.SetValue("EnabledVDI", enabledVdi, RegistryValueKind.DWord);
             Background(() => Program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
-            return Wait(() => Open<T>().FirstOrDefault(), typeof(T).Name);
+            var form = Wait(() => Open<T>().FirstOrDefault(), typeof(T).Name);
+            using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
+                key.DeleteValue("EnabledVDI", false);
+            return form;
         }
 
         static readonly Type Program = typeof(fmMain).Assembly.GetType("PritaVio.Program");
@@ -205,6 +208,16 @@ namespace Security.Tests
             Send("EvroRia", Blocked("/opt/tools/first-blocked.exe"));
             var popup = Popup("first-blocked.exe");
             Assert.Contains("first-blocked.exe has been blocked", OnUi(popup, () => popup.Controls.Find("txtPath", true)[0].Text));
+        }
+
+        [Fact]
+        public void OpsAlertsNotificationOpensMaintenanceModeWindowWithTextAndQrCode()
+        {
+            _ = Tray;
+            Send("PushTrayNotification", "{\"TrayPushNotificationQueueId\":7,\"NotificationType\":\"DisableOpsAlerts\",\"Notification\":\"Ops alerts are paused\"}");
+            var form = Wait(() => Open<fmEngineerAccess>().FirstOrDefault(), "maintenance mode window");
+            Until(() => OnUi(form, () => form.Controls.Find("lblNotification", true)[0].Text == "Ops alerts are paused" && ((PictureBox)form.Controls.Find("picQRC", true)[0]).Image != null), "notification and QR code");
+            OnUi(form, () => form.Close());
         }
 
         [Fact]
