@@ -316,7 +316,7 @@ namespace PritaVio
                 // An empty or null name leaves the current text unchanged.
                 if (!String.IsNullOrEmpty(name))
                 {
-                    System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new Action(() =>
+                    Invoke(new Action(() =>
                     {
                         // Marks the label as set before writing it, so a pass of SetupControls
                         // still in progress keeps this text.
