@@ -15,7 +15,8 @@ namespace CALTADEX.Service.Utilities
     public class WindowsEventLogWatcher
     {
         private static readonly object _watcherLock = new object();
-        private static readonly List<EventLogWatcher> _eventLogWatchers = new List<EventLogWatcher>();
+        // The watchers are kept as IDisposable so that the class loads where the event log types are missing (Mono).
+        private static readonly List<IDisposable> _eventLogWatchers = new List<IDisposable>();
         private static string _username = "N/A";
         public static bool IsWatching { get; private set; } = false;
 
@@ -127,7 +128,7 @@ namespace CALTADEX.Service.Utilities
                     return;
 
                 IsWatching = false;
-                foreach (var eventLogWatcher in _eventLogWatchers)
+                foreach (EventLogWatcher eventLogWatcher in _eventLogWatchers)
                 {
                     try
                     {

@@ -349,10 +349,19 @@ namespace GalteRo
         {
             ProcessHDChange();
             ManagementEventWatcher Watcher = new ManagementEventWatcher();
-            WqlEventQuery Query = new WqlEventQuery("SELECT * FROM Win32_VolumeChangeEvent");
-            Watcher.EventArrived += new EventArrivedEventHandler(USBDetectionHandler);
-            Watcher.Query = Query;
-            Watcher.Start();
+            try
+            {
+                WqlEventQuery Query = new WqlEventQuery("SELECT * FROM Win32_VolumeChangeEvent");
+                Watcher.EventArrived += new EventArrivedEventHandler(USBDetectionHandler);
+                Watcher.Query = Query;
+                Watcher.Start();
+            }
+            catch (Exception ex)
+            {
+                // Where WMI is missing (Mono) the watcher never starts, and its finalizer would throw and end the process.
+                GC.SuppressFinalize(Watcher);
+                Log.Exception(ex);
+            }
         }
 
 
