@@ -120,14 +120,6 @@ namespace Security.Tests
 			}
 		}
 
-		private static readonly Lazy<bool> PipeServers = new Lazy<bool>(() =>
-		{
-			Task.Factory.StartNew(() => TrayHelper.MonitorNotificationReceived());
-			Task.Factory.StartNew(() => TrayHelper.EndVDILearningNamedPipe());
-			Task.Factory.StartNew(() => TrayHelper.CreateRiskCenterNamedPipe());
-			return true;
-		});
-
 		/// <summary>Sends a line as the tray does and reads the reply line when one is awaited.</summary>
 		private static string Ask(string pipeName, string line, bool readReply)
 		{
@@ -140,9 +132,9 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void TrayPipesHandOverTheRiskCenterQueueAndPassNotificationsAndVdiRecyclesToTheServer()
+		public void TrayPipesHandOverTheRiskCenterQueueAndPassNotificationsToTheServer()
 		{
-			_ = PipeServers.Value;
+			ServicePipes.Start();
 			using (var api = new ApiStandIn())
 			{
 				UseApi(api);
@@ -152,20 +144,6 @@ namespace Security.Tests
 
 				Ask("EvroRiaNotificationReceived", "EvroRiaNotificationReceived|42", false);
 				Assert.Contains("PATCH", Within(() => api.Received("api/TrayPushNotification/UpdateLastTrayReceived/42"), r => r.Length > 0));
-
-				var completed = Task.Run(() =>
-				{
-					using (var pipe = new NamedPipeServerStream("EvroRiaEndVDILearningCompleted", PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
-					{
-						pipe.WaitForConnection();
-						return new StreamReader(pipe).ReadLine();
-					}
-				});
-				var maintenanceId = Guid.NewGuid();
-				Ask("EvroRiaEndVDILearning", $"EndVDILearning|{maintenanceId}|False|{Guid.NewGuid()}|App", false);
-				Assert.True(completed.Wait(15000));
-				Assert.Equal("EndVDILearningCompleted", completed.Result);
-				Assert.Contains(maintenanceId.ToString(), Within(() => api.Received("api/VDI/Recycle"), r => r.Length > 0));
 			}
 		}
 	}

@@ -137,7 +137,8 @@ namespace Security.Tests
 
 		/// <summary>
 		/// SolbeDor.exe under mono-service in a temp folder: a copy of the built program with a core database (the CDN's,
-		/// which no setting points here), its own registry (MONO_REGISTRY_PATH) naming the API servers, and a driver input file.
+		/// which no setting points here), its own registry (MONO_REGISTRY_PATH) naming the API servers, its own temp folder (TMPDIR, where
+		/// Mono makes pipes, so the service's don't take the names of the test process's) and a driver input file.
 		/// </summary>
 		private sealed class ServiceRun : IDisposable
 		{
@@ -182,6 +183,7 @@ namespace Security.Tests
 					RedirectStandardError = true
 				};
 				info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_dir, "reg");
+				info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(_dir, "tmp")).FullName;
 				info.EnvironmentVariables["MONO_IOMAP"] = "all";
 				info.EnvironmentVariables["EvroRiaDebug"] = "true";
 				info.EnvironmentVariables["DRIVERAPI_INPUT"] = Path.Combine(_dir, "driver.jsonl");

@@ -30,7 +30,6 @@ namespace Security.Tests
         static readonly string AppData = Path.Combine(Path.GetTempPath(), "traytests-" + Guid.NewGuid().ToString("N"));
         static readonly int Port = FreePort();
         static readonly ConcurrentQueue<string> ApiCalls = new ConcurrentQueue<string>();
-        static readonly ConcurrentQueue<string> VdiLines = new ConcurrentQueue<string>();
         static Form _tray, _vdi;
 
         static TrayTests()
@@ -46,7 +45,6 @@ namespace Security.Tests
                     string.Format(mode, ModeB, "learning") + "," + string.Format(mode, ModeC, "learning") + "," + string.Format(mode, ModeA, "elevation") + "]}");
             }
             StartApi();
-            Background(VdiLearningService);
         }
 
         static int FreePort()
@@ -78,7 +76,7 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Records each call as "METHOD path|MaintenanceId|RequestorReason|body".
+        /// Records each call as "METHOD path|MaintenanceId|RequestorReason|IsDiscarded|ApplicationId|ApplicationName|body".
         /// </summary>
         static void StartApi()
         {
@@ -94,7 +92,7 @@ namespace Security.Tests
                         var context = api.GetContext();
                         var r = context.Request;
                         var body = new StreamReader(r.InputStream).ReadToEnd();
-                        ApiCalls.Enqueue($"{r.HttpMethod} {r.Url.AbsolutePath}|{r.Headers["MaintenanceId"]}|{r.Headers["RequestorReason"]}|{body}");
+                        ApiCalls.Enqueue($"{r.HttpMethod} {r.Url.AbsolutePath}|{r.Headers["MaintenanceId"]}|{r.Headers["RequestorReason"]}|{r.Headers["IsDiscarded"]}|{r.Headers["ApplicationId"]}|{r.Headers["ApplicationName"]}|{body}");
                         var reply = System.Text.Encoding.UTF8.GetBytes(r.Url.AbsolutePath.EndsWith("ApplicationList") ? "[{\"ApplicationId\":\"" + Guid.NewGuid() + "\",\"Name\":\"Office\"}]" : "{\"RequestID\":\"" + Guid.NewGuid() + "\"}");
                         context.Response.OutputStream.Write(reply, 0, reply.Length);
                         context.Response.Close();
@@ -102,32 +100,6 @@ namespace Security.Tests
                     catch (Exception) { }
                 }
             });
-        }
-
-        /// <summary>
-        /// The service's side of EvroRiaEndVDILearning: takes the line, then reports completion.
-        /// </summary>
-        static void VdiLearningService()
-        {
-            while (true)
-            {
-                try
-                {
-                    using (var server = new NamedPipeServerStream("EvroRiaEndVDILearning", PipeDirection.InOut, 1))
-                    {
-                        server.WaitForConnection();
-                        VdiLines.Enqueue(new StreamReader(server).ReadLine());
-                    }
-                    using (var client = new NamedPipeClientStream("EvroRiaEndVDILearningCompleted"))
-                    {
-                        client.Connect(10000);
-                        var writer = new StreamWriter(client);
-                        writer.WriteLine("EndVDILearningCompleted");
-                        writer.Flush();
-                    }
-                }
-                catch (Exception) { }
-            }
         }
 
         static T Wait<T>(Func<T> get, string what, int seconds = 20) where T : class
@@ -288,7 +260,7 @@ namespace Security.Tests
         [Fact]
         public void RealtimeActionLogFillsItsGridFromTheServicePipe()
         {
-            Background(CALTADEX.Service.Utilities.TrayHelper.CreateRealtimeActionNamedPipe);
+            ServicePipes.Start();
             CALTADEX.Service.Common.Cache.RealtimeActionQueue.Enqueue(new CALTADEX.Service.Common.Models.EvroRiaAction { username = User, actionType = "execute", actionid = 2, fullpath = "/opt/tools/realtime.exe", datetime = DateTime.UtcNow });
             // Mono's Unix pipes reset a connection made while a server instance closes, which ends
             // the window's reader; the window is then opened again.
@@ -337,12 +309,15 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Ends the first panel's mode with a button, and returns the line the service got once the
-        /// completion text shows.
+        /// Ends the first panel's mode with a button against the service's own EndVDILearning pipe
+        /// server, and returns the recycle call it made once its completion text shows.
         /// </summary>
         static string EndFirstMode(Action<fmMainVDItenanceModeVDI> choose, string button)
         {
             _ = Vdi;
+            ServicePipes.Start();
+            UseApi(Port);
+            CALTADEX.Service.Utilities.ApiHelper.SetupURLs();
             var form = VdiPanel();
             foreach (var message in Open<frmVDIMessage>())
                 OnUi(message, () => message.Close());
@@ -350,27 +325,27 @@ namespace Security.Tests
             OnUi(form, () => choose(form));
             Click(form, button + first);
             Wait(() => ApiCalls.FirstOrDefault(c => c.StartsWith("GET /api/maintenancemode|" + first)), "maintenance mode call", 30);
-            var line = Wait(() => VdiLines.FirstOrDefault(l => l.Contains(first)), "EndVDILearning line");
+            var call = Wait(() => ApiCalls.FirstOrDefault(c => c.StartsWith("POST /api/VDI/Recycle|" + first)), "VDI recycle call");
             Until(() => Open<frmVDIMessage>().Any(m => OnUi(m, () => m.Controls[0].Text).StartsWith("The session has ended")), "completion text");
-            return line;
+            return call;
         }
 
         [Fact]
         public void EndAndCaptureWithNewNameEndsTheSession()
         {
-            var line = EndFirstMode(form =>
+            var call = EndFirstMode(form =>
             {
                 ((RadioButton)form.Controls.Find("rbInstallNewVDI", true)[0]).Checked = true;
                 form.Controls.Find("txtNewApplicationVDI", true)[0].Text = "Packaged App";
             }, "btnMerge_");
-            Assert.Matches(@"^EndVDILearning\|[-0-9a-f]{36}\|False\|[-0-9a-f]{36}\|Packaged App$", line);
+            Assert.Matches(@"^POST /api/VDI/Recycle\|[-0-9a-f]{36}\|\|False\|[-0-9a-f]{36}\|Packaged App\|$", call);
         }
 
         [Fact]
         public void DiscardEndsTheSessionUnassigned()
         {
-            var line = EndFirstMode(form => { }, "btnDiscard_");
-            Assert.EndsWith("|True|99999999-9999-9999-9999-999999999999|", line);
+            var call = EndFirstMode(form => { }, "btnDiscard_");
+            Assert.EndsWith("||True|99999999-9999-9999-9999-999999999999||", call);
         }
 
         [Fact]

@@ -441,13 +441,6 @@ namespace Security.Tests
 		#endregion
 
 		#region Tray pipes
-		private static readonly Lazy<bool> PipeServers = new Lazy<bool>(() =>
-		{
-			foreach (ThreadStart loop in new ThreadStart[] { TrayHelper.CreateRealtimeActionNamedPipe, TrayHelper.CreatePolicyNamedPipeDeniedFiles, TrayHelper.StartRapidCheckin })
-				new Thread(loop) { IsBackground = true }.Start();
-			return true;
-		});
-
 		// Mono's Unix pipes drop a connection made while the previous server instance closes; the request is then asked again.
 		private static string AskPipe(string name, string request, bool readReply = true)
 		{
@@ -473,7 +466,7 @@ namespace Security.Tests
 		[Fact]
 		public void TrayPipeServersAnswerTheTraysRequests()
 		{
-			_ = PipeServers.Value;
+			ServicePipes.Start();
 			Cache.DeniedItems["old"] = new EvroRiaAction { actionType = "execute", fullpath = "old.exe", datetime = DateTime.UtcNow.AddHours(-1) };
 			Cache.DeniedItems["new"] = new EvroRiaAction { actionType = "execute", fullpath = "new.exe", datetime = DateTime.UtcNow };
 			Cache.DeniedItems["usb"] = new EvroRiaAction { actionType = "usb", fullpath = "E:", datetime = DateTime.UtcNow };
