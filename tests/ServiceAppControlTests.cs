@@ -104,11 +104,11 @@ namespace Security.Tests
 
 					Assert.True(tray.Wait(15000));
 					Assert.Equal(@"\\srv\share\tool.exe", JsonConvert.DeserializeObject<EvroRiaAction>(tray.Result).fullpath);
-					Assert.Single(Cache.ActionQueue, a => a.fullpath.StartsWith(@"\\srv\share\"));
+					Assert.Single(Cache.ActionQueue, a => a.fullpath != null && a.fullpath.StartsWith(@"\\srv\share\"));
 
 					ActionHelper.UploadActionQueue();
 					Assert.Contains("tool.exe", api.Received("api/ServiceActions"));
-					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath.StartsWith(@"\\srv\share\"));
+					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath != null && a.fullpath.StartsWith(@"\\srv\share\"));
 				}
 				finally
 				{

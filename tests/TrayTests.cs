@@ -102,6 +102,16 @@ namespace Security.Tests
             });
         }
 
+        /// <summary>
+        /// The service's own tray pipe servers, calling this test's API.
+        /// </summary>
+        static void UseServicePipes()
+        {
+            ServicePipes.Start();
+            UseApi(Port);
+            CALTADEX.Service.Utilities.ApiHelper.SetupURLs();
+        }
+
         static T Wait<T>(Func<T> get, string what, int seconds = 20) where T : class
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
@@ -186,10 +196,14 @@ namespace Security.Tests
         public void OpsAlertsNotificationOpensMaintenanceModeWindowWithTextAndQrCode()
         {
             _ = Tray;
+            UseServicePipes();
             Send("PushTrayNotification", "{\"TrayPushNotificationQueueId\":7,\"NotificationType\":\"DisableOpsAlerts\",\"Notification\":\"Ops alerts are paused\"}");
             var form = Wait(() => Open<fmEngineerAccess>().FirstOrDefault(), "maintenance mode window");
             Until(() => OnUi(form, () => form.Controls.Find("lblNotification", true)[0].Text == "Ops alerts are paused" && ((PictureBox)form.Controls.Find("picQRC", true)[0]).Image != null), "notification and QR code");
             OnUi(form, () => form.Close());
+            Wait(() => ApiCalls.FirstOrDefault(c => c.StartsWith("PATCH /api/TrayPushNotification/UpdateLastTrayReceived/7|")), "notification received call");
+            Until(() => CALTADEX.Service.Common.Cache.RapidCheckInDateTime > DateTime.UtcNow.AddMinutes(14), "rapid check-in of 15 minutes");
+            CALTADEX.Service.Common.Cache.RapidCheckInDateTime = DateTime.MinValue;
         }
 
         [Fact]
@@ -315,9 +329,7 @@ namespace Security.Tests
         static string EndFirstMode(Action<fmMainVDItenanceModeVDI> choose, string button)
         {
             _ = Vdi;
-            ServicePipes.Start();
-            UseApi(Port);
-            CALTADEX.Service.Utilities.ApiHelper.SetupURLs();
+            UseServicePipes();
             var form = VdiPanel();
             foreach (var message in Open<frmVDIMessage>())
                 OnUi(message, () => message.Close());

@@ -467,6 +467,7 @@ namespace Security.Tests
 		public void TrayPipeServersAnswerTheTraysRequests()
 		{
 			ServicePipes.Start();
+			Cache.RapidCheckInDateTime = DateTime.MinValue;
 			Cache.DeniedItems["old"] = new EvroRiaAction { actionType = "execute", fullpath = "old.exe", datetime = DateTime.UtcNow.AddHours(-1) };
 			Cache.DeniedItems["new"] = new EvroRiaAction { actionType = "execute", fullpath = "new.exe", datetime = DateTime.UtcNow };
 			Cache.DeniedItems["usb"] = new EvroRiaAction { actionType = "usb", fullpath = "E:", datetime = DateTime.UtcNow };
