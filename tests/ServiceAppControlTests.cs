@@ -104,11 +104,12 @@ namespace Security.Tests
 
 					Assert.True(tray.Wait(15000));
 					Assert.Equal(@"\\srv\share\tool.exe", JsonConvert.DeserializeObject<EvroRiaAction>(tray.Result).fullpath);
-					Assert.Single(Cache.ActionQueue, a => a.fullpath.StartsWith(@"\\srv\share\"));
+					Assert.Single(Cache.ActionQueue, a => a.fullpath == @"\\srv\share\tool.exe");
+					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath == @"\\srv\share\allowed.exe");
 
 					ActionHelper.UploadActionQueue();
 					Assert.Contains("tool.exe", api.Received("api/ServiceActions"));
-					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath.StartsWith(@"\\srv\share\"));
+					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath == @"\\srv\share\tool.exe");
 				}
 				finally
 				{
@@ -120,10 +121,10 @@ namespace Security.Tests
 			}
 		}
 
+		// EvroRiaEndVDILearning is left out: TrayTests plays the service on that pipe in this process.
 		private static readonly Lazy<bool> PipeServers = new Lazy<bool>(() =>
 		{
 			Task.Factory.StartNew(() => TrayHelper.MonitorNotificationReceived());
-			Task.Factory.StartNew(() => TrayHelper.EndVDILearningNamedPipe());
 			Task.Factory.StartNew(() => TrayHelper.CreateRiskCenterNamedPipe());
 			return true;
 		});
@@ -140,7 +141,7 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void TrayPipesHandOverTheRiskCenterQueueAndPassNotificationsAndVdiRecyclesToTheServer()
+		public void TrayPipesHandOverTheRiskCenterQueueAndPassReceivedNotificationsToTheServer()
 		{
 			_ = PipeServers.Value;
 			using (var api = new ApiStandIn())
@@ -152,20 +153,6 @@ namespace Security.Tests
 
 				Ask("EvroRiaNotificationReceived", "EvroRiaNotificationReceived|42", false);
 				Assert.Contains("PATCH", Within(() => api.Received("api/TrayPushNotification/UpdateLastTrayReceived/42"), r => r.Length > 0));
-
-				var completed = Task.Run(() =>
-				{
-					using (var pipe = new NamedPipeServerStream("EvroRiaEndVDILearningCompleted", PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
-					{
-						pipe.WaitForConnection();
-						return new StreamReader(pipe).ReadLine();
-					}
-				});
-				var maintenanceId = Guid.NewGuid();
-				Ask("EvroRiaEndVDILearning", $"EndVDILearning|{maintenanceId}|False|{Guid.NewGuid()}|App", false);
-				Assert.True(completed.Wait(15000));
-				Assert.Equal("EndVDILearningCompleted", completed.Result);
-				Assert.Contains(maintenanceId.ToString(), Within(() => api.Received("api/VDI/Recycle"), r => r.Length > 0));
 			}
 		}
 	}
