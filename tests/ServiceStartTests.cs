@@ -151,6 +151,8 @@ namespace Security.Tests
 			public bool HasExited => _process.HasExited;
 			private string RegistryFile => Path.Combine(_dir, "reg", "LocalMachine", "software", "evroria", "values.xml");
 
+			private readonly string _servers;
+
 			public ServiceRun(string apiUrl, params (string Name, string Value)[] values)
 			{
 				Directory.CreateDirectory(Bin);
@@ -165,14 +167,41 @@ namespace Security.Tests
 					cmd.ExecuteNonQuery();
 				}
 
-				var servers = $"[{{\"name\":\"{apiUrl}\",\"cost\":10}}]";
-				var all = new[] { ("APIServers", servers), ("CoreAPIServers", servers), ("AppsAPIServers", servers) }.Concat(values);
+				_servers = $"[{{\"name\":\"{apiUrl}\",\"cost\":10}}]";
 				Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile));
-				new XElement("values", all.Select(v => new XElement("value", new XAttribute("name", v.Item1), new XAttribute("type", "string"), v.Item2))).Save(RegistryFile);
+				new XElement("values", values.Select(v => new XElement("value", new XAttribute("name", v.Name), new XAttribute("type", "string"), v.Value))).Save(RegistryFile);
+				SetServers();
 				File.WriteAllText(Path.Combine(_dir, "driver.jsonl"), string.Empty);
 			}
 
+			/// <summary>
+			/// Mono's file registry can hand a reader an empty key while another thread closes it; Reg.APIServers then stores
+			/// its default servers over the configured ones. Such a start is ended and run again with the servers put back.
+			/// </summary>
 			public void Start()
+			{
+				for (var attempt = 1; ; attempt++)
+				{
+					Launch();
+					WaitFor("AppsAPI: ");
+					if (!Output.Contains("vendor.example") || attempt == 3)
+						return;
+					_process.Kill();
+					_process.WaitForExit();
+					SetServers();
+				}
+			}
+
+			private void SetServers()
+			{
+				var values = XElement.Load(RegistryFile);
+				values.Elements("value").Where(v => ((string)v.Attribute("name")).EndsWith("APIServers")).Remove();
+				foreach (var name in new[] { "APIServers", "CoreAPIServers", "AppsAPIServers" })
+					values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), _servers));
+				values.Save(RegistryFile);
+			}
+
+			private void Launch()
 			{
 				lock (_output) _output.Clear();
 				var info = new ProcessStartInfo("mono-service", $"--no-daemon -l:{Path.Combine(_dir, "lock" + ++_starts)} -d:{Bin} SolbeDor.exe")
