@@ -136,7 +136,7 @@ namespace Security.Tests
 		}
 
 		/// <summary>
-		/// SolbeDor.exe under mono-service in a temp folder: a copy of the built program with a core database (the CDN's,
+		/// SolbeDor.exe under mono-service in a temp folder (also its TMPDIR): a copy of the built program with a core database (the CDN's,
 		/// which no setting points here), its own registry (MONO_REGISTRY_PATH) naming the API servers, and a driver input file.
 		/// </summary>
 		private sealed class ServiceRun : IDisposable
@@ -211,6 +211,8 @@ namespace Security.Tests
 					RedirectStandardError = true
 				};
 				info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_dir, "reg");
+				// The service's named pipes (sockets in the temp folder) stay apart from the test process's pipe servers.
+				info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(_dir, "tmp")).FullName;
 				info.EnvironmentVariables["MONO_IOMAP"] = "all";
 				info.EnvironmentVariables["EvroRiaDebug"] = "true";
 				info.EnvironmentVariables["DRIVERAPI_INPUT"] = Path.Combine(_dir, "driver.jsonl");
