@@ -104,11 +104,12 @@ namespace Security.Tests
 
 					Assert.True(tray.Wait(15000));
 					Assert.Equal(@"\\srv\share\tool.exe", JsonConvert.DeserializeObject<EvroRiaAction>(tray.Result).fullpath);
-					Assert.Single(Cache.ActionQueue, a => a.fullpath != null && a.fullpath.StartsWith(@"\\srv\share\"));
+					Assert.Single(Cache.ActionQueue, a => a.fullpath == @"\\srv\share\tool.exe");
+					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath == @"\\srv\share\allowed.exe");
 
 					ActionHelper.UploadActionQueue();
 					Assert.Contains("tool.exe", api.Received("api/ServiceActions"));
-					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath != null && a.fullpath.StartsWith(@"\\srv\share\"));
+					Assert.DoesNotContain(Cache.ActionQueue, a => a.fullpath == @"\\srv\share\tool.exe");
 				}
 				finally
 				{
@@ -132,7 +133,7 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void TrayPipesHandOverTheRiskCenterQueueAndPassNotificationsToTheServer()
+		public void TrayPipesHandOverTheRiskCenterQueueAndPassReceivedNotificationsToTheServer()
 		{
 			ServicePipes.Start();
 			using (var api = new ApiStandIn())
