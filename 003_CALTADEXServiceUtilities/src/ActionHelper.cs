@@ -25,11 +25,16 @@ namespace CALTADEX.Service.Utilities
 		}
 
 		/// <summary>
-		/// Queues an event log record for the ops policies.
+		/// Queues an event log record for the ops policies, as the ops item their conditions read.
 		/// </summary>
 		public static void AddToOpsQueue(EvroRiaEventLogAction action)
 		{
-			if (action != null) Cache.OpsEventLogQueue.Enqueue(action);
+			if (action != null) Cache.ThreatOpsQueue.Enqueue(new OpsItem
+			{
+				ActionType = ActionType.OSEventLog.Id, EventLogID = action.EventId, LogName = action.LogName, Level = action.Level, Message = action.Message,
+				TaskCategory = action.TaskCategory, OpcodeDisplayName = action.OpcodeDisplayName, Keywords = action.Keywords ?? new List<string>(),
+				Username = action.Username, Hostname = action.Computer, DateTime = action.DateTime
+			});
 		}
 
 		/// <summary>

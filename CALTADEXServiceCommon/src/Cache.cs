@@ -39,7 +39,6 @@ namespace CALTADEX.Service.Common
 		#region Actions
 		public static ConcurrentQueue<EvroRiaAction> ActionQueue { get; set; } = new ConcurrentQueue<EvroRiaAction>();
 		public static ConcurrentQueue<EvroRiaEventLogAction> ConfigurationQueue { get; set; } = new ConcurrentQueue<EvroRiaEventLogAction>();
-		public static ConcurrentQueue<EvroRiaEventLogAction> OpsEventLogQueue { get; set; } = new ConcurrentQueue<EvroRiaEventLogAction>();
 		#endregion
 
 		#region Event log
