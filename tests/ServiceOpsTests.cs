@@ -66,6 +66,7 @@ namespace Security.Tests
 				File.Delete(Path.Combine(SysInfo.AssemblyPath, file));
 			File.Delete(_driverInput);
 			File.Delete(_driverInput + ".out");
+			Cache.IsRunning = true;
 		}
 
 		private void Serve(string path, object content) =>
@@ -106,14 +107,21 @@ namespace Security.Tests
 			Reg.OpsPolicyVersion = 0;
 			OpsDB.StartDatabase();
 			CheckIn("ThreatOps", "OpsPolicyVersion");
-			Task.Factory.StartNew(() => EvroRia.ProcessOpsQueue());
+			var opsLoop = Task.Factory.StartNew(() => EvroRia.ProcessOpsQueue());
+			try
+			{
+				EventLogHelper.AddToEventActionQueue(new EvroRiaEventLogAction { EventId = 4624, LogName = "Security", DateTime = DateTime.UtcNow });
+				EventLogHelper.AddToEventActionQueue(new EvroRiaEventLogAction { EventId = 4625, LogName = "Security", DateTime = DateTime.UtcNow });
 
-			EventLogHelper.AddToEventActionQueue(new EvroRiaEventLogAction { EventId = 4624, LogName = "Security", DateTime = DateTime.UtcNow });
-			EventLogHelper.AddToEventActionQueue(new EvroRiaEventLogAction { EventId = 4625, LogName = "Security", DateTime = DateTime.UtcNow });
-
-			Assert.True(WaitFor(() => _api.Received("api/ServiceOps/PolicyMatches").Contains(policyId.ToString())), _api.DataDir);
-			Assert.Single(Cache.OpsOccurrences.ToList(), o => o.OpsPolicyID == policyId);
-			Assert.Equal(5, Cache.OpsThreatLevels[policyId]);
+				Assert.True(WaitFor(() => _api.Received("api/ServiceOps/PolicyMatches").Contains(policyId.ToString())));
+				Assert.Single(Cache.OpsOccurrences.ToList(), o => o.OpsPolicyID == policyId);
+				Assert.Equal(5, Cache.OpsThreatLevels[policyId]);
+			}
+			finally
+			{
+				Cache.IsRunning = false;
+				opsLoop.Wait(TimeSpan.FromSeconds(5));
+			}
 		}
 
 		[Fact]
