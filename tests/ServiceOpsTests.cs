@@ -52,7 +52,7 @@ namespace Security.Tests
 
 		public void Dispose()
 		{
-			EvroRia.OnServiceStop();
+			EvroRia.evroRia.Close();
 			_api.Dispose();
 			using (var key = Registry.LocalMachine.CreateSubKey(EvroRiaKey))
 			{
