@@ -136,7 +136,7 @@ namespace Security.Tests
 		}
 
 		/// <summary>
-		/// SolbeDor.exe under mono-service in a temp folder: a copy of the built program with a core database (the CDN's,
+		/// SolbeDor.exe under mono-service in a temp folder (also its TMPDIR): a copy of the built program with a core database (the CDN's,
 		/// which no setting points here), its own registry (MONO_REGISTRY_PATH) naming the API servers, and a driver input file.
 		/// </summary>
 		private sealed class ServiceRun : IDisposable
@@ -150,6 +150,8 @@ namespace Security.Tests
 			public string Output { get { lock (_output) return _output.ToString(); } }
 			public bool HasExited => _process.HasExited;
 			private string RegistryFile => Path.Combine(_dir, "reg", "LocalMachine", "software", "evroria", "values.xml");
+
+			private readonly string _servers;
 
 			public ServiceRun(string apiUrl, params (string Name, string Value)[] values)
 			{
@@ -165,14 +167,41 @@ namespace Security.Tests
 					cmd.ExecuteNonQuery();
 				}
 
-				var servers = $"[{{\"name\":\"{apiUrl}\",\"cost\":10}}]";
-				var all = new[] { ("APIServers", servers), ("CoreAPIServers", servers), ("AppsAPIServers", servers) }.Concat(values);
+				_servers = $"[{{\"name\":\"{apiUrl}\",\"cost\":10}}]";
 				Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile));
-				new XElement("values", all.Select(v => new XElement("value", new XAttribute("name", v.Item1), new XAttribute("type", "string"), v.Item2))).Save(RegistryFile);
+				new XElement("values", values.Select(v => new XElement("value", new XAttribute("name", v.Name), new XAttribute("type", "string"), v.Value))).Save(RegistryFile);
+				SetServers();
 				File.WriteAllText(Path.Combine(_dir, "driver.jsonl"), string.Empty);
 			}
 
+			/// <summary>
+			/// Mono's file registry can hand a reader an empty key while another thread closes it; Reg.APIServers then stores
+			/// its default servers over the configured ones. Such a start is ended and run again with the servers put back.
+			/// </summary>
 			public void Start()
+			{
+				for (var attempt = 1; ; attempt++)
+				{
+					Launch();
+					WaitFor("AppsAPI: ");
+					if (!Output.Contains("vendor.example") || attempt == 3)
+						return;
+					_process.Kill();
+					_process.WaitForExit();
+					SetServers();
+				}
+			}
+
+			private void SetServers()
+			{
+				var values = XElement.Load(RegistryFile);
+				values.Elements("value").Where(v => ((string)v.Attribute("name")).EndsWith("APIServers")).Remove();
+				foreach (var name in new[] { "APIServers", "CoreAPIServers", "AppsAPIServers" })
+					values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), _servers));
+				values.Save(RegistryFile);
+			}
+
+			private void Launch()
 			{
 				lock (_output) _output.Clear();
 				var info = new ProcessStartInfo("mono-service", $"--no-daemon -l:{Path.Combine(_dir, "lock" + ++_starts)} -d:{Bin} SolbeDor.exe")
@@ -182,6 +211,8 @@ namespace Security.Tests
 					RedirectStandardError = true
 				};
 				info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_dir, "reg");
+				// The service's named pipes (sockets in the temp folder) stay apart from the test process's pipe servers.
+				info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(_dir, "tmp")).FullName;
 				info.EnvironmentVariables["MONO_IOMAP"] = "all";
 				info.EnvironmentVariables["EvroRiaDebug"] = "true";
 				info.EnvironmentVariables["DRIVERAPI_INPUT"] = Path.Combine(_dir, "driver.jsonl");
