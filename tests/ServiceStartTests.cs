@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using GalteRo;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Security.Tests
@@ -124,6 +125,34 @@ namespace Security.Tests
 				Assert.Contains("Tasks.ServiceCheckin", service.Output);
 				Assert.Contains("Connection refused", service.Output);
 				Assert.False(service.HasExited);
+			}
+		}
+
+		[Fact]
+		public void BaselineOnStartupUploadsABaselineActionPerExecutableOfTheDriveOutsideTheExclusions()
+		{
+			using (var api = new ApiStandIn())
+			using (var service = new ServiceRun(api.Url, ("GroupKey", "group-7")))
+			{
+				EditCheckin(api, "\"Products\": []", "\"Products\": [\"ApplicationAudit\"]");
+				EditCheckin(api, "\"Options\": []", "\"Options\": [\"BaselineOnStartup\"]");
+				File.WriteAllText(Path.Combine(api.DataDir, "getpolicyjson.ashx"), "[" + string.Join(",", Enumerable.Range(1, 5).Select(i => $"{{\"PolicyId\":\"p{i}\"}}")) + "]");
+				File.WriteAllText(Path.Combine(api.DataDir, "api", "BaselineExclusion.json"), "[\"*\\\\tools\\\\skip*\"]");
+				// With no drive from WMI the baseline walks c:\, which Mono (MONO_IOMAP) finds as the folder "c:" in the working folder.
+				var drive = Directory.CreateDirectory(Path.Combine(service.Bin, "c:", "tools")).FullName;
+				foreach (var name in new[] { "tool.exe", "skip.exe", "notes.txt" })
+					File.WriteAllText(Path.Combine(drive, name), "MZ " + name);
+
+				service.Start();
+				service.WaitFor("Baseline complete");
+				var until = DateTime.UtcNow.AddSeconds(30);
+				while (!api.Received("api/ServiceActions").Contains("Basefile Complete") && DateTime.UtcNow < until)
+					Thread.Sleep(500);
+
+				var actions = api.Received("api/ServiceActions").Split('\n').Where(l => l.StartsWith("[")).SelectMany(JArray.Parse).ToList();
+				Assert.Equal("Basefile Complete", (string)actions.Last()["fullpath"]);
+				var files = actions.Where(a => (string)a["actionType"] == "baseline").Select(a => Path.GetFileName((string)a["fullpath"]));
+				Assert.Equal(new[] { "tool.exe" }, files);
 			}
 		}
 
