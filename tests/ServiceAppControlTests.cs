@@ -64,13 +64,6 @@ namespace Security.Tests
 			ApiHelper.SetupURLs();
 		}
 
-		private static T Within<T>(Func<T> find, Func<T, bool> done)
-		{
-			var value = find();
-			for (var i = 0; i < 150 && !done(value); i++) { Thread.Sleep(100); value = find(); }
-			return value;
-		}
-
 		[Fact]
 		public void ExecuteRequestsAreAnsweredByTheApplicationPoliciesAndADenialReachesTrayAndServer()
 		{
@@ -98,7 +91,7 @@ namespace Security.Tests
 					foreach (var (id, file) in new[] { (7, "tool.exe"), (8, "allowed.exe") })
 						File.AppendAllText(input, JsonConvert.SerializeObject(new { Type = "FileOperatedV24", MessageId = id, OpenFilePath = @"\Device\Mup\srv\share\" + file, ProcessPath = @"\Device\Mup\srv\share\cmd.exe", UserSid = user, OperationFlags = 4, FileSize = 10 }) + "\n");
 
-					var replies = Within(() => File.ReadAllLines(input + ".out").Select(JObject.Parse).Where(l => (string)l["Reply"] == "FileOperatedV24").ToDictionary(l => (int)l["MessageId"], l => (int)l["Data"]["IsBlocked"]), r => r.Count == 2);
+					var replies = TestServer.Within(() => File.ReadAllLines(input + ".out").Select(JObject.Parse).Where(l => (string)l["Reply"] == "FileOperatedV24").ToDictionary(l => (int)l["MessageId"], l => (int)l["Data"]["IsBlocked"]), r => r.Count == 2);
 					Assert.Equal(1, replies[7]);
 					Assert.Equal(0, replies[8]);
 
@@ -144,7 +137,7 @@ namespace Security.Tests
 				Assert.Empty(Cache.RiskCenterQueue);
 
 				Ask("EvroRiaNotificationReceived", "EvroRiaNotificationReceived|42", false);
-				Assert.Contains("PATCH", Within(() => api.Received("api/TrayPushNotification/UpdateLastTrayReceived/42"), r => r.Length > 0));
+				Assert.Contains("PATCH", TestServer.Within(() => api.Received("api/TrayPushNotification/UpdateLastTrayReceived/42"), r => r.Length > 0));
 			}
 		}
 	}

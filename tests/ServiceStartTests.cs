@@ -145,11 +145,9 @@ namespace Security.Tests
 
 				service.Start();
 				service.WaitFor("Baseline complete");
-				var until = DateTime.UtcNow.AddSeconds(30);
-				while (!api.Received("api/ServiceActions").Contains("Basefile Complete") && DateTime.UtcNow < until)
-					Thread.Sleep(500);
+				var uploaded = TestServer.Within(() => api.Received("api/ServiceActions"), r => r.Contains("Basefile Complete"));
 
-				var actions = api.Received("api/ServiceActions").Split('\n').Where(l => l.StartsWith("[")).SelectMany(JArray.Parse).ToList();
+				var actions = uploaded.Split('\n').Where(l => l.StartsWith("[")).SelectMany(JArray.Parse).ToList();
 				Assert.Equal("Basefile Complete", (string)actions.Last()["fullpath"]);
 				var files = actions.Where(a => (string)a["actionType"] == "baseline").Select(a => Path.GetFileName((string)a["fullpath"]));
 				Assert.Equal(new[] { "tool.exe" }, files);
