@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using GalteRo;
@@ -151,6 +152,22 @@ namespace Security.Tests
 				Assert.Equal("Basefile Complete", (string)actions.Last()["fullpath"]);
 				var files = actions.Where(a => (string)a["actionType"] == "baseline").Select(a => Path.GetFileName((string)a["fullpath"]));
 				Assert.Equal(new[] { "tool.exe" }, files);
+			}
+		}
+
+		[Fact]
+		public void UploadAskedForByTheCheckinReachesTheProxyThatTheSettingsName()
+		{
+			using (var api = new ApiStandIn())
+			using (var service = new ServiceRun(api.Url, ("GroupKey", "group-7"), ("ProxyURL", api.Url)))
+			{
+				EditCheckin(api, "\"ServiceActionObjects\": []", "\"ServiceActionObjects\": [{\"Type\": 12, \"Value\": \"SolbeDor.exe.config\"}]");
+				service.Start();
+				service.WaitFor("SolbeDor.exe.config captured");
+
+				var sha256 = Regex.Match(service.Output, @"SolbeDor\.exe\.config captured; SHA256: (\w+)").Groups[1].Value;
+				Assert.Contains(sha256, api.Received("verify.ashx"));
+				Assert.True(Directory.Exists(Path.Combine(api.DataDir, "uploads", sha256)));
 			}
 		}
 

@@ -113,6 +113,7 @@ namespace CALTADEX.Service.Utilities
                 VerifyProxyUseForAPI(TargetApi.AppsAPI);
                 VerifyProxyUseForAPI(TargetApi.CoreAPI);
                 VerifyProxyUseForAPI(TargetApi.UpdatesAPI);
+                VerifyProxyUseForAPI(TargetApi.UploadAPI);
                 VerifyProxyUseForAPI(TargetApi.EvroRiaAPI);
 
                 System.Threading.Thread.Sleep(TimeSpan.FromMinutes(10));
