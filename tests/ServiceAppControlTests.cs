@@ -114,6 +114,49 @@ namespace Security.Tests
 			}
 		}
 
+		[Fact]
+		public void ADenialRunsMonitoredUnderARunningMaintenanceModeOrTheOverrideAndIsBlockedOnceEitherIsGone()
+		{
+			var input = Path.Combine(_dir, "driver.jsonl");
+			File.WriteAllText(input, "");
+			Environment.SetEnvironmentVariable("DRIVERAPI_INPUT", input);
+			var mode = new MaintenanceMode { MaintenanceId = 77, Type = MaintenanceModeType.Installation, StartDate = DateTime.UtcNow.AddMinutes(-5), EndDate = DateTime.UtcNow.AddHours(1) };
+			using (var api = new ApiStandIn())
+			{
+				UseApi(api);
+				_ = new SolbeDor.SolbeDor();
+				EvroRia.BindToDriver();
+				var id = 100;
+				EvroRiaAction Execute(int blocked)
+				{
+					File.AppendAllText(input, JsonConvert.SerializeObject(new { Type = "FileOperatedV24", MessageId = ++id, OpenFilePath = @"\Device\Mup\srv\setup\installer-4.2.exe", ProcessPath = @"\Device\Mup\srv\setup\cmd.exe", UserSid = "S-1-5-21-7-7-7-1002", OperationFlags = 4, FileSize = 10 }) + "\n");
+					var reply = TestServer.Within(() => File.ReadAllLines(input + ".out").Select(JObject.Parse).FirstOrDefault(l => (int?)l["MessageId"] == id), r => r != null);
+					Assert.Equal(blocked, (int)reply["Data"]["IsBlocked"]);
+					return Cache.ActionQueue.Last(a => a.fullpath == @"\\srv\setup\installer-4.2.exe");
+				}
+				try
+				{
+					Cache.ComputerSettings.MaintenanceModes.Add(mode);
+					var monitored = Execute(0);
+					Assert.Equal(("Installation Mode", 77, true), (monitored.notes, monitored.maintenanceModeId, monitored.monitorOnly));
+					mode.EndDate = DateTime.UtcNow.AddMinutes(-1);
+					EvroRia.EvroRiaOverride = true;
+					Assert.Equal("Override", Execute(0).notes);
+					Assert.Empty(Cache.DeniedItems);
+					EvroRia.EvroRiaOverride = false;
+					Assert.False(Execute(1).monitorOnly);
+					Assert.DoesNotContain("GetEvroRiaCerts", string.Concat(Directory.GetFiles(Path.Combine(_dir, "logs")).Select(File.ReadAllText)));
+				}
+				finally
+				{
+					EvroRia.evroRia.Close();
+					EvroRia.EvroRiaOverride = false;
+					Cache.ComputerSettings.MaintenanceModes.Remove(mode);
+					Cache.DeniedItems.Clear();
+				}
+			}
+		}
+
 		/// <summary>Sends a line as the tray does and reads the reply line when one is awaited.</summary>
 		private static string Ask(string pipeName, string line, bool readReply)
 		{

@@ -85,8 +85,9 @@ namespace GalteRo
         }
 
         /// <summary>
-        /// Answers the driver's file operation: an execute is decided by the application policies (IsPermitAccess); a denied one
-        /// is queued for upload, kept for the tray's denied files and reported to the user's tray. Returns whether it is blocked.
+        /// Answers the driver's file operation: an execute is decided by the application policies (IsPermitAccess); a denial runs
+        /// in monitor mode under the override or a maintenance mode. A denied one is queued for upload; unless monitored, it is
+        /// kept for the tray's denied files and reported to the user's tray. Returns whether it is blocked.
         /// </summary>
         public static bool OnFileOperation(EvroRiaApi.OnFileOperationData data)
         {
@@ -103,17 +104,29 @@ namespace GalteRo
             ta.sha256 = ConvertByteArrayToString(data.SHA256Digest);
             ta.sha1 = ConvertByteArrayToString(data.SHA1Digest);
             ta.md5 = ConvertByteArrayToString(data.MD5Digest);
-            ta.certs = GetEvroRiaCerts(data.Certificates, Tribool.kUnknown);
+            ta.certs = GetEvroRiaCerts(data.Certificates ?? new System.Security.Cryptography.X509Certificates.X509Certificate2Collection(), Tribool.kUnknown);
             ta.remotePresence = data.RemotePresence;
             ta.actionType = ActionType.Execute.Value;
 
             ta = IsPermitAccess(ta, true);
+            if (ta.actionid == (int)ActionID.Deny && !ta.monitorOnly)
+            {
+                if (EvroRiaOverride)
+                {
+                    ta.monitorOnly = true;
+                    ta.notes = "Override";
+                }
+                else
+                    ta = GetMaintenanceMode(ta);
+            }
             if (Cache.GetRealtimeActions)
                 Cache.RealtimeActionQueue.Enqueue(ta);
-            if (ta.actionid != (int)ActionID.Deny || ta.monitorOnly)
+            if (ta.actionid != (int)ActionID.Deny)
                 return false;
 
             ActionHelper.AddToActionQueue(ta);
+            if (ta.monitorOnly)
+                return false;
             Cache.DeniedItems[ta.hash + ta.username] = ta;
             Task.Factory.StartNew(() => CreateTrayReport(ta));
             return true;
