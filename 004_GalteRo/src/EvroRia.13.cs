@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Logger;
@@ -450,12 +452,49 @@ namespace GalteRo
                     }
                 }
 
-                policyAction = policy.PolicyActionId;
+                policyAction = networkOperation.Action.actionid = policy.PolicyActionId;
 
                 networkOperation.Action.policyid = policy.NetworkAccessPolicyId;
                 networkOperation.Action.logAction = true;
                 networkOperation.Action.policyName = policy.Name;
             });
+        }
+
+        /// <summary>
+        /// Answers the driver's network operation by the network access policies (ProcessNetworkControlPolicies), under network
+        /// control. A logged action is queued for upload; one the matched policy denies is reported to the user's tray and blocked.
+        /// Returns whether it is blocked.
+        /// </summary>
+        public static bool OnNetworkOperation(EvroRiaApi.OnNetworkOperationData data)
+        {
+            if (!TLService.HasNetworkControl)
+                return false;
+
+            var ta = new EvroRiaAction();
+            ta.datetime = DateTime.UtcNow;
+            ta.fullpath = CleanPath(data.ProcessName).ToLower();
+            ta.processName = ta.fullpath;
+            ta.username = data.UserName;
+            ta.actionType = ActionType.Network.Value;
+            ta.Protocol = NetworkServices.GetProtocol((ProtocolType)data.Protocol);
+            ta.DomainName = data.DomainName;
+
+            var operation = new NetworkOperation { Action = ta };
+            operation.NetworkAddressInfo.Direction = (byte)data.Direction;
+            operation.NetworkAddressInfo.SourceIP = data.Source.Address;
+            operation.NetworkAddressInfo.DestinationIP = data.Destination.Address;
+            operation.NetworkAddressInfo.DestinationPort = data.Destination.Port;
+            operation.SourceTags.AddRange(TagHelper.GetTags(null, data.Source.Address));
+            operation.DestinationTags.AddRange(TagHelper.GetTags(data.DomainName).Concat(TagHelper.GetTags(null, data.Destination.Address)));
+
+            new EvroRia().ProcessNetworkControlPolicies(operation, ta, GetGroupsForUsername(ta.username));
+            if (ta.logAction)
+                ActionHelper.AddToActionQueue(ta);
+            if (ta.actionid != (int)ActionID.Deny)
+                return false;
+
+            Task.Factory.StartNew(() => CreateTrayReport(ta));
+            return true;
         }
     }
 }

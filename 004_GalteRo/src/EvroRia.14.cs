@@ -51,6 +51,38 @@ namespace GalteRo
             ReadControl = 0x00020000
         }
 
+        /// <summary>
+        /// Answers the driver's file operation that is not an execute by the storage policies (ProcessStoragePolicies), under the
+        /// storage products. A logged action is queued for upload; a denied one outside monitor mode is reported to the user's tray
+        /// and blocked. Returns whether it is blocked.
+        /// </summary>
+        public static bool OnStorageOperation(EvroRiaApi.OnFileOperationData data)
+        {
+            if (!TLService.HasStorageControl && !TLService.HasStorageAudit)
+                return false;
+
+            var ta = new EvroRiaAction();
+            ta.datetime = DateTime.UtcNow;
+            ta.fullpath = CleanPath(data.FilePath).ToLower();
+            ta.processName = CleanPath(data.ProcessName).ToLower();
+            ta.username = data.UserName;
+            ta.size = data.FileSize;
+            ta.actionType = (data.Operation & (OperationType.Write | OperationType.Delete | OperationType.SetSecurity)) != 0 ? ActionType.Write.Value : ActionType.Read.Value;
+            ta.deviceType = data.DiskBusType.ToString().ToUpper();
+            ta.serialNumber = data.DeviceSerialNumber;
+            ta.encryptionStatus = (int)DriveHelper.GetDriveEncryptionStatus(ta);
+            ta.remotePresence = data.RemotePresence;
+
+            new EvroRia().ProcessStoragePolicies(ta);
+            if (ta.logAction)
+                ActionHelper.AddToActionQueue(ta);
+            if (ta.actionid != (int)ActionID.Deny || ta.monitorOnly)
+                return false;
+
+            Task.Factory.StartNew(() => CreateTrayReport(ta));
+            return true;
+        }
+
         public void ProcessStoragePolicies(EvroRiaAction action)
         {
             lock (_storagePolicyLock)

@@ -91,7 +91,7 @@ namespace GalteRo
         public static bool OnFileOperation(EvroRiaApi.OnFileOperationData data)
         {
             if (!data.Operation.HasFlag(OperationType.Execute))
-                return false;
+                return OnStorageOperation(data);
 
             var ta = new EvroRiaAction();
             ta.datetime = DateTime.UtcNow;
@@ -257,7 +257,7 @@ namespace GalteRo
                     if (matchedApplications.Contains(p.ApplicationId.ToLower()))
                     {
                         #region  Elevation
-                        if (ActionType.Elevation == action.ActionType)
+                        if (ActionType.Elevate == action.ActionType)
                         {
                             if (p.Elevate)
                             {
@@ -482,6 +482,37 @@ namespace GalteRo
         private static bool IsDeviceTypeMatch(string deviceType, ApplicationPolicy p)
         {
             return string.IsNullOrEmpty(p.DeviceType) || p.DeviceType.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).Any(s => s.Equals(deviceType, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Answers the driver's elevation consent: the application policies decide it (IsPermitAccess, where a policy with Elevate
+        /// permits it). A permitted one is elevated, any other gets the default; the action is queued for upload and reported to the
+        /// user's tray, as a permit (information) or, not permitted, with no action (a request).
+        /// </summary>
+        public static EvroRiaApi.ElevationAction OnElevationConsent(EvroRiaApi.OnElevationConsentData data)
+        {
+            var ta = new EvroRiaAction();
+            ta.datetime = DateTime.UtcNow;
+            ta.fullpath = CleanPath(data.ProcessPath).ToLower();
+            ta.processName = CleanPath(data.RequestorProcessPath).ToLower();
+            ta.username = data.UserName;
+            ta.size = data.FileSize;
+            ta.hash = GenerateUniqueSignature(ConvertByteArrayToString(data.TLDigest), ta.fullpath, ta.processName).ToUpper();
+            ta.sha256 = ConvertByteArrayToString(data.SHA256Digest);
+            ta.sha1 = ConvertByteArrayToString(data.SHA1Digest);
+            ta.md5 = ConvertByteArrayToString(data.MD5Digest);
+            ta.certs = GetEvroRiaCerts(data.Certificates ?? new System.Security.Cryptography.X509Certificates.X509Certificate2Collection(), Tribool.kUnknown);
+            ta.actionType = ActionType.Elevate.Value;
+
+            ta = IsPermitAccess(ta, false);
+            bool permitted = ta.actionid == (int)ActionID.Permit;
+            if (ta.logAction)
+                ActionHelper.AddToActionQueue(ta);
+            var report = ta.Copy();
+            if (!permitted)
+                report.actionid = (int)ActionID.Unknown;
+            Task.Factory.StartNew(() => CreateTrayReport(report));
+            return permitted ? EvroRiaApi.ElevationAction.Allow : EvroRiaApi.ElevationAction.Default;
         }
     }
 }

@@ -3,8 +3,8 @@
  * MainFilterPortClient, converted by ObjectMapper. Open starts a thread that receives the driver's
  * messages, maps each to its user-mode data and raises the matching event; for a file operation,
  * process start, network or registry operation the handler's answer (blocked or not) is the reply,
- * and with no handler the operation is let through. A decision slower than the request timeout
- * raises onTimeout.
+ * and with no handler the operation is let through; an elevation consent is answered with the handler's
+ * elevation action (the default with none). A decision slower than the request timeout raises onTimeout.
  */
 using System;
 using System.Collections.Generic;
@@ -249,6 +249,7 @@ namespace GalteRo
 		public event Func<OnProcessCreatedData, bool> onProcessCreated;
 		public event Func<OnNetworkOperationData, bool> onNetworkOperation;
 		public event Func<OnRegistryOperationData, bool> onRegistryOperation;
+		public event Func<OnElevationConsentData, ElevationAction> onElevationConsent;
 
 		private const int BufferSize = 64 * 1024;
 		private readonly MainFilterPortClient _client = new MainFilterPortClient();
@@ -379,7 +380,8 @@ namespace GalteRo
 								ThreadPool.QueueUserWorkItem(_ => onFileChanged?.Invoke(changes));
 								break;
 							case RequestType.ElevationConsentV14: case RequestType.ElevationConsentV16: case RequestType.ElevationConsentV25:
-								_client.ReplyMessage(messageId, _mapper.toKernel(ElevationAction.Default));
+								OnElevationConsentData consent = _mapper.toUser(elevationConsent);
+								_client.ReplyMessage(messageId, _mapper.toKernel(onElevationConsent?.Invoke(consent) ?? ElevationAction.Default));
 								break;
 							case RequestType.ScriptExecuted: case RequestType.ClipboardRead:
 								_client.ReplyMessage(messageId, false);

@@ -43,6 +43,8 @@ namespace SolbeDor
             EvroRia.evroRia.onErrorMessage += EvroRia_onErrorMessage;
             EvroRia.evroRia.onFileChanged += EvroRia.OnChangedFiles;
             EvroRia.evroRia.onFileOperation += EvroRia.OnFileOperation;
+            EvroRia.evroRia.onNetworkOperation += EvroRia.OnNetworkOperation;
+            EvroRia.evroRia.onElevationConsent += EvroRia.OnElevationConsent;
             EvroRia.TerminalSessionWatcher.onSessionCreate += OnSessionCreate;
 
             // Raises the thread pool's minimum to 8 worker threads and 1 IO thread, so the several
@@ -372,6 +374,8 @@ namespace SolbeDor
                 EvroRia.evroRia.onErrorMessage -= EvroRia_onErrorMessage;
                 EvroRia.evroRia.onFileChanged -= EvroRia.OnChangedFiles;
                 EvroRia.evroRia.onFileOperation -= EvroRia.OnFileOperation;
+                EvroRia.evroRia.onNetworkOperation -= EvroRia.OnNetworkOperation;
+                EvroRia.evroRia.onElevationConsent -= EvroRia.OnElevationConsent;
             }
             catch { }
 
@@ -390,6 +394,8 @@ namespace SolbeDor
                 EvroRia.evroRia.onErrorMessage -= EvroRia_onErrorMessage;
                 EvroRia.evroRia.onFileChanged -= EvroRia.OnChangedFiles;
                 EvroRia.evroRia.onFileOperation -= EvroRia.OnFileOperation;
+                EvroRia.evroRia.onNetworkOperation -= EvroRia.OnNetworkOperation;
+                EvroRia.evroRia.onElevationConsent -= EvroRia.OnElevationConsent;
             }
             catch { }
 
