@@ -98,6 +98,35 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void AFileThatARingfencedLauncherStartsIsPermittedByItsRingfencePolicyAndDeniedFromAnotherProcess()
+		{
+			var had = TLService.HasRingFencing;
+			TLService.HasRingFencing = Cache.GetRealtimeActions = true;
+			var ringfence = new ApplicationPolicy { ApplicationId = "launcher", PolicyId = Guid.NewGuid().ToString(), RFPath = @"\\srv\share\launcher.exe" };
+			ringfence.advRFPolicy.RFAssociatedApplicationPolicy.Add(new ApplicationPolicy { ApplicationId = "child" });
+			EvroRia.AppFiles["launcher"] = new ApplicationFileV2 { ApplicationId = "launcher", FullPath = @"\\srv\share\launcher.exe" };
+			EvroRia.AppFiles["child"] = new ApplicationFileV2 { ApplicationId = "child", FullPath = @"\\srv\share\child.exe" };
+			Cache.ApplicationPolicies.Add(ringfence);
+			try
+			{
+				var replies = Send("FileOperatedV24", new[] { (7, "launcher.exe"), (8, "cmd.exe") }.Select(m => (object)new { Type = "FileOperatedV24", MessageId = m.Item1, OpenFilePath = @"\Device\Mup\srv\share\child.exe", ProcessPath = @"\Device\Mup\srv\share\" + m.Item2, UserSid = User, OperationFlags = 4 }).ToArray());
+				Assert.Equal(0, (int)replies[7]["IsBlocked"]);
+				Assert.Equal(1, (int)replies[8]["IsBlocked"]);
+				Assert.Contains(Cache.RealtimeActionQueue, a => a.processName == @"\\srv\share\launcher.exe" && a.policyid == ringfence.PolicyId);
+			}
+			finally
+			{
+				TLService.HasRingFencing = had;
+				Cache.GetRealtimeActions = false;
+				while (Cache.RealtimeActionQueue.TryDequeue(out _)) { }
+				EvroRia.AppFiles.TryRemove("launcher", out _);
+				EvroRia.AppFiles.TryRemove("child", out _);
+				Cache.ApplicationPolicies.Remove(ringfence);
+				Cache.DeniedItems.Clear();
+			}
+		}
+
+		[Fact]
 		public void ElevationRequestsAreElevatedByAnElevatePolicyAndReportedToTheTray()
 		{
 			const string user = "S-1-5-21-7-7-7-1003";

@@ -107,6 +107,9 @@ namespace GalteRo
             ta.certs = GetEvroRiaCerts(data.Certificates ?? new System.Security.Cryptography.X509Certificates.X509Certificate2Collection(), Tribool.kUnknown);
             ta.remotePresence = data.RemotePresence;
             ta.actionType = ActionType.Execute.Value;
+            ta.ParentProcess = new ExecutableObject { FullPath = ta.processName, Path = ta.processName, Hash = ConvertByteArrayToString(data.ProcessTLDigest).ToUpper(),
+                Sha256 = ConvertByteArrayToString(data.ProcessSHA256Digest), Username = data.UserName,
+                Certificates = GetEvroRiaCerts(data.ProcessCertificates ?? new System.Security.Cryptography.X509Certificates.X509Certificate2Collection(), Tribool.kUnknown) };
 
             ta = IsPermitAccess(ta, true);
             if (ta.actionid == (int)ActionID.Deny && !ta.monitorOnly)
