@@ -78,6 +78,19 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void RenameLocalAdminPolicyIsTakenUpButFindsNoAccountHere()
+		{
+			using (var status = Machine.CreateSubKey(StatusKey))
+				status.DeleteValue("Policy1_Status", false);
+			var policy = new TWPolicy { TWPolicyID = 8, TWConfigurationID = 1, TWConfigurationTypeID = 2, State = 1, PolicyName = "Test rename admin", Attributes = { RLAAAdminName = "site-admin", RLAAEanbleAdminAcct = true } };
+
+			Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
+			// Mono has no System.DirectoryServices.AccountManagement: looking up the administrator throws into the policy's catch, so
+			// nothing is renamed and the status stays 1 (applying), not 2 (validated)
+			Assert.Equal("1", Value(StatusKey, "Policy1_Status"));
+		}
+
+		[Fact]
 		public void ActionCommandIsRecordedAsAConfigurationAction()
 		{
 			var start = DateTime.UtcNow.AddSeconds(-1);

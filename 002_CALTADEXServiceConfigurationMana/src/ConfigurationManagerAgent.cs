@@ -233,6 +233,9 @@ namespace CALTADEX.Service.ConfigurationManager
                 {
                     switch (policy.TWConfigurationID)
                     {
+                        case 1:
+                            tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(RenameLocalAdminAccount));
+                            break;
                         case 2:
                             tResult = _PolicyRepository.SingleOrDefault(t => t.GetType() == typeof(SetLocalAdministratorPassword));
                             break;

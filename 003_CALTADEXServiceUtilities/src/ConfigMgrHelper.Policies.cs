@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Globalization;
 using System.Linq;
@@ -146,6 +147,20 @@ namespace CALTADEX.Service.Utilities
 					return 2;
 				}
 			}, 0);
+		}
+
+		/// <summary>
+		/// Renames a local account (the WinNT object under the account); false when not found or not renamed.
+		/// </summary>
+		public static bool RenameUserAccount(string userName, string newName)
+		{
+			return OnLocalAccounts(context =>
+			{
+				var user = UserPrincipal.FindByIdentity(context, userName);
+				if (user == null) return false;
+				((DirectoryEntry)user.GetUnderlyingObject()).Rename(newName);
+				return true;
+			}, false);
 		}
 
 		public static bool PassMatch(string userName, string password)

@@ -40,6 +40,7 @@ namespace CALTADEX.Service.Common.Models
 		public string ELMMessageText { get; set; }
 		public string ELMMessageTitle { get; set; }
 		public string ESSRequireAdminApproval { get; set; }
+		public string RLAAAdminName { get; set; }
 		public string SLAPAdminPass { get; set; }
 		public string MELCSummary { get; set; }
 	}
