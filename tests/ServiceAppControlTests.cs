@@ -145,6 +145,8 @@ namespace Security.Tests
 					Assert.Empty(Cache.DeniedItems);
 					EvroRia.EvroRiaOverride = false;
 					Assert.False(Execute(1).monitorOnly);
+					ActionHelper.UploadActionQueue();
+					Assert.Contains("\"notes\":\"Installation Mode\",\"monitorOnly\":true,\"maintenanceModeId\":77", api.Received("api/ServiceActions"));
 					Assert.DoesNotContain("GetEvroRiaCerts", string.Concat(Directory.GetFiles(Path.Combine(_dir, "logs")).Select(File.ReadAllText)));
 				}
 				finally

@@ -19,6 +19,8 @@ namespace CALTADEX.Service.Common.Models
 		public string serialNumber { get; set; }
 		public string DeviceModel { get; set; }
 		public string notes { get; set; }
+		public bool monitorOnly { get; set; }
+		public int maintenanceModeId { get; set; }
 		public DateTime datetime { get; set; }
 
 		public EvroRiaItemDTO()
@@ -55,6 +57,8 @@ namespace CALTADEX.Service.Common.Models
 			serialNumber = action.serialNumber;
 			DeviceModel = action.DeviceModel;
 			notes = action.notes;
+			monitorOnly = action.monitorOnly;
+			maintenanceModeId = action.maintenanceModeId;
 			datetime = action.datetime;
 		}
 	}
