@@ -147,7 +147,8 @@ namespace Security.Tests
 					Assert.False(Execute(1).monitorOnly);
 					ActionHelper.UploadActionQueue();
 					Assert.Contains("\"notes\":\"Installation Mode\",\"monitorOnly\":true,\"maintenanceModeId\":77", api.Received("api/ServiceActions"));
-					Assert.DoesNotContain("GetEvroRiaCerts", string.Concat(Directory.GetFiles(Path.Combine(_dir, "logs")).Select(File.ReadAllText)));
+					var logs = Directory.CreateDirectory(Path.Combine(_dir, "logs")).GetFiles();
+					Assert.DoesNotContain("GetEvroRiaCerts", string.Concat(logs.Select(f => File.ReadAllText(f.FullName))));
 				}
 				finally
 				{

@@ -95,6 +95,7 @@ namespace CALTADEX.Service.Utilities
         public static void VerifyProxyUseForAPICalls()
         {
             VerifyProxyUseForAPI(TargetApi.EvroRiaAPI);
+            VerifyProxyUseForAPI(TargetApi.UploadAPI);
 
             // Run task to verify Proxy usage.
             Task.Factory.StartNew(() =>
