@@ -13,7 +13,7 @@ namespace CALTADEX.Service.Logger
 
 			var suffix = addEllipsis && trimmedString.Length > length ? "..." : string.Empty;
 
-			var count = Math.Min(trimmedString.Length, length - 1);
+			var count = Math.Min(trimmedString.Length, length);
 			return trimmedString.Substring(0, count) + suffix;
 		}
 	}
