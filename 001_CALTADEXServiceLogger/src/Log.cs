@@ -119,16 +119,21 @@ namespace CALTADEX.Service.Logger
 			}
 			else
 			{
-				if (_lastClearedError < DateTime.UtcNow.AddMinutes(-Configuration.CacheInMinutes))
+				bool shouldLog;
+				lock (_loggedErrors)
 				{
-					_loggedErrors.Clear();
-					_lastClearedError = DateTime.UtcNow;
-				}
+					if (_lastClearedError < DateTime.UtcNow.AddMinutes(-Configuration.CacheInMinutes))
+					{
+						_loggedErrors.Clear();
+						_lastClearedError = DateTime.UtcNow;
+					}
 
-				var isSource = cacheType == CacheType.Source;
-				if (!_loggedErrors.Contains(isSource ? source : message))
+					var isSource = cacheType == CacheType.Source;
+					shouldLog = !_loggedErrors.Contains(isSource ? source : message);
+					if (shouldLog) _loggedErrors.Push(isSource ? source : message);
+				}
+				if (shouldLog)
 				{
-					_loggedErrors.Push(isSource ? source : message);
 					_internalLogger.WriteAndSendLog(message, source, logLevel, stackTrace, saveSTForNonException);
 					LastReportedLogDateUpdate(logLevel);
 				}
