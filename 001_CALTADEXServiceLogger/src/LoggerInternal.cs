@@ -74,7 +74,7 @@ namespace CALTADEX.Service.Logger
 		{
             var filesAmount = _loggerCleanup.CleanupLogs(timeInterval, deleteBy);
 
-            string filesAmountMessage = filesAmount > 1 ? "files were" : "file was";
+            string filesAmountMessage = filesAmount == 1 ? "file was" : "files were";
             WriteToConsole(string.Format("'{0}' {1} deleted", filesAmount, filesAmountMessage), string.Empty, LogLevel.Info, string.Empty);
         }
 
@@ -209,16 +209,24 @@ namespace CALTADEX.Service.Logger
 			Console.ForegroundColor = _configuration.DefaultForegroundColor;
 		}
 
+		private static string GetCurrentUserName()
+		{
+			using (var identity = WindowsIdentity.GetCurrent())
+			{
+				return identity.Name;
+			}
+		}
+
 		private async Task WriteAndSendLogAsync(string message, string source, LogLevel logLevel = LogLevel.Error, string stackTrace = null)
 		{
-			var user = WindowsIdentity.GetCurrent().Name;
+			var user = GetCurrentUserName();
 			var messageSuffix = string.IsNullOrEmpty(stackTrace) ? message : $"{message} {stackTrace.Replace("\r\n", string.Empty).Trim()}";
 			var log = string.Format(AppConstants.LogTemplate, DateTime.UtcNow.ToString(AppConstants.LogTimestampFormat), _configuration.Version, logLevel, user, source, messageSuffix);
 			var logFileName = string.Format(AppConstants.LogFileNameTemplate, DateTime.UtcNow.Date.ToString(AppConstants.LogFileNameDefaultDateFormat));
 
 			await WriteToLogAsync(log, logFileName);
 
-			user = Environment.UserName.Equals(AppConstants.System, StringComparison.OrdinalIgnoreCase) ? string.Empty : $" - {WindowsIdentity.GetCurrent().Name}";
+			user = Environment.UserName.Equals(AppConstants.System, StringComparison.OrdinalIgnoreCase) ? string.Empty : $" - {GetCurrentUserName()}";
 			await SendLogToApiAsync(source + user + ": " + message);
 		}
 
@@ -249,7 +257,7 @@ namespace CALTADEX.Service.Logger
 			}
 			else //Or log it to the crash file, but only if this is in debug mode
 			{
-				await LogCrashAsync("Log Error: " + ex.Message + ". Message was not logged: " + ex.Message);
+				await LogCrashAsync("Log Error: " + ex.Message + ". Message was not logged: " + message);
 			}
 		}
 
@@ -258,7 +266,7 @@ namespace CALTADEX.Service.Logger
 			if (_configuration.IsDebugMode)
 			{
 				string logFileName = AppConstants.CrashedLogsFileName;
-				string log = string.Format("{0}\t{1}\t{2}\t{3}", DateTime.UtcNow.ToString(AppConstants.LogTimestampFormat), _configuration.Version, WindowsIdentity.GetCurrent().Name, details);
+				string log = string.Format("{0}\t{1}\t{2}\t{3}", DateTime.UtcNow.ToString(AppConstants.LogTimestampFormat), _configuration.Version, GetCurrentUserName(), details);
 
 				await WriteToLogAsync(log, logFileName);
 			}
@@ -282,6 +290,7 @@ namespace CALTADEX.Service.Logger
 		{
 			for (var i = 0; i < 3; i++)
 			{
+				Exception writeException = null;
 				try
 				{
 					await _semaphore.WaitAsync();
@@ -305,11 +314,16 @@ namespace CALTADEX.Service.Logger
 				}
 				catch (Exception ex)
 				{
-					await HandleLogException(data, ex, apiError: false);
+					writeException = ex;
 				}
 				finally
 				{
 					_semaphore.Release();
+				}
+
+				if (writeException != null && logFileName != AppConstants.CrashedLogsFileName)
+				{
+					await HandleLogException(data, writeException, apiError: false);
 				}
 			}
 		}
