@@ -47,13 +47,13 @@ namespace CALTADEX.Service.Logger.Models
 		{
 			if (other == null)  return false;
 
-			return TargetUrl.GetHashCode() == other.TargetUrl.GetHashCode() &&
-				ApiUrl.GetHashCode() == other.ApiUrl.GetHashCode() &&
-				ComputerId.GetHashCode() == other.ComputerId.GetHashCode() &&
-				ComputerAuthKey.GetHashCode() == other.ComputerAuthKey.GetHashCode() &&
+			return string.Equals(TargetUrl, other.TargetUrl) &&
+				string.Equals(ApiUrl, other.ApiUrl) &&
+				string.Equals(ComputerId, other.ComputerId) &&
+				string.Equals(ComputerAuthKey, other.ComputerAuthKey) &&
 				LogLevel.GetHashCode() == other.LogLevel.GetHashCode() &&
 				CacheInMinutes.GetHashCode() == other.CacheInMinutes.GetHashCode() &&
-				LogsDirectoryPath.GetHashCode() == other.LogsDirectoryPath.GetHashCode();
+				string.Equals(LogsDirectoryPath, other.LogsDirectoryPath);
 		}
 	}
 }
