@@ -236,7 +236,6 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 }
 
-                retvalue = true;
                 if (retvalue)
                 {
                     _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
