@@ -213,7 +213,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         return false;
                     }
                 }
-                result = !error;
+                result = result && !error;
             }
             catch (Exception ex)
             {
