@@ -162,14 +162,12 @@ namespace CALTADEX.Service.ConfigurationManager
                             if (policyHostVal)
                             {
                                 _AddToHost.Add(value.ToString());
-                                value = value.ToString().Replace(".com", ".com, ");
-                                _blockedSites += string.Format("{0}", value.ToString().StartsWith("www.") ? value.ToString().Substring(4,value.ToString().Length-4):value);
+                                _blockedSites += string.Format("{0}, ", value.ToString().StartsWith("www.") ? value.ToString().Substring(4,value.ToString().Length-4):value);
                             }
                             else
                             {
                                 _RemoveFromHost.Add(value.ToString());
-                                value = value.ToString().Replace(".com", ".com, ");
-                                _allowedSites += string.Format("{0}", value.ToString().StartsWith("www.") ? value.ToString().Substring(4, value.ToString().Length - 4) : value);
+                                _allowedSites += string.Format("{0}, ", value.ToString().StartsWith("www.") ? value.ToString().Substring(4, value.ToString().Length - 4) : value);
                             }
                         }
                     }
@@ -355,7 +353,7 @@ namespace CALTADEX.Service.ConfigurationManager
                     }
                     if (_RemoveFromHost != null && _RemoveFromHost.Count > 0)
                     {
-                        _evroRiaAction.notes = "The following URL's: " + _allowedSites.Trim() + " have been granted.";
+                        _evroRiaAction.notes = (_AddToHost != null && _AddToHost.Count > 0 ? _evroRiaAction.notes + " " : "") + "The following URL's: " + _allowedSites.Trim() + " have been granted.";
                     }
                     TLConfigurationManager.AddToActionQueue((EvroRiaAction)_evroRiaAction);
                 }

@@ -158,14 +158,12 @@ namespace CALTADEX.Service.ConfigurationManager
                             if (policyHostVal)
                             {                                
                                 _AddToHost.Add(value.ToString());
-                                value = value.ToString().Replace(".com", ".com, ");
-                                _blockedSites += string.Format("{0}", value.ToString().StartsWith("www.") ? value.ToString().Substring(4, value.ToString().Length - 4) : value);
+                                _blockedSites += string.Format("{0}{1}", string.IsNullOrEmpty(_blockedSites) ? "" : ", ", value.ToString().StartsWith("www.") ? value.ToString().Substring(4, value.ToString().Length - 4) : value);
                             }
                             else
                             {
                                 _RemoveFromHost.Add(value.ToString());
-                                value = value.ToString().Replace(".com", ".com, ");
-                                _allowedSites += string.Format("{0}", value.ToString().StartsWith("www.") ? value.ToString().Substring(4, value.ToString().Length - 4) : value);
+                                _allowedSites += string.Format("{0}{1}", string.IsNullOrEmpty(_allowedSites) ? "" : ", ", value.ToString().StartsWith("www.") ? value.ToString().Substring(4, value.ToString().Length - 4) : value);
                             }
                         }
                     }
