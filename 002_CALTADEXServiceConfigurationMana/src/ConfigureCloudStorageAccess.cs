@@ -342,7 +342,7 @@ namespace CALTADEX.Service.ConfigurationManager
                     }
                     if (_RemoveFromHost != null && _RemoveFromHost.Count > 0)
                     {
-                        _evroRiaAction.notes = "The following URL's: " + _allowedSites.Trim() + " have been granted.";
+                        _evroRiaAction.notes = (_AddToHost != null && _AddToHost.Count > 0 ? _evroRiaAction.notes + " " : string.Empty) + "The following URL's: " + _allowedSites.Trim() + " have been granted.";
                     }
                     TLConfigurationManager.AddToActionQueue((EvroRiaAction)_evroRiaAction);
                 }
