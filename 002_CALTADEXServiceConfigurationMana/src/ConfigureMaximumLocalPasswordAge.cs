@@ -104,7 +104,7 @@ namespace CALTADEX.Service.ConfigurationManager
                             if (ApplyMonitorSettings())
                             {
                                 returnValue = true;
-                                if (_policyStatus == 1)
+                                if (_policyStatus == 2)
                                 {
                                     ReturnResponse(_monitorAppliedMessage, true);
                                 }
@@ -189,11 +189,8 @@ namespace CALTADEX.Service.ConfigurationManager
                     DesiredValue = Policy.Attributes.EMPAMaxPassAge;
                 }
 
-                // Set the value if not changed previously
-                if (CurrentValue == 0)
-                {
-                    CurrentValue = GetMaxPwAge();
-                }
+                // Read the current value on every validation
+                CurrentValue = GetMaxPwAge();
 
                 // Evaluate settings
                 if (CurrentValue == DesiredValue)
