@@ -91,6 +91,33 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void SmartScreenPolicyWritesTheApprovalOfItsAttribute()
+		{
+			var keyPath = @"SOFTWARE\SecurityTests\ss" + Guid.NewGuid().ToString("N");
+			using (var status = Machine.CreateSubKey(StatusKey))
+				status.DeleteValue("Policy17_Status", false);
+			var policy = new TWPolicy
+			{
+				TWPolicyID = 9, TWConfigurationID = 17, TWConfigurationTypeID = 2, State = 1, PolicyName = "Test SmartScreen",
+				Attributes = { ESSRequireAdminApproval = "require administrator approval" },
+				RegistryValues =
+				{
+					new RegistryValue { HiveName = "HKEY_LOCAL_MACHINE", KeyPath = keyPath, ValueName = "EnableSmartScreen", ValueType = "REG_DWORD", ValueData = "1", DefaultData = "" },
+					new RegistryValue { HiveName = "HKEY_LOCAL_MACHINE", KeyPath = keyPath, ValueName = "SmartScreenEnabled", ValueType = "REG_SZ", ValueData = "Prompt", DefaultData = "" }
+				}
+			};
+			try
+			{
+				Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
+				Assert.Equal("RequireAdmin", Value(keyPath, "SmartScreenEnabled"));
+			}
+			finally
+			{
+				Machine.DeleteSubKeyTree(keyPath, false);
+			}
+		}
+
+		[Fact]
 		public void ActionCommandIsRecordedAsAConfigurationAction()
 		{
 			var start = DateTime.UtcNow.AddSeconds(-1);

@@ -203,22 +203,24 @@ namespace CALTADEX.Service.ConfigurationManager
 
             try
             {
+                bool allSet = true;
+                _AttributeValue = this.Policy.Attributes.ESSRequireAdminApproval == "require administrator approval" ? "RequireAdmin" : "Prompt";
                 // process each registry value
                 foreach (RegistryValue regValue in this.Policy.RegistryValues)
                 {
                     if (regValue.ValueName.ToLower() == "enablesmartscreen")
                     {
-                        bool regValueResult = this._registryUtil.SetRegistryValue(regValue.KeyPath, regValue.ValueName, regValue.ValueType, regValue.ValueData);
+                        allSet &= this._registryUtil.SetRegistryValue(regValue.KeyPath, regValue.ValueName, regValue.ValueType, regValue.ValueData);
                     }
 
 
                     if (regValue.ValueName.ToLower() == "smartscreenenabled")
                     {
-                        bool regValueResult = this._registryUtil.SetRegistryValue(regValue.KeyPath, regValue.ValueName, regValue.ValueType, (!_AttributeValue.IsNullOrEmpty(true) ? _AttributeValue : regValue.ValueData));
+                        allSet &= this._registryUtil.SetRegistryValue(regValue.KeyPath, regValue.ValueName, regValue.ValueType, (!_AttributeValue.IsNullOrEmpty(true) ? _AttributeValue : regValue.ValueData));
                     }
                 }
 
-                result = true;
+                result = allSet;
 
 
                 if (result)
@@ -246,6 +248,7 @@ namespace CALTADEX.Service.ConfigurationManager
         {
             bool result = false;
             releaseSet = false;
+            bool allReleased = true;
 
             try
             {
@@ -262,15 +265,15 @@ namespace CALTADEX.Service.ConfigurationManager
                     // remove or reset the value to the default
                     if (regValue.DefaultData == "NULL" || regValue.DefaultData.IsNullOrEmpty(true))
                     {
-                        bool regValueResult = RemoveRegKeyValue(regValue);
+                        allReleased &= RemoveRegKeyValue(regValue);
                     }
                     else
                     {
-                        bool regValueResult = this._registryUtil.SetRegistryValue(regValue.KeyPath, regValue.ValueName, regValue.ValueType, regValue.DefaultData);
+                        allReleased &= this._registryUtil.SetRegistryValue(regValue.KeyPath, regValue.ValueName, regValue.ValueType, regValue.DefaultData);
                     }
                 }
 
-                result = true;
+                result = allReleased;
 
 
                 if (result)
