@@ -114,7 +114,9 @@ namespace CALTADEX.Service.ConfigurationManager
                             result = true;
                             releaseSet = false;
                             result = ReleaseMonitorSettings(regValue, out releaseSet);
+                            results.Add(result);
                         }
+                        result = result && !results.Any(item => item == false);
 
                         if(result)
                         {
@@ -240,13 +242,16 @@ namespace CALTADEX.Service.ConfigurationManager
                     _ActiveUserList = ConfigMgrHelper.ListActiveUsers();
                 }
 
+                bool deleteFailed = false;
                 foreach (var userAccount in _ActiveUserList)
                 {
                     string userAccountSID = SIDHelper.GetSidFromUsername(userAccount);
                     if (userAccountSID.IsNullOrEmpty()) { continue; }
 
                     result = _registryUtil.DeleteUserRegistryTarget(userAccountSID, regValue.KeyPath, regValue.ValueName);
+                    deleteFailed |= !result;
                 }
+                result = result && !deleteFailed;
 
                 if (result)
                 {
