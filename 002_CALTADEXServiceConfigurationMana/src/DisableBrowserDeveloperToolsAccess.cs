@@ -104,6 +104,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         {
                             if(_policyStatus.IsIn(1,4))
                             {
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
                                 _policyStatus = 2;
                             } else if(_policyStatus == 3)
                             {
@@ -145,7 +146,7 @@ namespace CALTADEX.Service.ConfigurationManager
                             {
                                 if (value.HiveName == USERS)
                                 {
-                                    result = CheckandSetUserKeyValues(value);
+                                    result = CheckandSetUserKeyValues(value, true);
                                 } else
                                 {
                                     result = CheckandSetKeyValues(value, true);
@@ -255,6 +256,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 {                    
                     retVal = _registryUtil.SetRegistryValue(regValue.HiveName, regValue.KeyPath, regValue.ValueName, regValue.ValueType, data);
                     ReturnResponse($"{Policy.PolicyName} registry information updated. KeyPath: {regValue.KeyPath} Name: {regValue.ValueName} Old Value: {valueData} New Value: {data}", true);
+                    this._policyUpdated.Add(retVal);
                     if (_policyStatus == 2)
                     {
                         _policyStatus = 3;
