@@ -556,7 +556,8 @@ namespace CALTADEX.Service.ConfigurationManager
 
             if (result == true)
             {
-                _globalOps.SetPolicyStatusValue(_policyStatusName, -1);
+                _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
+                _policyStatus = 4;
                 releaseSet = true;
             }
             return result;
