@@ -110,6 +110,10 @@ namespace CALTADEX.Service.ConfigurationManager
                         {
                             ReturnResponse(_monitorCouldNotBeAppliedMessage);
                         }
+                        else
+                        {
+                            returnResult = true;
+                        }
                         break;
                 }
             }
