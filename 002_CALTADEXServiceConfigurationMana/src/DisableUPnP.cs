@@ -63,6 +63,7 @@ namespace CALTADEX.Service.ConfigurationManager
                     case QueueState.Skip:
                         break;
                     case QueueState.Applying:                        
+                        this._policyUpdated.Clear();
                         foreach (RegistryValue value in Policy.RegistryValues)
                         {
                             result = CheckandSetKeyValues(value);
@@ -74,6 +75,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         }
 
                         //if all registry values were applied and the service is marked to be disabled, disable it
+                        result = result && !this._policyUpdated.Any(item => !item);
                         if(!this._policyUpdated.Any(item => !item) && Policy.Attributes.UPNPService)
                         {                            
                             SetServiceState("upnphost", false); 
