@@ -68,6 +68,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         break;
 
                     case 1:     //apply policy
+                        bool applied = true;
                         foreach (var regValue in Policy.RegistryValues)
                         {
                             result = false;
@@ -75,7 +76,8 @@ namespace CALTADEX.Service.ConfigurationManager
                             {
                                 regValue.ValueData = Convert.ToInt32(Policy.Attributes.CWRODDenyRead).ToString();
                             }
-                            result = CheckandSetKeyValues(regValue);
+                            applied &= CheckandSetKeyValues(regValue);
+                            result = applied;
                         }
                         break;
 
@@ -84,6 +86,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         {
                             return true;
                         }
+                        bool released = true;
                         foreach (var regValue in Policy.RegistryValues)
                         {
                             result = false;
@@ -101,10 +104,15 @@ namespace CALTADEX.Service.ConfigurationManager
                                     Log.Error($"Check & Set Registry Key Value(s) for: {Policy.PolicyName} failed. Registry Key Info: Hive: {regValue.HiveName} KeyPath: {regValue.KeyPath} Name: {regValue.ValueName} Type: {regValue.ValueType} Data: {regValue.ValueData}");
                                 }
                             }
+                            released &= result;
+                            result = released;
                         }
 
-                        _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                        _policyStatus = 4;
+                        if (released)
+                        {
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
+                            _policyStatus = 4;
+                        }
 
                         break;
                 }
@@ -175,7 +183,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         _policyStatus = 3;
                         ReturnResponse($"{Policy.PolicyName} Policy set/fixed. ValueName: {regValue.ValueName} Old Value: {currentValue} New Value: {expectedValue}", true);
                     }
-                    else if(_policyStatus == 3)
+                    else if(_policyStatus == 3 && !currentValue.ToString().Equals(expectedValue))
                     {
                         ReturnResponse($"{Policy.PolicyName} Policy set/fixed. ValueName: {regValue.ValueName} Old Value: {currentValue} New Value: {expectedValue}", true);
                     }
