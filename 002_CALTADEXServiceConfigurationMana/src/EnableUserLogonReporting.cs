@@ -58,10 +58,11 @@ namespace CALTADEX.Service.ConfigurationManager
 
                     //policy is assigned to the device
                     case TW_CM_State.Enable:
+                        bool wasApplying = _policyStatus == (Int32)TW_CM_Status.Applying;
                         if (ValidateMonitorIsActive())
                         {
                             processSucceess = true;
-                            if (_policyStatus == (Int32)TW_CM_Status.Applying)
+                            if (wasApplying)
                             {
                                 ReturnResponse(_monitorAppliedMessage, true);
                                 _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
@@ -156,6 +157,7 @@ namespace CALTADEX.Service.ConfigurationManager
                     dateLastInspected = Convert.ToDateTime(regValue);
 
 
+                string inspectStamp = DateTime.Now.ToString();
                 List<int> evtIds = new List<int>();
                 evtIds.Add((int)EventSourceID.UserLogonSuccess1);
                 evtIds.Add((int)EventSourceID.UserLogonSuccess2);
@@ -172,8 +174,6 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 logonEvents.AddRange(logonEvents1);
 
-                _registryUtil.SetRegistryValue(_globalOps.CMBaseKey, "LogonMonitorLastInspect", "REG_SZ", DateTime.Now.ToString());
-
 
 
 
@@ -182,6 +182,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 // 2. Write all new/unreported booting events to the database via an array
                 if (logonEvents == null || logonEvents.Count == 0)
                 {
+                    _registryUtil.SetRegistryValue(_globalOps.CMBaseKey, "LogonMonitorLastInspect", "REG_SZ", inspectStamp);
                     result = true;
                     return result;
                 }
@@ -284,7 +285,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         continue;
 
                     if (!string.IsNullOrEmpty(newEvent.Domain))
-                        if (newEvent.Domain.Contains("@") || newEvent.Domain.IsIn("NTVIRTUALMACHINE", "NT VIRTUAL MCHINE"))
+                        if (newEvent.Domain.Contains("@") || newEvent.Domain.IsIn("NTVIRTUALMACHINE", "NT VIRTUAL MACHINE"))
                             continue;
 
                     LogonValuesModel newItem1 = new LogonValuesModel() { ComputerID = _globalOps.ComputerID.ToSafeGuid(), LogonID = newEvent.LogonID, SID = newEvent.UserSID, Domain = newEvent.Domain, UserName = newEvent.UserName, EventTypeID = newEvent.EventType, EventDate = JokerTime, IPAddress = newEvent.IpAddress, AdditionalInfo = string.Empty };
@@ -305,6 +306,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
 
 
+                _registryUtil.SetRegistryValue(_globalOps.CMBaseKey, "LogonMonitorLastInspect", "REG_SZ", inspectStamp);
                 result = true;
 
                 if (result)
