@@ -240,8 +240,12 @@ namespace CALTADEX.Service.ConfigurationManager
                 {
                     if (!item.CurrentValueData.Equals(item.DesiredValueData))
                     {
-                        boolChecks.Add(_registryUtil.SetRegistryValue(item.KeyPath, item.ValueName, item.ValueType, item.DesiredValueData, null));
-                        ReturnResponse($"{Policy.PolicyName} Policy set/fixed. ValueName: {item.ValueName} Old Value: {item.CurrentValueData} New Value: {item.DesiredValueData}", true);
+                        bool valueSet = _registryUtil.SetRegistryValue(item.KeyPath, item.ValueName, item.ValueType, item.DesiredValueData, null);
+                        boolChecks.Add(valueSet);
+                        if (valueSet)
+                        {
+                            ReturnResponse($"{Policy.PolicyName} Policy set/fixed. ValueName: {item.ValueName} Old Value: {item.CurrentValueData} New Value: {item.DesiredValueData}", true);
+                        }
                     }
                 }
 
@@ -291,7 +295,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 }
 
 
-                releaseMonitor = true;
+                releaseMonitor = boolChecks.Any(item => item == false) ? false : true;
                 if (releaseMonitor)
                 {
                     _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TWMonitorPolicyStatusValue.ApplicationReleased);
