@@ -124,7 +124,8 @@ namespace CALTADEX.Service.ConfigurationManager
                         else
                         {
                             ReturnResponse(_monitorCouldNotBeAppliedMessage);
-
+                            statusHandled = false;
+                            break;
                         }
                         statusHandled = true;
                         break;
@@ -180,6 +181,9 @@ namespace CALTADEX.Service.ConfigurationManager
 
             try
             {
+                this._FailedCategoryList.Clear();
+                this._FailedCategoryGuid.Clear();
+
                 List<string> prms = new List<string>();
 
                 string Output = string.Empty;
@@ -298,6 +302,10 @@ namespace CALTADEX.Service.ConfigurationManager
             bool bResult = false;
             try
             {
+                if (this._FailedCategoryGuid.Count == 0)
+                {
+                    return false;
+                }
 
                 foreach (string item in this._FailedCategoryGuid)
                 {
