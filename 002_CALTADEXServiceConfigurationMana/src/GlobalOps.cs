@@ -80,9 +80,9 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 ObjectQuery mgmtquery = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
 
-                ManagementObjectSearcher mgmtsearcher = new ManagementObjectSearcher(mgmtscope, mgmtquery);
+                using (ManagementObjectSearcher mgmtsearcher = new ManagementObjectSearcher(mgmtscope, mgmtquery))
 
-                ManagementObjectCollection mgmtObjects = mgmtsearcher.Get();
+                using (ManagementObjectCollection mgmtObjects = mgmtsearcher.Get())
 
                 foreach (ManagementObject mgmtObject in mgmtObjects)
                 {
@@ -115,9 +115,9 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 ObjectQuery mgmtquery = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
 
-                ManagementObjectSearcher mgmtsearcher = new ManagementObjectSearcher(mgmtscope, mgmtquery);
+                using (ManagementObjectSearcher mgmtsearcher = new ManagementObjectSearcher(mgmtscope, mgmtquery))
 
-                ManagementObjectCollection mgmtObjects = mgmtsearcher.Get();
+                using (ManagementObjectCollection mgmtObjects = mgmtsearcher.Get())
 
                 foreach (ManagementObject mgmtObject in mgmtObjects)
                 {
@@ -149,11 +149,11 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 ObjectQuery mgmtquery = new ObjectQuery("SELECT * FROM Win32_ComputerSystem");
 
-                ManagementObjectSearcher mgmtsearcher = new ManagementObjectSearcher(mgmtscope, mgmtquery);
-
-                ManagementObjectCollection mgmtObjects = mgmtsearcher.Get();
-
                 Result = true;
+
+                using (ManagementObjectSearcher mgmtsearcher = new ManagementObjectSearcher(mgmtscope, mgmtquery))
+
+                using (ManagementObjectCollection mgmtObjects = mgmtsearcher.Get())
 
                 foreach (ManagementObject mgmtObject in mgmtObjects)
                 {
@@ -165,9 +165,9 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 mgmtquery = new ObjectQuery("SELECT * FROM Win32_Battery");
 
-                mgmtsearcher = new ManagementObjectSearcher(mgmtscope, mgmtquery);
+                using (ManagementObjectSearcher mgmtsearcher = new ManagementObjectSearcher(mgmtscope, mgmtquery))
 
-                mgmtObjects = mgmtsearcher.Get();
+                using (ManagementObjectCollection mgmtObjects = mgmtsearcher.Get())
 
                 if (mgmtObjects.Count == 0)
                     Result = false;
@@ -194,7 +194,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 EvroRiaVersion = (string)_registryUtil.GetRegistryValue(EvroRiaBaseKey, "EvroRiaVersion", false);
                 CMVersion = (string)_registryUtil.GetRegistryValue(EvroRiaBaseKey, "CMVersion", false);
 
-                RegistryKey key = _registryUtil.GetRegistryKey(ConfigMgrBaseKey, true);
+                using (RegistryKey key = _registryUtil.GetRegistryKey(ConfigMgrBaseKey, true))
 
                 if (key == null)
                 {
@@ -435,7 +435,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
                                 foreach (var target in TargetList)
                                 {
-                                    if (l.Contains(target)) Write = false;
+                                    if (l.Trim().Equals("127.0.0.1 " + target)) Write = false;
                                 }
 
                                 if (Write) sw.WriteLine(l);
@@ -491,9 +491,9 @@ namespace CALTADEX.Service.ConfigurationManager
             bool Result = false;
             try
             {
-                using (FileStream fs = new FileStream(path1, FileMode.Open))
+                using (FileStream fs = new FileStream(path1, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    using (FileStream fs2 = new FileStream(path2, FileMode.Open))
+                    using (FileStream fs2 = new FileStream(path2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         if (fs.Length == fs2.Length)
                         {
@@ -602,7 +602,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         Result = "Uhren zwischen DC und anderem computer zu weit von der synchronisierung entfernt";
                         break;
 
-                    case "0XC000015b":
+                    case "0XC000015B":
                         Result = "Dem benutzer wurde der angeforderte anmeldetyp auf diesem computer nicht erteilt";
                         break;
 
@@ -681,7 +681,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         Result = "Clocks between DC and other computer too far out of sync";
                         break;
 
-                    case "0XC000015b":
+                    case "0XC000015B":
                         Result = "The user has not been granted the requested logon type at this machine";
                         break;
 
