@@ -230,7 +230,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         break;
                 }
 
-                result = true;
+                result = modifyResult == 0;
                 if (result)
                 {
                     _globalOps.SetPolicyStatusValue(_policyStatusName, (int)SharedEnums.PolicyStatus.Release);
