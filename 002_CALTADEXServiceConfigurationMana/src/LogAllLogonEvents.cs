@@ -113,7 +113,7 @@ namespace CALTADEX.Service.ConfigurationManager
                             }
                             else
                             {
-                                ReturnResponse(_monitorCouldNotBeAppliedMessage);
+                                ReturnResponse(_monitorCouldNotBeAppliedMessage, true);
                                 result = false;
                             }
                         }
