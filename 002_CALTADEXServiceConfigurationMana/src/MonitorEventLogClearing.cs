@@ -290,6 +290,8 @@ namespace CALTADEX.Service.ConfigurationManager
         List<TWEventLogInfo> ScanEventLogForLogClear(DateTime startQueryDateTime, bool applyFilter)
         {
             List<TWEventLogInfo> logClearsFound = new List<TWEventLogInfo>();
+            EventLogReader logReaderSystemLog = null;
+            EventLogReader logReaderSecurityLog = null;
 
             try
             {
@@ -300,8 +302,8 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 EventLogQuery eventsQuerySystemLog = new EventLogQuery("System", PathType.LogName, querySystemLog);
                 EventLogQuery eventsQuerySecurityLog = new EventLogQuery("Security", PathType.LogName, querySecurityLog);
-                EventLogReader logReaderSystemLog = new EventLogReader(eventsQuerySystemLog);
-                EventLogReader logReaderSecurityLog = new EventLogReader(eventsQuerySecurityLog);
+                logReaderSystemLog = new EventLogReader(eventsQuerySystemLog);
+                logReaderSecurityLog = new EventLogReader(eventsQuerySecurityLog);
 
                 //System Channel log
                 while (logReaderSystemLog != null)
@@ -344,6 +346,7 @@ namespace CALTADEX.Service.ConfigurationManager
                     }
                     else
                         logClearsFound.Add(new TWEventLogInfo { TWUserName = eventSubjectUserName, TWDomain = eventSubjectDomainName, TWChannel = eventDescription, TWTimeStamp = eventLogTimeCreated});
+                    eventInstance.Dispose();
                 }
 
 
@@ -376,6 +379,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
 
                     logClearsFound.Add(new TWEventLogInfo { TWUserName = eventSubjectUserName, TWDomain = eventSubjectDomainName, TWChannel = "The Security Audit Log was cleared.", TWTimeStamp = eventLogTimeCreated});
+                    eventInstance.Dispose();
 
                 }
             }
@@ -383,6 +387,11 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 Log.Exception(ex);
 
+            }
+            finally
+            {
+                logReaderSystemLog?.Dispose();
+                logReaderSecurityLog?.Dispose();
             }
 
             return logClearsFound;
@@ -411,14 +420,14 @@ namespace CALTADEX.Service.ConfigurationManager
         DateTime GetLastPollRuntime(string valueName)
         {
 
-            var _defaultStartQueryOnException = DateTime.Now.AddMinutes(Reg.CMMonitorInterval);
+            var _defaultStartQueryOnException = DateTime.Now.AddMinutes(-Reg.CMMonitorInterval);
 
             DateTime returnDT = _defaultStartQueryOnException;
             try
             {
                 var _lastRuntimeObj = _registryUtil.GetRegistryValue(_globalOps.CMBaseKey, valueName);
                 returnDT = (_lastRuntimeObj.ToString().IsNullOrEmpty()
-                    ? (object)DateTime.Now.AddMinutes(Reg.CMMonitorInterval)
+                    ? (object)DateTime.Now.AddMinutes(-Reg.CMMonitorInterval)
                     : _lastRuntimeObj).ToSafeDateTime();
 
             }
