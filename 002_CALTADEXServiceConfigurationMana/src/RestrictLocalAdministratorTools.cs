@@ -309,6 +309,10 @@ namespace CALTADEX.Service.ConfigurationManager
                     {
                         foreach (var regValue in Policy.RegistryValues)
                         {
+                            regValue.CurrentValueData =
+                                (string)_registryUtil.GetUserRegistryValue(activeSID, regValue.KeyPath, regValue.ValueName);
+                            regValue.CurrentValueData = regValue.CurrentValueData.IsNullOrEmpty() ? "0" : regValue.CurrentValueData;
+
                             // if regvalue is not desired/fixed value for administrator tools setting not same as configurations set to apply, not restricted and enabled for administrator tools.
                             if (!string.Equals(regValue.CurrentValueData, regValue.DesiredValueData,
                                         StringComparison.OrdinalIgnoreCase))
@@ -441,6 +445,7 @@ namespace CALTADEX.Service.ConfigurationManager
                     // Attempt to Remove Powershell Restrictions from Powerblocker(Applevelcontrol)
                     releaseStatus.Add(ConfigMgrHelper.RemoveFromBlockAppExclusions(PowerShellBlockGuid1, false));
                     releaseStatus.Add(ConfigMgrHelper.RemoveFromBlockAppExclusions(PowerShellBlockGuid2, false));
+                    releaseStatus.Add(ConfigMgrHelper.RemoveFromBlockAppExclusions(PowerShellBlockGuid3, false));
                 }
 
                 monitorRelease = releaseStatus.All(r => r);
