@@ -118,6 +118,24 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void FreeSpaceWipeIsNotRunBeforeItIsDue()
+		{
+			using (var key = Machine.CreateSubKey("Remove/This/Path"))
+				key.DeleteValue("SFSD", false);
+			using (var status = Machine.CreateSubKey(StatusKey))
+				status.DeleteValue("Policy29_Status", false);
+			var policy = new TWPolicy { TWPolicyID = 9, TWConfigurationID = 29, TWConfigurationTypeID = 2, State = 1, PolicyName = "Test free space wipe", Attributes = { SFSDFrequency = 1, SFSDTimeToRun = DateTime.UtcNow.AddDays(-1) } };
+
+			// the first check only records the time; the second, within the day, must not start the wipe (which fails here and keeps the status at 1)
+			Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
+			Assert.True(DateTime.TryParseExact((string)Value("Remove/This/Path", "SFSD"), "yyyy-MM-dd HH:mm:ss,fff", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _));
+			using (var status = Machine.CreateSubKey(StatusKey))
+				status.DeleteValue("Policy29_Status", false);
+			Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
+			Assert.Equal("2", Value(StatusKey, "Policy29_Status"));
+		}
+
+		[Fact]
 		public void ActionCommandIsRecordedAsAConfigurationAction()
 		{
 			var start = DateTime.UtcNow.AddSeconds(-1);

@@ -187,33 +187,31 @@ namespace CALTADEX.Service.ConfigurationManager
                 _Frequency = Convert.ToInt32(Policy.Attributes.SFSDFrequency);
 
                 DateTime inTime = Policy.Attributes.SFSDTimeToRun;
-                // An empty stored value stores the current UTC time and returns true straight
-                // away.
+                // An empty stored value, or one not in this exact pattern, stores the current UTC
+                // time and returns true straight away.
                 string ranTimeString = _registryUtil.GetBriteRenSetting("Remove/This/Path", "SFSD");
-                if (ranTimeString.IsNullOrEmpty(true))
+                DateTime ranTime;
+                if (!DateTime.TryParseExact(ranTimeString, "yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture, DateTimeStyles.None, out ranTime))
                 {
-                    _registryUtil.SetBriteRenSetting("Remove/This/Path", "SFSD", DateTime.UtcNow.ToString());
+                    _registryUtil.SetBriteRenSetting("Remove/This/Path", "SFSD", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture));
                     return true; //never ran so force run
                 }
 
-                // The stored text must match this exact pattern, or ParseExact throws. The catch
-                // then logs it and the method returns true.
-                DateTime ranTime = DateTime.ParseExact(ranTimeString, "yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture);
 
                 DateTime currTime = DateTime.UtcNow;
                 // Frequency 1 adds one day, 2 adds six days and 3 adds one calendar month to the
                 // last run time. For example, with frequency 1 and a last run of 10:00 yesterday,
-                // at 09:00 today 10:00 > 09:00 makes check true.
+                // at 11:00 today 10:00 <= 11:00 makes check true.
                 switch (_Frequency)
                 {
                     case 1:
-                        check = ranTime.AddDays(1) > DateTime.UtcNow;
+                        check = ranTime.AddDays(1) <= DateTime.UtcNow;
                         break;
                     case 2:
-                        check = ranTime.AddDays(6) > DateTime.UtcNow;
+                        check = ranTime.AddDays(6) <= DateTime.UtcNow;
                         break;
                     case 3:
-                        check = ranTime.AddMonths(1) > DateTime.UtcNow;
+                        check = ranTime.AddMonths(1) <= DateTime.UtcNow;
                         break;
                 }
 
@@ -258,8 +256,8 @@ namespace CALTADEX.Service.ConfigurationManager
                 else
                 {
                     DateTime ranTime = DateTime.UtcNow;
-                    ranTime = DateTime.ParseExact(ranTime.ToString(), "yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture);
-                    matched = _registryUtil.SetBriteRenSetting("Remove/This/Path!!", "SFSD", ranTime.ToString());
+                    ranTime = DateTime.ParseExact(ranTime.ToString("yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture), "yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture);
+                    matched = _registryUtil.SetBriteRenSetting("Remove/This/Path", "SFSD", ranTime.ToString("yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture));
                 }
 
                 // Status moves only after both the command and the registry write succeed. A first
