@@ -210,10 +210,12 @@ namespace CALTADEX.Service.ConfigurationManager
                         if (enableStatus == 0)
                         {
                             ReturnResponse("The Set Local Administrator Password : Admin Account is disabled and enabling the account failed. The Policy could not be set.  **Critical Failure**", true);
+                            return false;
                         }
                         else if (enableStatus == 2)
                         {
                             ReturnResponse("The Set Local Administrator Password : Account can not be enabled - The password does not meet the password policy requirements. The Policy could not be set.  **Critical Failure**", true);
+                            return false;
                         }
                     }
                 }
@@ -249,7 +251,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 bool userIsEnabled = ConfigMgrHelper.UserIsEnabled(_CurrentName);
 
                 // Validate that the account is enabled.   Check config settings to see if this should be done or not
-                if (Policy.Attributes.RLAAEanbleAdminAcct)
+                if (Policy.Attributes.SLAPEnableAdminAcct)
                 {
                     if (userIsEnabled == false)
                     {
