@@ -227,6 +227,7 @@ namespace CALTADEX.Service.ConfigurationManager
         {
             var monitorRelease = false;
             releaseSet = false;
+            var releaseFailed = false;
 
             try
             {
@@ -240,14 +241,16 @@ namespace CALTADEX.Service.ConfigurationManager
                     if (regValue.DefaultData == "NULL" || regValue.DefaultData.IsNullOrEmpty())
                     {
                         var removeStatus = RemoveRegKeyValue(regValue);
+                        if (!removeStatus) releaseFailed = true;
                     }
                     else
                     {
                         var updateRegistryStatus = _registryUtil.SetRegistryValue(regValue.KeyPath, regValue.ValueName, regValue.ValueType, regValue.DefaultData, null);
+                        if (!updateRegistryStatus) releaseFailed = true;
                     }
                 }
 
-                monitorRelease = true;
+                monitorRelease = !releaseFailed;
 
                 if (monitorRelease)
                 {
