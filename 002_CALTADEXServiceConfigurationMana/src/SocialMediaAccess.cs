@@ -160,13 +160,13 @@ namespace CALTADEX.Service.ConfigurationManager
                             if (desiredValue)
                             {
                                 _AddToHost.Add(value.ToString());
-                                value = value.ToString().Replace(".com", ".com, ");
+                                value = value.ToString() + ", ";
                                 _blockedSites += $"{(value.ToString().StartsWith("www.") ? value.ToString().Substring(4, value.ToString().Length - 4) : value)}";
                             }
                             else
                             {
                                 _RemoveFromHost.Add(value.ToString());
-                                value = value.ToString().Replace(".com", ".com, ");
+                                value = value.ToString() + ", ";
                                 _allowedSites += $"{(value.ToString().StartsWith("www.") ? value.ToString().Substring(4, value.ToString().Length - 4) : value)}";
 
                             }
@@ -337,7 +337,7 @@ namespace CALTADEX.Service.ConfigurationManager
                     }
                     if (_RemoveFromHost != null && _RemoveFromHost.Count > 0)
                     {
-                        _evroRiaAction.notes = "The following URL's: " + _allowedSites.Trim() + " have been granted.";
+                        _evroRiaAction.notes += (string.IsNullOrEmpty(_evroRiaAction.notes) ? "" : " ") + "The following URL's: " + _allowedSites.Trim() + " have been granted.";
                     }
 
                     TLConfigurationManager.AddToActionQueue((EvroRiaAction)_evroRiaAction);
