@@ -34,14 +34,16 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                 string filterXml = "*[System[(EventID=4625)]] and *[System[TimeCreated[@SystemTime>'" + dateString + "']]]";
 
                 EventLogQuery query = new EventLogQuery(SECURITY, PathType.LogName, filterXml);
-                EventLogReader eventLogReader = new EventLogReader(query);
+                using (EventLogReader eventLogReader = new EventLogReader(query))
+                {
                 int[] invalidErrors = new int[] { 2, 10, 11 };
 
                 while (eventLogReader != null)
                 {
                     var securityEvent = eventLogReader.ReadEvent();
                     if (securityEvent == null) { break; };
-                    string eventXml = securityEvent.ToXml();
+                    string eventXml;
+                    using (securityEvent) { eventXml = securityEvent.ToXml(); }
 
                     //Parse the XML file we've generated for the log event
                     XElement el = XElement.Parse(eventXml);
@@ -52,10 +54,16 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                     string failureWorkstationAsXml = string.Empty;
                     string clientAddressAsXml = string.Empty;
                     string processNameAsXml = string.Empty;
-                    IEnumerable<XElement> eventDataElements = el.Elements().Where(element => element.Name.ToString() == "EventData");
+                    string targetUsername = string.Empty;
+                    IEnumerable<XElement> eventDataElements = el.Elements().Where(element => element.Name.LocalName == "EventData");
                     foreach (XElement eventDataElement in eventDataElements)
                     {
-                        failureWorkstation = eventDataElement.Attribute("Computer").ToString();
+                        foreach (XElement dataElement in eventDataElement.Elements())
+                        {
+                            string dataName = (string)dataElement.Attribute("Name");
+                            if (dataName == "TargetUserName") { targetUsername = dataElement.Value; }
+                            else if (dataName == "WorkstationName") { failureWorkstation = dataElement.Value; }
+                        }
                     }
 
                     //Ignore uac elevations by Consent.exe in Windows 11
@@ -63,6 +71,8 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
 
                     //Ignore attempted connections made by the SolbeDor, EvroRiaTray, or EvroRiaConsent (if UAC is enabled)
                     if (hostProcess != null && hostProcess.Length > 8 && (hostProcess.Substring(hostProcess.Length - 23, 23).ToLower() == "evroriaconsent.exe" || hostProcess.Substring(hostProcess.Length - 23, 23).ToLower() == "solbedor.exe" || hostProcess.Substring(hostProcess.Length - 20, 20).ToLower() == "evroriatray.exe")) { continue; }
+                    lstUsernameAndHostMatches.Add(new string[] { targetUsername, failureWorkstation });
+                }
                 }
 
                 return lstUsernameAndHostMatches;
@@ -117,13 +127,15 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                     Query
                     );
                     
-                EventLogReader eventLogReader = new EventLogReader(elQuery);
-
-                for (EventRecord eventInstance = eventLogReader.ReadEvent(); eventInstance != null; eventInstance = eventLogReader.ReadEvent())
+                using (EventLogReader eventLogReader = new EventLogReader(elQuery))
                 {
-                    string eventXML = eventInstance.ToXml();
-                    Event logEvent = eventXML.XmlDeserialize<Event>();
-                    outputList.Add(logEvent);
+                    for (EventRecord eventInstance = eventLogReader.ReadEvent(); eventInstance != null; eventInstance = eventLogReader.ReadEvent())
+                    {
+                        string eventXML;
+                        using (eventInstance) { eventXML = eventInstance.ToXml(); }
+                        Event logEvent = eventXML.XmlDeserialize<Event>();
+                        outputList.Add(logEvent);
+                    }
                 }
 
                 return outputList;
