@@ -122,6 +122,8 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                     {
                         if (sc.CanStop)
                             sc.Stop();
+                        else
+                            return false;
                     }
                 }
 
@@ -155,6 +157,8 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                 else
                 {
                     bReturn = _registryUtil.SetRegistryValue("SYSTEM\\CurrentControlSet\\Services\\" + serviceName, "start", "REG_DWORD", serviceStartTypeID);
+                    if (bReturn && serviceStartTypeID == 2)
+                        bReturn = _registryUtil.SetRegistryValue("SYSTEM\\CurrentControlSet\\Services\\" + serviceName, "DelayedAutostart", "REG_DWORD", 0);
                 }
             }
             catch (Exception ex)
