@@ -230,10 +230,11 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                 RegistryKey regkey = GetRegistryKey(hiveName, keyPath, true);
                 if (regkey == null)
                 {
-                    regkey = SetRegistryKey(hiveName, keyPath);
-                    if (regkey != null)
+                    RegistryKey rootKey = GetRegistryKey(hiveName, string.Empty, true);
+                    if (rootKey != null)
                     {
-                        regkey = GetRegistryKey(hiveName, keyPath, true);
+                        regkey = rootKey.CreateSubKey(keyPath);
+                        rootKey.Close();
                     }
 
                     if (regkey == null)
@@ -329,7 +330,7 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                 RegistryKey objHive = RegistryKey.OpenBaseKey(RegistryHive.Users, (Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32));
                 if (string.IsNullOrEmpty(keyPath))
                 {
-                    objKey = objHive;
+                    objKey = objHive.OpenSubKey(strSid, ForWrite);
                 }
                 else
                 {
@@ -363,6 +364,9 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                 }
 
                 objReturn = regKey.GetValue(keyName, string.Empty).ToString();
+
+                regKey.Close();
+                regKey.Dispose();
 
                 if (string.IsNullOrEmpty(objReturn))
                 {
@@ -414,6 +418,7 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                     regKey = Registry.Users.CreateSubKey(strSid + @"\" + keyPath);
                     if (regKey != null)
                     {
+                        regKey.Close();
                         regKey = GetUserRegistryKey(strSid, keyPath, true);
                     }
 
@@ -515,7 +520,7 @@ namespace CALTADEX.Service.ConfigurationManager.UtilityObjects
                 }
                 else
                 {
-                    bReturn = SetRegistryValue(twSettingKey, twSetting, strValue, 1);
+                    bReturn = SetRegistryValue(twSettingKey, twSetting, "REG_SZ", strValue);
                 }
             }
             catch (Exception ex)
