@@ -373,7 +373,7 @@ namespace CALTADEX.Service.Utilities
                     UseProxyForUpdates = shouldAllowProxyUse && IsOnline(DEFAULT_UPDATESAPI) == false && IsOnline(DEFAULT_UPDATESAPI, true);
                     break;
                 case TargetApi.UploadAPI:
-                    UseProxyForUpload = shouldAllowProxyUse && IsOnline(DEFAULT_UPLOADAPI) == false && IsOnline(DEFAULT_UPLOADAPI, true);
+                    UseProxyForUpload = shouldAllowProxyUse && IsOnline(DEFAULT_UPLOADAPI + "/") == false && IsOnline(DEFAULT_UPLOADAPI, true);
                     break;
             }
         }
@@ -442,7 +442,7 @@ namespace CALTADEX.Service.Utilities
                     serverUrl = UseProxyForUpload ? Reg.ProxyURL : UploadUrl;
                     break;
                 case TargetApi.LocalHost:
-                    serverUrl = UseProxyForUpload ? Reg.ProxyURL : LocalHostUrl;
+                    serverUrl = LocalHostUrl;
                     break;
                 case TargetApi.DevAppsAPI:
                     serverUrl = UseProxyForUpload ? Reg.ProxyURL : DevAppsAPIUrl;
