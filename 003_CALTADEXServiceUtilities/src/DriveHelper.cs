@@ -106,13 +106,15 @@ namespace CALTADEX.Service.Utilities
             var scope = @"root\cimv2\Security\MicrosoftVolumeEncryption";
             var query = "SELECT ProtectionStatus FROM Win32_EncryptableVolume WHERE DriveLetter = '" + driveLetter.Replace("\\", "\\\\").Replace("'", "\\'") + ":'";
 
-            var searcher = new ManagementObjectSearcher(scope, query);
+            using var searcher = new ManagementObjectSearcher(scope, query);
+            using var results = searcher.Get();
             ManagementObject managementObject = null;
-            foreach (var mgmtObj in searcher.Get())
+            foreach (var mgmtObj in results)
             {
                 managementObject = (ManagementObject)mgmtObj;
                 break;
             }
+            using var foundObject = managementObject;
 
             if (managementObject != null)
             {
