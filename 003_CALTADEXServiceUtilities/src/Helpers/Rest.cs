@@ -168,8 +168,9 @@ namespace CALTADEX.Service.Utilities.Helpers {
                     }
                 }
             } catch (Exception ex) {
-                // Log exception for debugging but don't stop execution
+                // Log exception for debugging and pass it on to the caller
                 Log.Exception($"Request: {request.RequestUri}.", ex);
+                throw;
             }
 
             return defaultValue;
