@@ -939,7 +939,7 @@ namespace CALTADEX.Service.Utilities
         /// <returns>Ops Action Policy object if it exists, defaulted Ops Action Policy object if not found</returns>
         public static OpsActionPolicy GetOpsActionPolicy(string policyId)
         {
-            lock (_lockUpdate)
+            lock (_lockGet)
             {
                 OpsActionPolicy result = new OpsActionPolicy();
 
@@ -974,7 +974,7 @@ namespace CALTADEX.Service.Utilities
         /// <returns>List of all Ops Action Policies.</returns>
         public static List<OpsActionPolicy> GetAllOpsActionPolicies()
         {
-            lock (_lockUpdate)
+            lock (_lockGet)
             {
                 List<OpsActionPolicy> result = new List<OpsActionPolicy> { };
 
@@ -1145,7 +1145,7 @@ namespace CALTADEX.Service.Utilities
         /// </summary>
         public static void DeleteAllOpsConditionMatch()
         {
-            lock (_lockGet)
+            lock (_lockUpdate)
             {
                 try
                 {
@@ -1225,7 +1225,7 @@ namespace CALTADEX.Service.Utilities
         /// </summary>
         public static bool DeleteOpsTLPolicy(long relatedPublishedTLOpsPolicyId)
         {
-            lock (_lockGet)
+            lock (_lockUpdate)
             {
                 try
                 {
@@ -1249,7 +1249,7 @@ namespace CALTADEX.Service.Utilities
         /// </summary>
         public static void DeleteAllOpsTLPolicies()
         {
-            lock (_lockGet)
+            lock (_lockUpdate)
             {
                 try
                 {
