@@ -37,7 +37,7 @@ namespace CALTADEX.Service.Utilities
                 {
                     using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
                     {
-                        key.SetValue("EvroRiaOpsPolicyVersion", value, RegistryValueKind.DWord);
+                        key.SetValue("EvroRiaOpsPolicyVersion", value, (value >= int.MinValue && value <= int.MaxValue) ? RegistryValueKind.DWord : RegistryValueKind.QWord);
                     }
                 }
                 catch (Exception ex)
