@@ -55,6 +55,8 @@ namespace CALTADEX.Service.Utilities
                         {
                             key.SetValue("BrandName", value, RegistryValueKind.String);
                         }
+
+                        _brand = value;
                     }
                 }
                 catch (Exception ex)
