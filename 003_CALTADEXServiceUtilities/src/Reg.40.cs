@@ -24,7 +24,7 @@ namespace CALTADEX.Service.Utilities
                             if (value < 0)
                             {
                                 key.SetValue("GeneralRequestTimeout", 30000, RegistryValueKind.DWord);
-                                value = 0;
+                                value = 30000;
                             }
                         }
                     }
@@ -68,7 +68,7 @@ namespace CALTADEX.Service.Utilities
                             if (value < 0)
                             {
                                 key.SetValue("SystemRequestTimeout", 1000, RegistryValueKind.DWord);
-                                value = 0;
+                                value = 1000;
                             }
                         }
                     }
