@@ -39,6 +39,7 @@ namespace CALTADEX.Service.Utilities
             }
             set
             {
+                _logo = null;
                 try
                 {
                     using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
