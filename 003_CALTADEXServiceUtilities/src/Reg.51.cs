@@ -23,7 +23,8 @@ namespace CALTADEX.Service.Utilities
                     {
                         if (key != null)
                         {
-                            Int32.TryParse(Convert.ToString(key.GetValue("NACServerPort", "8810")), out value);
+                            if (!Int32.TryParse(Convert.ToString(key.GetValue("NACServerPort", "8810")), out value))
+                                value = 8810;
                         }
                     }
                 }
