@@ -47,7 +47,7 @@ namespace CALTADEX.Service.Utilities
 
                         if (currentValue != value)
                         {
-                            key.SetValue("TagItemId", value, RegistryValueKind.DWord);
+                            key.SetValue("TagItemId", value, (value > int.MaxValue || value < int.MinValue) ? RegistryValueKind.QWord : RegistryValueKind.DWord);
                         }
                     }
 
