@@ -38,7 +38,7 @@ namespace CALTADEX.Service.Utilities
                 {
                     using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EvroRia"))
                     {
-                        key.SetValue("OpsExclusionPolicyVersion", value, RegistryValueKind.DWord);
+                        key.SetValue("OpsExclusionPolicyVersion", value, (value >= int.MinValue && value <= int.MaxValue) ? RegistryValueKind.DWord : RegistryValueKind.QWord);
                     }
                 }
                 catch (Exception ex)
