@@ -523,6 +523,13 @@ namespace Security.Tests
 			Assert.True(NetworkServices.IsMulticastIP(new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900), ProtocolType.Udp));
 			Assert.False(NetworkServices.IsMulticastIP(new IPEndPoint(IPAddress.Parse("240.0.0.1"), 1900), ProtocolType.Udp));
 		}
+
+		[Fact]
+		public void IPv6RangeWithPrefixNotAMultipleOfEightMatchesByLeadingBits()
+		{
+			Assert.True(NetworkServices.IsIPAddressInRange(IPAddress.Parse("2001:db8:0:5::1"), "2001:db8::/60"));
+			Assert.False(NetworkServices.IsIPAddressInRange(IPAddress.Parse("2001:db8:0:10::1"), "2001:db8::/60"));
+		}
 		#endregion
 	}
 }

@@ -188,7 +188,7 @@ namespace CALTADEX.Service.Utilities
                 }
                 else if (protocol == ProtocolType.Tcp)
                 {
-                    return ipEndPoint.Port == 636;
+                    return ipEndPoint.Port == 389 || ipEndPoint.Port == 636;
                 }
             }
             catch(Exception e)
@@ -233,7 +233,7 @@ namespace CALTADEX.Service.Utilities
             else
             {
                 string ipaddr = address.ToString();
-                string ipsubstr = ipaddr.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries)[0];
+                string ipsubstr = ipaddr.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
                 if (ipaddr == "::1")
                 {
                     status = true;
@@ -377,7 +377,8 @@ namespace CALTADEX.Service.Utilities
 
                     for (int i = 0; i < ipMaskBits; i++)
                     {
-                        if (ipAddressBits[i] != baseAddressbits[i])
+                        int bit = (i / 8) * 8 + 7 - (i % 8);
+                        if (ipAddressBits[bit] != baseAddressbits[bit])
                         {
                             return false;
                         }
