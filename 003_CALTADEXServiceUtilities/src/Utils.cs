@@ -74,9 +74,9 @@ namespace CALTADEX.Service.Utilities
             {
                 FileAttributes attr = File.GetAttributes(path);
 
-                if (attr != FileAttributes.Directory)
+                if ((attr & FileAttributes.Directory) != FileAttributes.Directory)
                 {
-                    manifestPath = Path.GetFullPath(path).Replace(Path.GetFileName(path), "").ToLower();
+                    manifestPath = Path.GetDirectoryName(Path.GetFullPath(path)).ToLower();
                 }
 
                 if (manifestPath.EndsWith("\\extensions"))
@@ -118,9 +118,9 @@ namespace CALTADEX.Service.Utilities
             {
                 FileAttributes attr = File.GetAttributes(path);
 
-                if (attr != FileAttributes.Directory)
+                if ((attr & FileAttributes.Directory) != FileAttributes.Directory)
                 {
-                    extensionPath = Path.GetFullPath(path).Replace(Path.GetFileName(path), "").ToLower();
+                    extensionPath = Path.GetDirectoryName(Path.GetFullPath(path)).ToLower();
                 }
 
 
