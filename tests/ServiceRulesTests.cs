@@ -29,6 +29,7 @@ namespace Security.Tests
 			Assert.True(ConditionBuilder.ProcessCondition(OpsConditionMatch.All, item, new List<OpsPolicyCondition> { wildcardPath, execute }));
 			Assert.False(ConditionBuilder.ProcessCondition(OpsConditionMatch.All, item, new List<OpsPolicyCondition> { wildcardPath, bigFile }));
 			Assert.True(ConditionBuilder.ProcessCondition(OpsConditionMatch.Any, item, new List<OpsPolicyCondition> { bigFile, execute }));
+			Assert.True(ConditionBuilder.ProcessCondition(OpsConditionMatch.Any, item, new List<OpsPolicyCondition> { Condition(OpsConditionType.Message, 7, "x"), execute }));
 
 			// an exclusion's operator, given under its other name, is the comparison the condition makes
 			var exclusion = new OpsPolicyCondition { OpsConditionId = (int)OpsConditionType.FullPath, OpsConditionOperator = new OpsPolicyExclusion().OpsConditionOperator, Value = @"C:\TOOLS\A.EXE" };

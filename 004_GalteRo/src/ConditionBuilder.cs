@@ -126,10 +126,28 @@ namespace GalteRo
             switch (conditionType.ConditionType)
             {
                 case ConditionType.CreatedByList:
-                    return AnyElementRegexIsMatch(conditionType.GetPropertyValue<List<string>>(opsItem), opsCondition.Value);
+                    try
+                    {
+                        return AnyElementRegexIsMatch(conditionType.GetPropertyValue<List<string>>(opsItem), opsCondition.Value);
+                    }
+                    catch (ArgumentException ex)
+                    {
+                        Log.Warning(ex.Message);
+                        return false;
+                    }
                 default:
                     var stringProp = conditionType.GetPropertyValue<string>(opsItem);
-                    return Regex.IsMatch(stringProp, opsCondition.Value);
+                    if (stringProp == null)
+                        return false;
+                    try
+                    {
+                        return Regex.IsMatch(stringProp, opsCondition.Value);
+                    }
+                    catch (ArgumentException ex)
+                    {
+                        Log.Warning(ex.Message);
+                        return false;
+                    }
             }
 
         }
