@@ -66,7 +66,7 @@ namespace DnsGetCache
 			public IntPtr recName;
 			public UInt16 wType;
 			public UInt16 wDataLength;
-			public UInt64 dwFlags;
+			public UInt32 dwFlags;
 		}
 
 		[Flags]
