@@ -122,8 +122,10 @@ namespace GalteRo
 						processInfo.Arguments = "/C " + commandToRun;
 						processInfo.CreateNoWindow = true;
 
-						Process installerProcess = Process.Start(processInfo);
-						installerProcess.WaitForExit();
+						using (Process installerProcess = Process.Start(processInfo))
+						{
+							installerProcess.WaitForExit();
+						}
 					}
 				}
 				catch (Exception ex)
@@ -182,9 +184,9 @@ namespace GalteRo
 					if (DownloadConfigurationManagerPolicies())
 					{
 						LoadConfigurationManagerPoliciesFromDisk();
+						Reg.TWPolicyVersion = Cache.ComputerSettings.TWPolicyVersion;
 					}
 					
-					Reg.TWPolicyVersion = Cache.ComputerSettings.TWPolicyVersion;
 					Task.Factory.StartNew(() => ProcessConfigurationManagerPolicies());
 				}
 			}
@@ -291,16 +293,25 @@ namespace GalteRo
             }
         }
 
+        private static readonly object _cmProcessingPoliciesSync = new object();
+
         public static void ProcessConfigurationManagerPolicies()
 		{
 			if ((!TLService.HasBriteRen && !TLService.HasConfigurationManagement) || !Cache.ConfigManagerPolicies.Any())
 				return;
 
+			bool acquired = false;
 			try
             {
-                if (!TLConfigurationManager.ProcessingPoliciesLock)
+                lock (_cmProcessingPoliciesSync)
                 {
-                    TLConfigurationManager.ProcessingPoliciesLock = true;
+                    acquired = !TLConfigurationManager.ProcessingPoliciesLock;
+                    if (acquired)
+                        TLConfigurationManager.ProcessingPoliciesLock = true;
+                }
+
+                if (acquired)
+                {
                     //Using ToList() so the collection isn't modified when enumerated.
                     List<TWPolicy> policies = Cache.ConfigManagerPolicies.Where(x => x.Status == 1).ToList();
 
@@ -318,7 +329,8 @@ namespace GalteRo
 			}
 			finally
 			{
-				TLConfigurationManager.ProcessingPoliciesLock = false;
+				if (acquired)
+					TLConfigurationManager.ProcessingPoliciesLock = false;
 			}
 		}
 
