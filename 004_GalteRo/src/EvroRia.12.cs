@@ -18,7 +18,7 @@ namespace GalteRo
                 var opsPolicies = Cache.ClientOpsPolicies.Union(Cache.TLOpsPolicies);
                 if (opsPolicies.Any(op => op.Enabled))
                 {
-                    var opsPolicyConditions = opsPolicies.SelectMany(op => op.OpsPolicyConditions);
+                    var opsPolicyConditions = opsPolicies.Where(op => op.Enabled).SelectMany(op => op.OpsPolicyConditions);
 
                     var newOpsConditionEventIds = opsPolicyConditions.Where(opc => opc.IsEnabled && opc.Type == "Windows Event ID")
                                                         .Select(opc => int.Parse(opc.Value)).ToList();
@@ -45,9 +45,9 @@ namespace GalteRo
                 Cache.IncludedOpsFilePaths.Clear();
                 foreach (var opsPolicy in opsPolicies)
                 {
-                    if (opsPolicy.OpsPolicyConditions.Any(p => p.IsEnabled) && opsPolicy.OpsPolicyConditions.Any(p => p.Type == "File Path"))
+                    if (opsPolicy.OpsPolicyConditions.Any(p => p.IsEnabled && p.Type == "File Path"))
                     {
-                        Cache.IncludedOpsFilePaths.AddRange(opsPolicy.OpsPolicyConditions.Where(p => p.Type == "File Path").Select(p => p.Value.ToLower()));
+                        Cache.IncludedOpsFilePaths.AddRange(opsPolicy.OpsPolicyConditions.Where(p => p.IsEnabled && p.Type == "File Path").Select(p => p.Value.ToLower()));
                     }
                 }
 
@@ -73,7 +73,7 @@ namespace GalteRo
                                                                         .Select(opc => opc.Value));
                 }
 
-                if (registryKeys.Count > 0)
+                if (registryKeys.Count > 0 || !string.IsNullOrEmpty(Cache.OpsRegistryConditionsPattern))
                 {
                     var registryConditionsPattern = string.Join(";", registryKeys);
                     if (registryConditionsPattern != Cache.OpsRegistryConditionsPattern)
