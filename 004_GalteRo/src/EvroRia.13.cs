@@ -86,7 +86,7 @@ namespace GalteRo
                                 action.applicationName = policy.ApplicationName;
                                 action.killRunningProcess = policy.KillRunningProcess;
 
-                                if (!BindingComplete && action.fullpath.StartsWith(SysInfo.WindowsPath + "\\*"))
+                                if (!BindingComplete && action.fullpath.StartsWith(SysInfo.WindowsPath.ToLower() + "\\"))
                                 {
                                     action.monitorOnly = true;
                                     action.notes = "Binding Incomplete";
@@ -96,7 +96,7 @@ namespace GalteRo
                                         action.logAction = false;
                                     }
                                 }
-                                else if (Cache.BadCore && action.fullpath.StartsWith(SysInfo.WindowsPath + "\\*"))
+                                else if (Cache.BadCore && action.fullpath.StartsWith(SysInfo.WindowsPath.ToLower() + "\\"))
                                 {
                                     action.monitorOnly = true;
                                     action.notes = "Bad Core";
@@ -129,7 +129,7 @@ namespace GalteRo
                         action.ringFence = policy.RingFence;
                         action.policyName = policy.PolicyName;
 
-                        if (!BindingComplete && action.fullpath.StartsWith(SysInfo.WindowsPath + "\\*"))
+                        if (!BindingComplete && action.fullpath.StartsWith(SysInfo.WindowsPath.ToLower() + "\\"))
                         {
                             action.monitorOnly = true;
                             action.notes = "Binding Incomplete";
@@ -139,7 +139,7 @@ namespace GalteRo
                                 action.logAction = false;
                             }
                         }
-                        else if (Cache.BadCore && action.fullpath.StartsWith(SysInfo.WindowsPath + "\\*"))
+                        else if (Cache.BadCore && action.fullpath.StartsWith(SysInfo.WindowsPath.ToLower() + "\\"))
                         {
                             action.monitorOnly = true;
                             action.notes = "Bad Core";
@@ -173,7 +173,7 @@ namespace GalteRo
                         action.applicationName = policy.ApplicationName;
                         action.killRunningProcess = policy.KillRunningProcess;
 
-                        if (!BindingComplete && action.fullpath.StartsWith(SysInfo.WindowsPath + "\\*"))
+                        if (!BindingComplete && action.fullpath.StartsWith(SysInfo.WindowsPath.ToLower() + "\\"))
                         {
                             action.monitorOnly = true;
                             action.notes = "Binding Incomplete";
@@ -181,6 +181,11 @@ namespace GalteRo
                             {
                                 action.logAction = false;
                             }
+                        }
+                        else if (Cache.BadCore && action.fullpath.StartsWith(SysInfo.WindowsPath.ToLower() + "\\"))
+                        {
+                            action.monitorOnly = true;
+                            action.notes = "Bad Core";
                         }
                         else if (policy.MonitorOnly == MonitorOnlyMode.Monitor)
                         {
@@ -304,7 +309,7 @@ namespace GalteRo
                             }
                             else if (!string.IsNullOrEmpty(location.Value))
                             {
-                                if (location.Value.ToLower() == networkOperation.NetworkAddressInfo.DestinationIP.ToString())
+                                if (networkOperation.NetworkAddressInfo.DestinationIP != null && location.Value.ToLower() == networkOperation.NetworkAddressInfo.DestinationIP.ToString())
                                 {
                                     match = true;
                                 }
