@@ -35,6 +35,8 @@ namespace GalteRo
 
         #region "ProcessStoragePolicies"
 
+        private readonly object _storageActionLock = new object();
+
         [Flags]
         private enum ProcessAccessFlags : uint
         {
@@ -171,19 +173,19 @@ namespace GalteRo
                                 {
                                     isMatchedProcess = true;
                                 }
-                                else if (process.Trim().StartsWith("*") && action.processName.EndsWith(process.Trim().Trim(new[] { '*' })))
+                                else if (process.Trim().StartsWith("*") && action.processName != null && action.processName.EndsWith(process.Trim().Trim(new[] { '*' })))
                                 {
                                     isMatchedProcess = true; //Process ends with
                                 }
-                                else if (process.Trim().EndsWith("*") && action.processName.StartsWith(process.Trim().Trim(new[] { '*' })))
+                                else if (process.Trim().EndsWith("*") && action.processName != null && action.processName.StartsWith(process.Trim().Trim(new[] { '*' })))
                                 {
                                     isMatchedProcess = true; //Process begins with
                                 }
-                                else if (process.Contains("*") && Regex.IsMatch(action.processName, WildCardToRegular(process), RegexOptions.IgnoreCase))
+                                else if (process.Contains("*") && action.processName != null && Regex.IsMatch(action.processName, WildCardToRegular(process), RegexOptions.IgnoreCase))
                                 {
                                     isMatchedProcess = true; //Process contains
                                 }
-                                else if (action.processName.EndsWith(@"\" + process.Trim()))
+                                else if (action.processName != null && action.processName.EndsWith(@"\" + process.Trim()))
                                 {
                                     isMatchedProcess = true; //Backwards compatibility - matching by process name only.
                                 }
@@ -308,10 +310,13 @@ namespace GalteRo
 
                         if (remotePresenceMatch && policyTypeMatch && devicesMatch && matchedPaths && matchedProcesses && encryptionOptionMatch)
                         {
-                            action.actionid = Convert.ToInt32(policy.ActionId);
-                            action.policyid = policy.StoragePolicyId;
-                            action.logAction = policy.LogAction;
-                            action.policyName = policy.PolicyName;
+                            lock (_storageActionLock)
+                            {
+                                action.actionid = Convert.ToInt32(policy.ActionId);
+                                action.policyid = policy.StoragePolicyId;
+                                action.logAction = policy.LogAction;
+                                action.policyName = policy.PolicyName;
+                            }
                         }
                     }
                     catch (Exception ex)
