@@ -74,7 +74,7 @@ namespace GalteRo
 
                     try
                     {
-                        string targetPath = CoreDatabaseFullPath.Replace("db", "zip");
+                        string targetPath = SysInfo.AssemblyPath + "\\" + CoreDatabaseFile.Replace("db", "zip");
                         DownloadCoreDatabase(CoreDatabaseFile.Replace("db", "zip"), targetPath);
                         if (!FileService.DecompressFile(targetPath, SysInfo.AssemblyPath)) DownloadCoreDatabase(CoreDatabaseFile, CoreDatabaseFullPath);
                         File.Delete(targetPath);
@@ -122,7 +122,7 @@ namespace GalteRo
             request.Method = "GET";
             request.Headers.Add("TLAPIURL", "https://core-cdn.example");
 
-            using (var fs = new FileStream(targetPath, FileMode.OpenOrCreate, FileAccess.Write))
+            using (var fs = new FileStream(targetPath, FileMode.Create, FileAccess.Write))
             {
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
