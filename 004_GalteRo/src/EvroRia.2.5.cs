@@ -121,6 +121,7 @@ namespace GalteRo
 						}
 
 						var policiesToUse = policies.OrderByDescending(x=>x.RelatedPublishedTLOpsPolicyId).ToList(); //Insert the Delete policies first.
+						var allSaved = true;
 							foreach (var policy in policiesToUse)
 							{
 								if (policy.TransactionType == (int)TransactionType.Create)
@@ -134,11 +135,12 @@ namespace GalteRo
 
 								if (!success)
 								{
+									allSaved = false;
 									Log.Error($"TLPolicy Insert/Delete failed for OpsPolicyId {policy.OpsPolicyId} PublishedTLOpsPolicyId: {policy.PublishedTLOpsPolicyId} RelatedPublishedTLOpsPolicyId: {policy.RelatedPublishedTLOpsPolicyId}TLOpsTransactionType: {policy.TransactionType}");
 								}
 							}
 
-						Reg.EvroRiaOpsPolicyVersion = policies.Max(x => x.OpsPolicyTLVersion);
+						Reg.EvroRiaOpsPolicyVersion = allSaved ? policies.Max(x => x.OpsPolicyTLVersion) : 0;
 					}
 				}
 
@@ -223,9 +225,8 @@ namespace GalteRo
 					{
 
 
-						Reg.OpsExclusionPolicyVersion = exclusions.Max(x => x.OpsTLPolicyExclusionVersion).ToSafeInt();
-
-						OpsDB.AlterOpsExclusionsBatch(exclusions);
+						if (OpsDB.AlterOpsExclusionsBatch(exclusions))
+							Reg.OpsExclusionPolicyVersion = exclusions.Max(x => x.OpsTLPolicyExclusionVersion).ToSafeInt();
 						LoadOpsExclusionsFromDB();
 
 					}
@@ -280,7 +281,7 @@ namespace GalteRo
 				if(!Cache.TLOpsPolicies.Any() && Reg.EvroRiaOpsPolicyVersion > 0)
 				{
 					Reg.EvroRiaOpsPolicyVersion = 0;
-					Reg.LastTLPolicyChecked.AddHours(2);
+					Reg.LastTLPolicyChecked = DateTime.Now.AddHours(-2);
 					DownloadTLOpsPolicies(Reg.EvroRiaOpsPolicyVersion);
                 }
 
