@@ -226,9 +226,9 @@ namespace GalteRo
             var words = new string[]{"he", "threat", "was", "done", "and", "over", "the", "locker", "birds"};
 
             var randomSentences = Enumerable.Range(1, numberOfSentences)
-                .Select(r => string.Join(" ", Enumerable.Range(1, random.Next(5, 12)).Select(s => words[random.Next(words.Length - 1)])) + ".");
+                .Select(r => string.Join(" ", Enumerable.Range(1, random.Next(5, 12)).Select(s => words[random.Next(words.Length)])) + ".");
 
-            return string.Join(". ", randomSentences) + ".";
+            return string.Join(" ", randomSentences);
         }
 
         public static bool BindingComplete = false;
