@@ -200,7 +200,7 @@ namespace GalteRo
                     {
                         cmd.Parameters.AddWithValue("@IPAddress", aRecordItem.IPAddress);
                         cmd.Parameters.AddWithValue("@HostName", aRecordItem.HostName);
-                        cmd.Parameters.AddWithValue("@DateUpdated", DateTime.UtcNow);
+                        cmd.Parameters.AddWithValue("@DateUpdated", aRecordItem.DateTime);
                         cmd.ExecuteNonQuery();
                     }
                 }
