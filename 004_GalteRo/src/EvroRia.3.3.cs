@@ -116,36 +116,36 @@ namespace GalteRo
         {
             try
             {
-                KillEvroRiaTray(true);
+                RunStartupStep(() => KillEvroRiaTray(true));
 
                 ServiceConsole.WriteLine("Reading SHA256 Mapping from Disk");
-                ReadSha256MappingFromDisk();
+                RunStartupStep(() => ReadSha256MappingFromDisk());
 
                 ServiceConsole.WriteLine("Reading AD Group Members from Disk");
-                ReadActiveDirectoryGroupMembersFromDisk();
+                RunStartupStep(() => ReadActiveDirectoryGroupMembersFromDisk());
 
                 ServiceConsole.WriteLine("Starting tray watcher");
-                TerminalSessionWatcher.Start();
+                RunStartupStep(() => TerminalSessionWatcher.Start());
                 Task.Factory.StartNew(() => CheckEvroRiaOverride());
                 Task.Factory.StartNew(() => Tasks.NACServerMonitor());
                 Task.Factory.StartNew(() => NetworkControl.StartNACClient());                
 
                 if (TLService.HasThreatOps && Cache.OpsConditionEventIds.Any()) //the threatops policies have to be loaded before this
                 {
-                    WindowsEventLogWatcher.StartWindowsEventLogWatcher();
+                    RunStartupStep(() => WindowsEventLogWatcher.StartWindowsEventLogWatcher());
                 }
                 else
                 {
-                    WindowsEventLogWatcher.EndWindowsEventLogWatcher();
+                    RunStartupStep(() => WindowsEventLogWatcher.EndWindowsEventLogWatcher());
                 }
 
-                ActionHelper.LoadActionLogQueueFromDisk();
+                RunStartupStep(() => ActionHelper.LoadActionLogQueueFromDisk());
 
-                LoadOfflinePermissionRequests();
+                RunStartupStep(() => LoadOfflinePermissionRequests());
 
                 if (Directory.Exists(SysInfo.ProgramFilesPath + @"\healthtlservice\"))
                 {
-                    FileService.DeleteFiles(SysInfo.ProgramFilesPath + @"\healthtlservice\", "tltmp*.tmp");
+                    RunStartupStep(() => FileService.DeleteFiles(SysInfo.ProgramFilesPath + @"\healthtlservice\", "tltmp*.tmp"));
                 }
 
                 string name = "HealthTLService";
@@ -154,7 +154,7 @@ namespace GalteRo
 
                 if (ServiceHelper.DoesServiceExist(name))
                 {
-                    ServiceHelper.RemoveDeprecatedHealthService(name2, d, name);
+                    RunStartupStep(() => ServiceHelper.RemoveDeprecatedHealthService(name2, d, name));
                 }
 
                 Task.Factory.StartNew(() => ComputerAction.ResolveOpsActions());
@@ -168,16 +168,16 @@ namespace GalteRo
                 Task.Factory.StartNew(() => DeleteUserAccount("evroria_uac"));
 
                 ServiceConsole.WriteLine("Setting Service Recovery Options");
-                SetRecoveryOptions("SolbeDor");
+                RunStartupStep(() => SetRecoveryOptions("SolbeDor"));
 
                 ServiceConsole.WriteLine("Setting Tamper Mode");
                 if (Reg.PreventStop > 0)
                 {
-                    ServiceHelper.LockServicePermissions();
+                    RunStartupStep(() => ServiceHelper.LockServicePermissions());
                 }
                 else
                 {
-                    ServiceHelper.FullUnlockServicePermissions();
+                    RunStartupStep(() => ServiceHelper.FullUnlockServicePermissions());
                 }
 
                 ServiceConsole.WriteLine("Loading Kill Processes");
@@ -212,6 +212,18 @@ namespace GalteRo
                 Task.Factory.StartNew(() => TrayHelper.CreateRiskCenterNamedPipe());
             }
             catch(Exception ex)
+            {
+                Log.Exception(ex);
+            }
+        }
+
+        private static void RunStartupStep(Action step)
+        {
+            try
+            {
+                step();
+            }
+            catch (Exception ex)
             {
                 Log.Exception(ex);
             }
