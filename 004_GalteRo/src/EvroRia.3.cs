@@ -271,6 +271,9 @@ namespace GalteRo
                 return;
             if (!TLService.HasElevation && !TLService.HasDefaultDeny && !TLService.HasRingFencing && !TLService.HasApplicationAudit && !TLService.HasStorageAudit && !TLService.HasStorageControl)
                 return;
+            _downloadAzureADInProgress = true;
+            try
+            {
             lock (_lockAzureADSQL)
             {
                 if (AzureADGroupSQLUpdateConnection == null) AzureADGroupSQLUpdateConnection = new SQLiteConnection(AzureADConnectionString);
@@ -343,6 +346,10 @@ namespace GalteRo
                     evroRia.ClearPositiveCache();
                 }
 
+            }
+            }
+            finally
+            {
                 _downloadAzureADInProgress = false;
             }
         }
@@ -376,6 +383,7 @@ namespace GalteRo
             catch (Exception e)
             {
                 Log.Exception(e.Message + " - Inserting a single record; " + source, e);
+                throw;
             }
         }
         #endregion
