@@ -152,7 +152,7 @@ namespace GalteRo
                     Datetime = timeStamp
                 };
                 var tmpString = string.Empty;
-                using (var command = new SQLiteCommand(AuthKeySelectSQL, NACSQLConnection))
+                using (var command = new SQLiteCommand(AuthKeySelectSQL, NACSQLUpdateConnection))
                 {
                     command.Parameters.AddWithValue("@IPAddress", networkAuthorization.IPAddress.ToString());
                     command.Parameters.AddWithValue("@AuthorizationKeyword", networkAuthorization.AuthorizationKeyword);
@@ -297,19 +297,24 @@ namespace GalteRo
                     {
                         var hostKeywordList = JsonConvert.DeserializeObject<List<CALTADEX.Service.Common.Models.AuthorizationHost>>(result);
 
-                        using (var command = new SQLiteCommand(deleteSql, NACSQLConnection))
+                        using (var transaction = NACSQLConnection.BeginTransaction())
                         {
-                            command.ExecuteNonQuery();
-                        }
-
-                        foreach (var hostKeyword in hostKeywordList)
-                        {
-                            using (var command = new SQLiteCommand(insertSql, NACSQLConnection))
+                            using (var command = new SQLiteCommand(deleteSql, NACSQLConnection, transaction))
                             {
-                                command.Parameters.AddWithValue("@Host", hostKeyword.Host);
-                                command.Parameters.AddWithValue("@Keyword", hostKeyword.Keyword);
                                 command.ExecuteNonQuery();
                             }
+
+                            foreach (var hostKeyword in hostKeywordList)
+                            {
+                                using (var command = new SQLiteCommand(insertSql, NACSQLConnection, transaction))
+                                {
+                                    command.Parameters.AddWithValue("@Host", hostKeyword.Host);
+                                    command.Parameters.AddWithValue("@Keyword", hostKeyword.Keyword);
+                                    command.ExecuteNonQuery();
+                                }
+                            }
+
+                            transaction.Commit();
                         }
 
                         LoadPreAuthorizationHosts();
