@@ -389,7 +389,7 @@ namespace GalteRo
 
             if (value.Contains(".*.*"))
             {
-                newString = value;
+                newString = string.IsNullOrEmpty(newString) ? value : newString;
                 while (newString.Contains(".*.*"))
                 {
                     newString = newString.Replace(".*.*", ".*");
