@@ -190,13 +190,15 @@ namespace GalteRo
             try
             {
 
-                PrincipalContext context = new PrincipalContext(ContextType.Domain);
-                UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context, username);
+                using (PrincipalContext context = new PrincipalContext(ContextType.Domain))
+                using (UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(context, username))
+                {
 
 
                 if (userPrincipal != null)
                 {
-                    var list = userPrincipal.GetAuthorizationGroups();
+                    using (var list = userPrincipal.GetAuthorizationGroups())
+                    {
                     if (list != null)
                     {
                         foreach (Principal p in list)
@@ -205,6 +207,8 @@ namespace GalteRo
                                 groups.Add(p.DistinguishedName);
                         }
                     }
+                    }
+                }
                 }
 
 
@@ -390,6 +394,7 @@ namespace GalteRo
             {
                 string json = JsonConvert.SerializeObject(Cache.Sha256Mappings);
                 System.IO.File.WriteAllText(SysInfo.AssemblyPath + "\\256Mappings.json", json);
+                result = true;
             }
             catch (Exception ex)
             {
