@@ -24,7 +24,7 @@ namespace GalteRo
                     ? matchedPolicies.Where(x => !Cache.ThreatOpsMatchedPoliciesCache.ContainsKey((Guid)(x.PolicyId ?? Guid.Empty))).ToList()
                     : matchedPolicies;
 
-                foreach (OpsPolicyMatch match in matchedPolicies)
+                foreach (OpsPolicyMatch match in policiesToProcess)
                 {
                     foreach (OpsPolicyAction action in match.Actions)
                     {
@@ -448,11 +448,14 @@ namespace GalteRo
 
                 // set body
                 ServiceConsole.WriteLine("Body:" + RESTAPIBODY);
-                byte[] data = Encoding.UTF8.GetBytes(RESTAPIBODY);
-                request.ContentLength = data.Length;
-                using (Stream stream = request.GetRequestStream())
+                if (!string.Equals(request.Method, "GET", StringComparison.OrdinalIgnoreCase))
                 {
-                    stream.Write(data, 0, data.Length);
+                    byte[] data = Encoding.UTF8.GetBytes(RESTAPIBODY ?? string.Empty);
+                    request.ContentLength = data.Length;
+                    using (Stream stream = request.GetRequestStream())
+                    {
+                        stream.Write(data, 0, data.Length);
+                    }
                 }
 
                 // write out the response
