@@ -127,6 +127,26 @@ namespace Security.Tests
 		}
 
 		[Fact]
+		public void AnAppRingfencedFromRegistryAndNetworkIsMonitoredForBoth()
+		{
+			var policy = new ApplicationPolicy { ApplicationId = "rfboth", PolicyId = Guid.NewGuid().ToString(), RFUsers = User };
+			policy.advRFPolicy.RestrictRegistryAccess = policy.advRFPolicy.RestrictNetworkAccess = true;
+			EvroRia.AppFiles["rfboth"] = new ApplicationFileV2 { ApplicationId = "rfboth", FullPath = @"\\srv\share\rfboth.exe" };
+			Cache.ApplicationPolicies.Add(policy);
+			try
+			{
+				Assert.Equal(0, (int)Send("FileOperatedV24", new { Type = "FileOperatedV24", MessageId = 9, OpenFilePath = @"\Device\Mup\srv\share\rfboth.exe", ProcessPath = @"\Device\Mup\srv\share\cmd.exe", UserSid = User, OperationFlags = 4 })[9]["IsBlocked"]);
+				Func<int, bool> monitored = type => File.ReadAllLines(_input + ".out").Select(JObject.Parse).Any(l => (string)l["Send"] == "SetMonitoredProcessesV2Request" && (int)l["Data"]["MonitoringType"] == type && ((string)l["Data"]["Value"]).Contains("rfboth.exe"));
+				Assert.True(TestServer.Within(() => monitored(2) && monitored(1), r => r));
+			}
+			finally
+			{
+				EvroRia.AppFiles.TryRemove("rfboth", out _);
+				Cache.ApplicationPolicies.Remove(policy);
+			}
+		}
+
+		[Fact]
 		public void ElevationRequestsAreElevatedByAnElevatePolicyAndReportedToTheTray()
 		{
 			const string user = "S-1-5-21-7-7-7-1003";

@@ -383,7 +383,7 @@ namespace GalteRo
                         needsStaged = true;
                     }                        
                 }
-                else if (matchPolicy.advRFPolicy.RestrictNetworkAccess)
+                if (matchPolicy.advRFPolicy.RestrictNetworkAccess)
                 {
                     if (action.fullpath.EndsWith(".exe") && !_networkProcesses.Contains(action.fullpath))
                     {
