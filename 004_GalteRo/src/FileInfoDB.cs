@@ -113,7 +113,7 @@ namespace GalteRo
                                 {
                                     ta.sha256 = sha256;
                                 }
-                                else if (!String.IsNullOrEmpty(ta.sha256) && ta.sha256 != sha256)
+                                else if (!insertNewRecord && !String.IsNullOrEmpty(ta.sha256) && ta.sha256 != sha256)
                                 {
                                     updateFileInfo = true;
                                 }
