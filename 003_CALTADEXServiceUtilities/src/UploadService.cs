@@ -141,6 +141,7 @@ namespace CALTADEX.Service.Utilities
                         if (!success)
                         {
                             Log.WarningNoCache("MEMORY DUMP: Request was made to upload file but upload failed.");
+                            File.Delete(zip);
                         }
                     }
                     else
@@ -188,6 +189,7 @@ namespace CALTADEX.Service.Utilities
                         if (!success)
                         {
                             Log.WarningNoCache($"ERROR LOG: Upload failed for {log}. Upload failed.");
+                            File.Delete(zip);
                         }
                     }
                     catch (Exception e)
@@ -222,6 +224,7 @@ namespace CALTADEX.Service.Utilities
                         if (!success)
                         {
                             Log.WarningNoCache($"ERROR LOG: Upload failed for {trayLog}. Upload failed.");
+                            File.Delete(trayZip);
                         }
                     }
                     catch (Exception e)
@@ -275,6 +278,8 @@ namespace CALTADEX.Service.Utilities
                         if (!success)
                         {
                             Log.WarningNoCache($"AGENT FILE: Upload failed for {file}. Upload failed.");
+                            File.Delete(zip);
+                            File.Delete(fileBak);
                         }
                     }
                     catch (Exception e)

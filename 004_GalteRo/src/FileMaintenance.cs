@@ -189,6 +189,7 @@ namespace GalteRo
                     {
                         msg = "FILE DELETE: File '" + logFileName + "' was not uploaded.";
                         Log.ErrorNoCache(msg + " Requested file to delete is: '" + filePath + "'");
+                        File.Delete(logFileName);
                     }
                     else
                     {
