@@ -54,7 +54,7 @@ namespace GalteRo
 
         public void SetMonitoredRegistry(string paths)
         {
-            filterPort.SendMessage(new SetMonitoredProcessesRequest(paths));
+            filterPort.SendMessage(new SetMonitoredRegistryPathsRequest(paths));
         }
 
         public void AddMonitoredProcess(string process)
