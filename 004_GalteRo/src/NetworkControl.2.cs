@@ -177,7 +177,14 @@ namespace GalteRo
                         //a lot of the client environment to cloud server architecture is translated to ipv4
                         if (!_ipv6Entries.TryGetValue(authorization.IPAddress.ToString(), out var ipHostEntry))
                         {
-                            ipHostEntry = Dns.GetHostEntry(authorization.IPAddress);
+                            try
+                            {
+                                ipHostEntry = Dns.GetHostEntry(authorization.IPAddress);
+                            }
+                            catch (System.Net.Sockets.SocketException)
+                            {
+                                ipHostEntry = null;
+                            }
 
                             if (ipHostEntry != null)
                             {
@@ -235,6 +242,11 @@ namespace GalteRo
                                 var currentDate = DateTime.UtcNow;
                                 var ipAddress = context.Request.RemoteEndPoint.Address.ToCleanIPAddress();
 
+                                if (!keyword.IPAddress.Equals(ipAddress) && !ipAddress.Equals(keyword.IPAddressIpv4))
+                                {
+                                    continue;
+                                }
+
                                 EvroRia.UpdateAuthenicationKeys(ipAddress, authkey, currentDate);
 
                                 //update address if address family is ipv4
@@ -278,6 +290,10 @@ namespace GalteRo
                     }
                 }
             }
+            else
+            {
+                context.Response.Close();
+            }
 
             ServiceConsole.WriteLine(reqKeyword);
         }
@@ -299,7 +315,7 @@ namespace GalteRo
                 //do not make those requests if this thing is also a listener
                 if (!item.Host.ToLower().StartsWith("http:") || _listenerPrefixes.Contains(item.Host + "/")) 
                 {
-                    return;
+                    continue;
                 }
 
                 try
