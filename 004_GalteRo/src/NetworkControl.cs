@@ -235,6 +235,7 @@ namespace GalteRo
         {
             if (Cache.IsListeningForNetworkControlChallenge && _challengeListener != null)
             {
+                Cache.IsListeningForNetworkControlChallenge = false;
                 _challengeListener.Abort();
                 _challengeListener.Close();
                 _challengeListener = null;
@@ -340,6 +341,10 @@ namespace GalteRo
                 {
                     output.Close();
                 }
+            }
+            else
+            {
+                context.Response.Close();
             }
 
             ServiceConsole.WriteLine(challengeKeyword);
