@@ -300,10 +300,11 @@ namespace GalteRo
                 IMAGE_DATA_DIRECTORY certDir;
 
 
-                // The flag alone picks the layout, and the Magic check that follows turns a
-                // mismatch into an InvalidDataException. For example, a file with the flag set but
-                // a 64-bit Magic throws.
-                if ((fileHeader.Characteristics & IMAGE_FILE_32BIT_MACHINE) == IMAGE_FILE_32BIT_MACHINE)
+                // The optional header's Magic picks the layout; it is peeked and the stream moved
+                // back. A Magic that is neither value fails the 64-bit check and throws.
+                ushort optionalMagic = FromBinaryReader<UInt16>(fs);
+                fs.Seek(-sizeof(ushort), SeekOrigin.Current);
+                if (optionalMagic == IMAGE_NT_OPTIONAL_HDR32_MAGIC)
                 {
                     // Read optional header
                     IMAGE_OPTIONAL_HEADER32 optionalHeader = FromBinaryReader<IMAGE_OPTIONAL_HEADER32>(fs);
