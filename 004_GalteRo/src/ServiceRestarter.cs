@@ -40,11 +40,11 @@ namespace GalteRo
                         return;
                     }
 
-                    int nMaxWaitMs = (int)TimeSpan.FromSeconds(2.5).TotalMilliseconds; //time in ms to wait for service stop
+                    int nMaxWaitMs = (int)TimeSpan.FromSeconds(2.5).TotalMilliseconds; //time in ms; the loop below waits until the stop completes
                     int nWaitLoop = 0; //wait count in ms
 
                     while (status.dwCurrentState != WinApi.ServiceState.SERVICE_STOPPED &&
-                            status.dwCurrentState == WinApi.ServiceState.SERVICE_STOP_PENDING && nWaitLoop < nMaxWaitMs)
+                            status.dwCurrentState == WinApi.ServiceState.SERVICE_STOP_PENDING)
                     {
                         Thread.Sleep(500); //half a second
                         if (!WinApi.QueryServiceStatus(hService.get(), ref status))
