@@ -61,7 +61,12 @@ namespace GalteRo
 				if (session.SessionID != 0 && session.State == WinApi.WTS_CONNECTSTATE_CLASS.WTSActive)
 					sessions.Add(session.SessionID);
 			}
+			if (pSessions != IntPtr.Zero)
+				WTSFreeMemory(pSessions);
 			return sessions;
 		}
+
+		[DllImport("wtsapi32.dll")]
+		private static extern void WTSFreeMemory(IntPtr pMemory);
 	}
 }

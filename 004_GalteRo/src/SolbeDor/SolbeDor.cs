@@ -162,25 +162,33 @@ namespace SolbeDor
                 // WTS_SESSION_INFO records.
                 WinApi.WTSEnumerateSessions(WinApi.WTS_CURRENT_SERVER_HANDLE, 0, 1, out IntPtr pLogonId, out int totalSessions);
 
-                int dataSize = Marshal.SizeOf(typeof(WinApi.WTS_SESSION_INFO));
-
-                int iterator = 0;
-                while (iterator < totalSessions)
+                try
                 {
-                    // Records lie back to back, so entry i starts at pLogonId + i * dataSize; with
-                    // a record size of s, entry 2 starts 2s bytes in.
-                    WinApi.WTS_SESSION_INFO se = Marshal.PtrToStructure<WinApi.WTS_SESSION_INFO>((IntPtr)(pLogonId + iterator * dataSize));
+                    int dataSize = Marshal.SizeOf(typeof(WinApi.WTS_SESSION_INFO));
 
-                    // Session 0 is the non-interactive services session and is skipped. Only
-                    // sessions in the Active state get a user lookup, so disconnected sessions are
-                    // left out at startup.
-                    if (se.SessionID == 0) { }
-                    else if (se.State == WinApi.WTS_CONNECTSTATE_CLASS.WTSActive)
+                    int iterator = 0;
+                    while (iterator < totalSessions)
                     {
-                        InitializeActiveUser(se.SessionID);
-                    }
+                        // Records lie back to back, so entry i starts at pLogonId + i * dataSize; with
+                        // a record size of s, entry 2 starts 2s bytes in.
+                        WinApi.WTS_SESSION_INFO se = Marshal.PtrToStructure<WinApi.WTS_SESSION_INFO>((IntPtr)(pLogonId + iterator * dataSize));
 
-                    iterator++;
+                        // Session 0 is the non-interactive services session and is skipped. Only
+                        // sessions in the Active state get a user lookup, so disconnected sessions are
+                        // left out at startup.
+                        if (se.SessionID == 0) { }
+                        else if (se.State == WinApi.WTS_CONNECTSTATE_CLASS.WTSActive)
+                        {
+                            InitializeActiveUser(se.SessionID);
+                        }
+
+                        iterator++;
+                    }
+                }
+                finally
+                {
+                    if (pLogonId != IntPtr.Zero)
+                        WTSFreeMemory(pLogonId);
                 }
             }
             catch (Exception ex)
@@ -188,6 +196,9 @@ namespace SolbeDor
                 Log.Exception(ex);
             }
         }
+
+        [DllImport("wtsapi32.dll")]
+        private static extern void WTSFreeMemory(IntPtr pMemory);
 
         /// <summary>
         /// Cache.SessionId is overwritten on every call, so after startup it holds the last active
