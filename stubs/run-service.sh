@@ -20,9 +20,10 @@ touch "$DIR/driver.jsonl"
 <value name="AppsAPIServers" type="string">$SERVERS</value>
 </values>
 XML
-# The core database comes from the vendor's CDN, which no setting points here: lay an empty one (<OS major.minor><cpu>.db).
+# The core database comes from the vendor's CDN, which no setting points here: lay one holding only its version and the
+# signature hash that ValidateCoreDatabase looks for (<OS major.minor><cpu>.db).
 CORE="$DIR/bin/$(uname -r | cut -d. -f1,2)$(uname -m | sed 's/x86_64/x64/;s/aarch64/arm64/').db"
-[ -f "$CORE" ] || python3 -c "import sqlite3,sys; c=sqlite3.connect(sys.argv[1]); c.executescript('CREATE TABLE Core (Hash TEXT PRIMARY KEY); CREATE TABLE CoreVersion (Value INTEGER);'); c.execute('INSERT INTO CoreVersion VALUES (?)', (1,)); c.commit()" "$CORE"
+[ -f "$CORE" ] || python3 -c "import sqlite3,sys; c=sqlite3.connect(sys.argv[1]); c.executescript('CREATE TABLE Core (Hash TEXT PRIMARY KEY); CREATE TABLE CoreVersion (Value INTEGER);'); c.execute('INSERT INTO CoreVersion VALUES (?)', (1,)); c.execute('INSERT INTO Core VALUES (?)', ('7ECB661F50F34A941A44DAC7241F7D08',)); c.commit()" "$CORE"
 mono "$ROOT/stubs/ApiServer/bin/Debug/ApiServer.exe" "$PORT" "$DIR/apidata" > "$DIR/api.log" 2>&1 &
 echo $! > "$DIR/api.pid"
 sleep 1

@@ -206,7 +206,8 @@ namespace Security.Tests
 				using (var cmd = core.CreateCommand())
 				{
 					core.Open();
-					cmd.CommandText = "CREATE TABLE Core (Hash TEXT PRIMARY KEY); CREATE TABLE CoreVersion (Value INTEGER); INSERT INTO CoreVersion (Value) VALUES (@version);";
+					cmd.CommandText = "CREATE TABLE Core (Hash TEXT PRIMARY KEY); CREATE TABLE CoreVersion (Value INTEGER); INSERT INTO CoreVersion (Value) VALUES (@version); INSERT INTO Core (Hash) VALUES (@signature);";
+					cmd.Parameters.AddWithValue("@signature", "7ECB661F50F34A941A44DAC7241F7D08");
 					cmd.Parameters.AddWithValue("@version", 1);
 					cmd.ExecuteNonQuery();
 				}

@@ -51,7 +51,6 @@ namespace GalteRo
                     {
                         comm.CommandText = EvroRia.CoreSelectSQL;
                         comm.Parameters.AddWithValue("@Hash", "7ECB661F50F34A941A44DAC7241F7D08");
-                        comm.CommandText = "select [Value] from CoreVersion;";
                         coreSigned = !string.IsNullOrEmpty(Convert.ToString(comm.ExecuteScalar()));
                     }
                 }
@@ -247,6 +246,7 @@ namespace GalteRo
                                         }
                                         totalLinesRecived++;
                                     }
+                                    if (cfvnumber > 0)
                                     using (var commInsert = conn.CreateCommand())
                                     {
                                         commInsert.CommandText = "Update [CoreVersion] set [Value] = @NewVersion;";
@@ -310,7 +310,7 @@ namespace GalteRo
                     if (totalItems > 0)
                     {
                         var coreFileHashes = new List<byte[]>();
-                        var keys = Cache.CoreFileHash.Select(x => x.Key).Take(totalItems);
+                        var keys = Cache.CoreFileHash.Select(x => x.Key).Take(totalItems).ToList();
                         foreach (var key in keys)
                         {
                             try
