@@ -386,7 +386,7 @@ namespace GalteRo
 
                 foreach (ManagementObject disk in diskQuery.Get())
                 {
-                    var interfaceType = disk["InterfaceType"].ToString();
+                    var interfaceType = Convert.ToString(disk["InterfaceType"]);
 
                     foreach (ManagementObject partition in disk.GetRelated("Win32_DiskPartition"))
                     {

@@ -27,7 +27,7 @@ namespace GalteRo
 
                 foreach (ManagementObject disk in searcher.Get())
                 {
-                    var InterfaceType = disk["InterfaceType"].ToString();
+                    var InterfaceType = Convert.ToString(disk["InterfaceType"]);
 
                     foreach (ManagementObject partition in disk.GetRelated("Win32_DiskPartition"))
                     {
@@ -330,7 +330,8 @@ namespace GalteRo
                 {
                     if (!returnValue.Any(hdfs => string.Equals(hdfs.DeviceSerialNumber, hardDrivePair.Key, StringComparison.OrdinalIgnoreCase)))
                     {
-                        DriveHelper.HardDrives.TryRemove(hardDrivePair.Key, out HardDrive removed);
+                        if (!DriveHelper.HardDrives.TryRemove(hardDrivePair.Key, out HardDrive removed))
+                            continue;
                         var devicekey = removed.DeviceSerialNumber + ":" + removed.DiskSerialNumber;
                         ServiceConsole.WriteLine($"Removed '{removed.InterfaceType}' on drive '{removed.Path}' s/n: '{devicekey}'.");
                     }
