@@ -66,7 +66,7 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Threads of this test never end in an exception: the tray's handler would suspend them.
+        /// Threads of this test never end in an exception: the tray's handler would end the process.
         /// </summary>
         static void Background(ThreadStart run)
         {

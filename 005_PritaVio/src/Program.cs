@@ -417,8 +417,8 @@ namespace PritaVio
             StackTrace st = new StackTrace(ex, true);
             StackFrame frame = st.GetFrame(0);
             Log.Exception(ex, ex.Source, frame.GetFileLineNumber());
-            // Suspends the thread that raised the unhandled exception after logging it.
-            Thread.CurrentThread.Suspend();
+            // Ends the process after logging the unhandled exception.
+            Environment.FailFast(ex.Message, ex);
         }
 
         public static AuthenicationToken AuthToken
