@@ -117,7 +117,7 @@ namespace PritaVio
                     !(action.username.IndexOf("NT AUTHORITY\\", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
                       action.username.Equals(Environment.UserDomainName + "\\" + Environment.UserName, System.StringComparison.OrdinalIgnoreCase)))
                 {
-                    return;
+                    continue;
                 }
 
                 var certs = new StringBuilder();
