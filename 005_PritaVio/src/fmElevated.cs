@@ -302,7 +302,7 @@ namespace PritaVio
         private void ExtensionNameAddedHandler(NotificationEventArgs e)
         {
             // Looks up the name for the hash carried by the event; an empty hash is ignored.
-            if (!String.IsNullOrEmpty(e.ExtensionHash))
+            if (!String.IsNullOrEmpty(e.ExtensionHash) && e.ExtensionHash == Action.hash)
             {
                 var extensionName = TrayHelper.CheckExtensionNames(e.ExtensionHash);
                 SetMessage(extensionName);
@@ -428,7 +428,7 @@ namespace PritaVio
 
         private void fmElevated_Paint(object sender, PaintEventArgs e)
         {
-            e.Graphics.DrawRectangle(Pens.Red, Bounds);
+            e.Graphics.DrawRectangle(Pens.Red, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
         }
 
         private void fmElevated_Shown(object sender, EventArgs e)
