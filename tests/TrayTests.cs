@@ -26,7 +26,7 @@ namespace Security.Tests
     public class TrayTests
     {
         static readonly string User = Environment.UserDomainName + "\\" + Environment.UserName;
-        static readonly Guid ModeA = Guid.NewGuid(), ModeB = Guid.NewGuid(), ModeC = Guid.NewGuid();
+        static readonly Guid ModeA = Guid.NewGuid(), ModeB = Guid.NewGuid(), ModeC = Guid.NewGuid(), ModeD = Guid.NewGuid();
         static readonly string AppData = Path.Combine(Path.GetTempPath(), "traytests-" + Guid.NewGuid().ToString("N"));
         static readonly int Port = FreePort();
         static readonly ConcurrentQueue<string> ApiCalls = new ConcurrentQueue<string>();
@@ -42,7 +42,7 @@ namespace Security.Tests
                 key.SetValue("ComputerAuthKey", "tray-key");
                 var mode = "{{\"MaintenanceId\":\"{0}\",\"Type\":\"{1}\",\"Users\":[],\"StartDate\":\"" + DateTime.UtcNow.AddHours(-1).ToString("o") + "\",\"EndDate\":\"" + DateTime.UtcNow.AddHours(1).ToString("o") + "\",\"PermitEnd\":true}}";
                 key.SetValue("ComputerSettingsV6", "{\"ORC\":\"" + Crypto.GenerateSHA256("4711").ToUpper() + "\",\"MaintenanceModes\":[" +
-                    string.Format(mode, ModeB, "learning") + "," + string.Format(mode, ModeC, "learning") + "," + string.Format(mode, ModeA, "elevation") + "]}");
+                    string.Format(mode, ModeB, "learning") + "," + string.Format(mode, ModeC, "learning") + "," + string.Format(mode, ModeD, "learning") + "," + string.Format(mode, ModeA, "elevation") + "]}");
             }
             StartApi();
         }
@@ -369,6 +369,17 @@ namespace Security.Tests
             Click(form, "btnMerge_" + first);
             var error = Wait(() => Find<Label>(form, "lblErrorVDI"), "error label");
             Assert.Equal("Please select an installed application", OnUi(form, () => error.Text));
+        }
+
+        [Fact]
+        public void EndAndCaptureOnTheSecondPanelReadsItsOwnChoice()
+        {
+            _ = Vdi;
+            var form = VdiPanel();
+            var second = OnUi(form, () => form.Controls.Cast<Control>().First().Controls[1]);
+            OnUi(form, () => ((RadioButton)second.Controls.Find("rbInstallNewVDI", true)[0]).Checked = true);
+            Click(second, "btnMerge_" + second.Name.Substring(3));
+            Assert.Equal("Please enter a name for a new application", OnUi(form, () => second.Controls.Find("lblErrorVDI", true)[0].Text));
         }
     }
 }

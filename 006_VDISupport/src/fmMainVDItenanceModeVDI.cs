@@ -64,6 +64,10 @@ namespace VDISupport
         /// panel is built, so the next tick fills the fresh combo box.
         /// </summary>
         static bool _applicationsAdded = false;
+        /// <summary>
+        /// Set to 1 once a task has started listening for the completion notice.
+        /// </summary>
+        static int _completionListenerStarted = 0;
 
         /// <summary>
         /// Item type for the combo box, whose DisplayMember and ValueMember point at Name and
@@ -174,10 +178,12 @@ namespace VDISupport
                         sw.WriteLine($"EndVDILearning|{maintenanceId}|{isDiscarded}|{applicationId}|{applicationName}");
                     }
                 }
-                // Listens on a second pipe, one client connection at a time, reading each to end
+                // The first call listens on a second pipe, one client connection at a time, reading each to end
                 // of stream. Any line containing the completion marker switches the message to the
                 // session-ended text. Errors are logged and retried after a second, and the loop
                 // has no exit, so the task keeps listening.
+                if (Interlocked.Exchange(ref _completionListenerStarted, 1) == 1)
+                    return;
                 while (true)
                 {
                     try
@@ -252,8 +258,8 @@ namespace VDISupport
             CloseTestingEnvironment(maintenanceId, true);
         }
         /// <summary>
-        /// Reads the radio buttons, combo box and text box by name; with several panels, Find
-        /// returns the first control of each name. The defaults are a new Guid when capturing,
+        /// Reads the radio buttons, combo box and text box by name within the panel of the
+        /// maintenance id. The defaults are a new Guid when capturing,
         /// UnassignedId when discarding, and an empty name. Choosing an existing application puts
         /// the selected Value in as the id. The placeholder's Value is empty, so capturing with it
         /// shows an error while discarding keeps the default. Choosing a new application sends the
@@ -264,12 +270,13 @@ namespace VDISupport
             var error = string.Empty;
             var applicationId = isDiscarded ? UnassignedId.ToString() : Guid.NewGuid().ToString();
             var applicationName = string.Empty;
+            var panel = Controls.Find(String.Format("pnl{0}", maintenanceId), true).FirstOrDefault() ?? this;
 
             // existing appliction selected
-            if (Controls.Find("rbAddToExistingVDI", true).FirstOrDefault() is RadioButton rbAddToExisting &&
+            if (panel.Controls.Find("rbAddToExistingVDI", true).FirstOrDefault() is RadioButton rbAddToExisting &&
                 rbAddToExisting.Checked)
             {
-                var ddlExistingApplications = Controls.Find("ddlExistingApplicationsVDI", true).FirstOrDefault() as ComboBox;
+                var ddlExistingApplications = panel.Controls.Find("ddlExistingApplicationsVDI", true).FirstOrDefault() as ComboBox;
                 var selectedApplication = (ApplicationOption)ddlExistingApplications.SelectedItem;
                 if (ddlExistingApplications != null && selectedApplication != null &&
                     !string.IsNullOrEmpty(selectedApplication.Value))
@@ -283,11 +290,11 @@ namespace VDISupport
                 }
             }
             // new application selected
-            else if (Controls.Find("rbInstallNewVDI", true).FirstOrDefault() is RadioButton rbInstallNew &&
+            else if (panel.Controls.Find("rbInstallNewVDI", true).FirstOrDefault() is RadioButton rbInstallNew &&
                      rbInstallNew.Checked)
             {
-                var txtNewApplication = Controls.Find("txtNewApplicationVDI", true).FirstOrDefault() as TextBox;
-                if (txtNewApplication != null && !string.IsNullOrEmpty(txtNewApplication.Text))
+                var txtNewApplication = panel.Controls.Find("txtNewApplicationVDI", true).FirstOrDefault() as TextBox;
+                if (txtNewApplication != null && !string.IsNullOrWhiteSpace(txtNewApplication.Text))
                 {
                     applicationName = txtNewApplication.Text.Trim();
                 }
@@ -300,7 +307,7 @@ namespace VDISupport
             // if error message, show label
             if (!string.IsNullOrEmpty(error))
             {
-                if (Controls.Find("lblErrorVDI", true).FirstOrDefault() is Label lblError)
+                if (panel.Controls.Find("lblErrorVDI", true).FirstOrDefault() is Label lblError)
                 {
                     lblError.Visible = true;
                     lblError.Text = error;
@@ -325,13 +332,13 @@ namespace VDISupport
             {
                 return;
             }
-            if (!(Controls.Find("ddlExistingApplicationsVDI", true).FirstOrDefault() is ComboBox ddlExistingApplications))
+            if (!(rbAddToExisting.Parent.Controls.Find("ddlExistingApplicationsVDI", true).FirstOrDefault() is ComboBox ddlExistingApplications))
             {
                 return;
             }
             ddlExistingApplications.Visible = rbAddToExisting.Checked;
 
-            if (Controls.Find("lblErrorVDI", true).FirstOrDefault() is Label lblError)
+            if (rbAddToExisting.Parent.Controls.Find("lblErrorVDI", true).FirstOrDefault() is Label lblError)
             {
                 lblError.Visible = false;
             }
@@ -342,13 +349,13 @@ namespace VDISupport
             {
                 return;
             }
-            if (!(Controls.Find("txtNewApplicationVDI", true).FirstOrDefault() is TextBox txtNewApplication))
+            if (!(rbInstallNew.Parent.Controls.Find("txtNewApplicationVDI", true).FirstOrDefault() is TextBox txtNewApplication))
             {
                 return;
             }
             txtNewApplication.Visible = rbInstallNew.Checked;
 
-            if (Controls.Find("lblErrorVDI", true).FirstOrDefault() is Label lblError)
+            if (rbInstallNew.Parent.Controls.Find("lblErrorVDI", true).FirstOrDefault() is Label lblError)
             {
                 lblError.Visible = false;
             }
@@ -359,7 +366,7 @@ namespace VDISupport
         /// </summary>
         private void ddlExistingApplications_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (Controls.Find("lblErrorVDI", true).FirstOrDefault() is Label lblError)
+            if (((Control)sender).Parent?.Controls.Find("lblErrorVDI", true).FirstOrDefault() is Label lblError)
             {
                 lblError.Visible = false;
             }
@@ -379,7 +386,9 @@ namespace VDISupport
                 // the modes, including one forced by this form's handlers, discards it.
                 if (json != _maintenanceModeJson)
                 {
+                    var oldPanels = flowLayoutPanel1.Controls.Cast<Control>().ToList();
                     flowLayoutPanel1.Controls.Clear();
+                    oldPanels.ForEach(c => c.Dispose());
                 }
 
                 _maintenanceModeJson = json;
@@ -601,8 +610,8 @@ namespace VDISupport
                         // Fills the combo box once after options arrive: a prompt with an empty
                         // Value, then every option, with the prompt selected. Doing this only once
                         // keeps later ticks from resetting the user's selection.
-                        if (Controls.Find("ddlExistingApplicationsVDI", true).FirstOrDefault() is ComboBox ddlExistingApplications &&
-                            _applicationOptions.Any() && !_applicationsAdded)
+                        if (flowLayoutPanel1.Controls[String.Format("pnl{0}", maintenanceMode.MaintenanceId)].Controls.Find("ddlExistingApplicationsVDI", true).FirstOrDefault() is ComboBox ddlExistingApplications &&
+                            _applicationOptions != null && _applicationOptions.Any() && ddlExistingApplications.Items.Count == 1)
                         {
                             ddlExistingApplications.Items.Clear();
                             ddlExistingApplications.Items.Add(new ApplicationOption() { Name = "-- Choose an existing application --", Value = "" });
