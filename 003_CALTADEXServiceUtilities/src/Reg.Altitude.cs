@@ -8,7 +8,7 @@ namespace CALTADEX.Service.Utilities
     public partial class Reg
     {
 
-        public static string SetAltidude
+        public static string Altitude
         {
             get
             {
@@ -26,7 +26,7 @@ namespace CALTADEX.Service.Utilities
                 }
                 catch (Exception ex)
                 {
-                    Log.Exception(ex, "SetAltidude");
+                    Log.Exception(ex, "Altitude");
                 }
 
                 return value;
@@ -42,7 +42,7 @@ namespace CALTADEX.Service.Utilities
                 }
                 catch (Exception ex)
                 {
-                    Log.Exception(ex, "SetAltidude");
+                    Log.Exception(ex, "Altitude");
                 }
             }
         }

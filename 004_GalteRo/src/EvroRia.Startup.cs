@@ -30,8 +30,8 @@ namespace GalteRo
 
         private static void SetDriverRegistryValues()
         {
-            if (Reg.SetAltidude != "389508")
-                Reg.SetAltidude = "389508";
+            if (Reg.Altitude != "389508")
+                Reg.Altitude = "389508";
 
             if (Reg.NetworkAllowCacheMaxSize <= 10000)
                 Reg.NetworkAllowCacheMaxSize = 500000;
