@@ -218,7 +218,7 @@ namespace GalteRo
         public static bool EvroRiaOverride = false;
         public static bool OverrideCodeUsed = false;
 
-        internal static string ce(int numberOfSentences)
+        internal static string RandomSentences(int numberOfSentences)
         {
             var random = new Random();
 
