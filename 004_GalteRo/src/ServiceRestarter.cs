@@ -40,9 +40,6 @@ namespace GalteRo
                         return;
                     }
 
-                    int nMaxWaitMs = (int)TimeSpan.FromSeconds(2.5).TotalMilliseconds; //time in ms; the loop below waits until the stop completes
-                    int nWaitLoop = 0; //wait count in ms
-
                     while (status.dwCurrentState != WinApi.ServiceState.SERVICE_STOPPED &&
                             status.dwCurrentState == WinApi.ServiceState.SERVICE_STOP_PENDING)
                     {
@@ -51,7 +48,6 @@ namespace GalteRo
                         {
                             return;
                         }
-                        nWaitLoop += 500;
                     }
 
                     WinApi.StartService(hService.get(), 0, IntPtr.Zero);
