@@ -313,7 +313,7 @@ namespace Security.Tests
             Wait(() => ApiCalls.FirstOrDefault(c => c.StartsWith("GET /api/VDI/ApplicationList")), "application list call");
         }
 
-        static fmMainVDItenanceModeVDI VdiPanel() => Wait(() => Open<fmMainVDItenanceModeVDI>().FirstOrDefault(f => Find<Button>(f, "btnDiscard_" + ModeA) != null && Find<ComboBox>(f, "ddlExistingApplicationsVDI") != null), "VDI panel");
+        static fmMaintenanceModeVDI VdiPanel() => Wait(() => Open<fmMaintenanceModeVDI>().FirstOrDefault(f => Find<Button>(f, "btnDiscard_" + ModeA) != null && Find<ComboBox>(f, "ddlExistingApplicationsVDI") != null), "VDI panel");
 
         [Fact]
         public void VdiWindowShowsPanelOfEndableMode()
@@ -326,7 +326,7 @@ namespace Security.Tests
         /// Ends the first panel's mode with a button against the service's own EndVDILearning pipe
         /// server, and returns the recycle call it made once its completion text shows.
         /// </summary>
-        static string EndFirstMode(Action<fmMainVDItenanceModeVDI> choose, string button)
+        static string EndFirstMode(Action<fmMaintenanceModeVDI> choose, string button)
         {
             _ = Vdi;
             UseServicePipes();

@@ -19,7 +19,7 @@ namespace VDISupport
     /// </summary>
     public class fmMainVDI : Form
     {
-        private readonly IMaintenanceMode _maintenanceMode = new fmMainVDItenanceModeVDI();
+        private readonly IMaintenanceMode _maintenanceMode = new fmMaintenanceModeVDI();
 
         public fmMainVDI()
         {

@@ -27,7 +27,7 @@ using CALTADEX.Service.Logger;
 
 namespace VDISupport
 {
-    public partial class fmMainVDItenanceModeVDI : Form, IMaintenanceMode
+    public partial class fmMaintenanceModeVDI : Form, IMaintenanceMode
     {
         /// <summary>
         /// Set while a mouse button is held over the form or one of the child controls wired to the
@@ -54,7 +54,7 @@ namespace VDISupport
         /// Options for the existing-applications list, set by FillApplicationList and copied into
         /// the combo box by the timer.
         /// </summary>
-        static fmMainVDItenanceModeVDI.ApplicationOption[] _applicationOptions;
+        static fmMaintenanceModeVDI.ApplicationOption[] _applicationOptions;
         /// <summary>
         /// Message window shown while a session is ending; reused for the completion text.
         /// </summary>
@@ -84,7 +84,7 @@ namespace VDISupport
         /// unless an existing application is selected.
         /// </summary>
         private readonly Guid UnassignedId = Guid.Parse("99999999-9999-9999-9999-999999999999");
-        public fmMainVDItenanceModeVDI()
+        public fmMaintenanceModeVDI()
         {
             InitializeComponent();
         }

@@ -1,6 +1,6 @@
 namespace VDISupport
 {
-    partial class fmMainVDItenanceModeVDI
+    partial class fmMaintenanceModeVDI
     {
         private System.ComponentModel.IContainer components = null;
 
@@ -41,7 +41,7 @@ namespace VDISupport
             this.timer1.Interval = 1000;
             this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
             // 
-            // fmMainVDItenanceModeVDI
+            // fmMaintenanceModeVDI
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -50,7 +50,7 @@ namespace VDISupport
             this.BackColor = System.Drawing.Color.White;
             this.ClientSize = new System.Drawing.Size(255, 613);
             this.Controls.Add(this.flowLayoutPanel1);
-            this.Name = "fmMainVDItenanceModeVDI";
+            this.Name = "fmMaintenanceModeVDI";
             this.Opacity = 0.9D;
             this.Padding = new System.Windows.Forms.Padding(10, 7, 10, 10);
             this.ShowIcon = false;
