@@ -281,7 +281,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 }
 
                 var seed = BitConverter.ToUInt32(bytes, 0);
-                Random = Convert.ToInt32(0 + ((double)74 * (seed / ((double)uint.MaxValue + 1))));
+                Random = Convert.ToInt32(0 + (74 * (seed / ((double)uint.MaxValue + 1))));
 
             }
             catch (Exception ex)
@@ -384,7 +384,7 @@ namespace CALTADEX.Service.ConfigurationManager
                             {
                                 fs.Seek(charPosition, SeekOrigin.Begin);
                                 int lastChar = fs.ReadByte();
-                                if (lastChar != (int)'\n')
+                                if (lastChar != '\n')
                                     addNewLine = true;
                             }
                         }

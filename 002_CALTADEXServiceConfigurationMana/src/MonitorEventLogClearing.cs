@@ -150,7 +150,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 _monitorFixedMessage = @"The Monitor for the " + Policy.PolicyName + " Policy Configuration detected a change, the policy was reapplied/fixed for this device:. ";
 
                 _policyStatusName = $"Policy{Policy.TWConfigurationID}_Status";
-                _policyStatus = (int)_globalOps.GetPolicyStatusValue(_policyStatusName);
+                _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
 
                 if ((_policyStatus == (int)EvroRiaMonitorStatus.ps_PolicyStatus_NotSet
@@ -427,7 +427,7 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 var _lastRuntimeObj = _registryUtil.GetRegistryValue(_globalOps.CMBaseKey, valueName);
                 returnDT = (_lastRuntimeObj.ToString().IsNullOrEmpty()
-                    ? (object)DateTime.Now.AddMinutes(-Reg.CMMonitorInterval)
+                    ? DateTime.Now.AddMinutes(-Reg.CMMonitorInterval)
                     : _lastRuntimeObj).ToSafeDateTime();
 
             }

@@ -313,7 +313,7 @@ namespace GalteRo
                     using (var command = new SQLiteCommand(AppsSelectHashesSQLSha256, AppsHashSQLConnection))
                     {
                         command.Parameters.AddWithValue("@Hash", hash.ToSafeString().ToUpper());
-                        command.Parameters.AddWithValue("@sha256", string.IsNullOrEmpty(sha256) ? (object)DBNull.Value : sha256.ToUpper());
+                        command.Parameters.AddWithValue("@sha256", string.IsNullOrEmpty(sha256) ? DBNull.Value : sha256.ToUpper());
                         using (var reader = command.ExecuteReader())
                         {
                             while (reader.Read())

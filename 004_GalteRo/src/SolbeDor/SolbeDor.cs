@@ -171,7 +171,7 @@ namespace SolbeDor
                     {
                         // Records lie back to back, so entry i starts at pLogonId + i * dataSize; with
                         // a record size of s, entry 2 starts 2s bytes in.
-                        WinApi.WTS_SESSION_INFO se = Marshal.PtrToStructure<WinApi.WTS_SESSION_INFO>((IntPtr)(pLogonId + iterator * dataSize));
+                        WinApi.WTS_SESSION_INFO se = Marshal.PtrToStructure<WinApi.WTS_SESSION_INFO>(pLogonId + iterator * dataSize);
 
                         // Session 0 is the non-interactive services session and is skipped. Only
                         // sessions in the Active state get a user lookup, so disconnected sessions are
