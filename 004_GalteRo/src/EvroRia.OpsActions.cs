@@ -21,7 +21,7 @@ namespace GalteRo
                 // check for duplicates in ThreatOps cache
                 // ignore hits on the policies if the hits are already in the ThreatOps cache
                 List<OpsPolicyMatch> policiesToProcess = (Cache.ThreatOpsMatchedPoliciesCache.Any())
-                    ? matchedPolicies.Where(x => !Cache.ThreatOpsMatchedPoliciesCache.ContainsKey((Guid)(x.PolicyId ?? Guid.Empty))).ToList()
+                    ? matchedPolicies.Where(x => !Cache.ThreatOpsMatchedPoliciesCache.ContainsKey(x.PolicyId ?? Guid.Empty)).ToList()
                     : matchedPolicies;
 
                 foreach (OpsPolicyMatch match in policiesToProcess)
