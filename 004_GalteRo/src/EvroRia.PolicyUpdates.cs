@@ -410,8 +410,7 @@ namespace GalteRo
 
 					if (!result.RequestID.IsEmptyGuid())
 					{
-                        RequestPermission removeBlock = null;
-                        Cache.OfflinePermissionRequests.TryRemove(offlineRequest.Key, out removeBlock);
+                        Cache.OfflinePermissionRequests.TryRemove(offlineRequest.Key, out _);
                     }
 				}				
 			}

@@ -21,8 +21,7 @@ namespace GalteRo
                 var itemCount = Cache.InstallQueue.Count;
                 for (int x = 0; x < itemCount; x++)
                 {
-                    var item = new OnChangeItem();
-                    if (Cache.InstallQueue.TryDequeue(out item))
+                    if (Cache.InstallQueue.TryDequeue(out var item))
                     {
 
                         OnFileHandlerEvent(item);
