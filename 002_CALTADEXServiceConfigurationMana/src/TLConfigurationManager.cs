@@ -83,7 +83,7 @@ namespace CALTADEX.Service.ConfigurationManager
             try
             {
                 tlactionLog.actionType = ActionType.Configuration.Value;
-                tlactionLog.actionid = 1;
+                tlactionLog.actionid = (int)ActionID.Permit;
                 tlactionLog.username = Cache.CurrentUserName;
                 tlactionLog.datetime = DateTime.UtcNow;
                 tlactionLog.logAction = true;

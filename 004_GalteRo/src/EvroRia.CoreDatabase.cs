@@ -35,7 +35,7 @@ namespace GalteRo
 
             while (true)
             {
-                if (DriveHelper.IsLowDiskSpace(SysInfo.AssemblyPath.Substring(0, 1), 1073741824))
+                if (DriveHelper.IsLowDiskSpace(SysInfo.AssemblyPath.Substring(0, 1), DriveHelper.GigaByte))
                 {
                     Thread.Sleep(TimeSpan.FromSeconds(30));
                     continue;

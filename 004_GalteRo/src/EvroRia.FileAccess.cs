@@ -25,12 +25,12 @@ namespace GalteRo
             }
             else if (actionType == ActionType.Network)
             {
-                if(opsItem.NetworkDirection == 1)
+                if(opsItem.NetworkDirection == (int)NetworkDirection.Inbound)
                 {
                     opsItemKey.Add(opsItem.SourceIPAddress);
                     opsItemKey.Add("Inbound");
                 }
-                else if (opsItem.NetworkDirection == 2)
+                else if (opsItem.NetworkDirection == (int)NetworkDirection.Outbound)
                 {
                     opsItemKey.Add(opsItem.DestinationIPAddress);
                     opsItemKey.Add("Outbound");

@@ -224,7 +224,7 @@ namespace GalteRo
                     .Replace("%MaintenanceModeId%", opsItem.MaintenanceModeId.ToSafeString())
                     .Replace("%KillRunningProcess%", opsItem.KillRunningProcess ? "Yes" : "No")
                     .Replace("%MonitorOnly%", opsItem.MonitorOnly ? "Yes" : "No")
-                    .Replace("%NetworkDirection%", opsItem.NetworkDirection == 1 ? "InBound" : opsItem.NetworkDirection == 2 ? "OutBound" : "UnKnown")
+                    .Replace("%NetworkDirection%", opsItem.NetworkDirection == (int)NetworkDirection.Inbound ? "InBound" : opsItem.NetworkDirection == (int)NetworkDirection.Outbound ? "OutBound" : "UnKnown")
                     .Replace("%Notes%", opsItem.Notes.ToSafeJsonString(isJson))
                     .Replace("%Occurrences%", opsItem.Occurrences.ToString())
                     .Replace("%PolicyAction%", PolicyAction.GetName(opsItem.PolicyAction))

@@ -159,7 +159,7 @@ namespace GalteRo
                             ta = EvroRia.IsPermitAccess(ta, true);
 
                             // Process the file and delete if not permitted
-                            if (ta.actionid != 1)
+                            if (ta.actionid != (int)ActionID.Permit)
                             {
                                 CompressUploadAndDelete(fileInfo, ta);
 
@@ -231,7 +231,7 @@ namespace GalteRo
             {
                 ta.notes += msg + " Check logs.";
                 ta.actionType = CALTADEX.Service.Common.ActionType.None;
-                ta.actionid = 0;
+                ta.actionid = (int)ActionID.Unknown;
             }
         }
     }

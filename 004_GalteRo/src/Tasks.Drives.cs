@@ -139,7 +139,7 @@ namespace GalteRo
 
                                 //actionType should be set back for injestion
                                 ta.actionType = ActionType.Baseline.Value;
-                                ta.actionid = 1;
+                                ta.actionid = (int)ActionID.Permit;
                                 ActionHelper.AddToActionQueue(ta);
                             }
                         }

@@ -97,7 +97,7 @@ namespace GalteRo
                     }
                 }
 
-                ta.actionid = 0;
+                ta.actionid = (int)ActionID.Unknown;
 					
 				ActionHelper.AddToActionQueue(ta);
             }
