@@ -21,7 +21,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorCouldNotBeAppliedMessage;
         private string _monitorReleaseMessage;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         public ITWPolicy Policy { get; set; }
 
@@ -62,10 +62,10 @@ namespace CALTADEX.Service.ConfigurationManager
                         if (ValidateTWAPSPasswordSystem())
                         {
                             result = true;
-                            if (_policyStatus == 1)
+                            if (_policyStatus == (int)TW_CM_Status.Applying)
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                             else
                             {
@@ -76,7 +76,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         {
                             if (ApplyTWAPSPasswordSettings())
                             {
-                                if (_policyStatus == 3)
+                                if (_policyStatus == (int)TW_CM_Status.PolicyFixed)
                                 {
                                     ReturnResponse(_monitorFixedMessage, true);
                                 }
@@ -111,10 +111,10 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 _policyStatusName = string.Format("Policy{0}_Status", Policy.TWConfigurationID);
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == TWPolicyState.Warning)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TWPolicyState.Warning)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -313,13 +313,13 @@ namespace CALTADEX.Service.ConfigurationManager
                 result = true;
                 if (result)
                 {
-                    if (_policyStatus == 1)
+                    if (_policyStatus == (int)TW_CM_Status.Applying)
                     {
-                        _policyStatus = 2;
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
                     }
-                    else if(_policyStatus == 2)
+                    else if(_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
                 }
@@ -337,7 +337,7 @@ namespace CALTADEX.Service.ConfigurationManager
             releaseSet = false;
             try
             {
-                if (_policyStatus == 4)
+                if (_policyStatus == (int)TW_CM_Status.Released)
                 {
                     return true;
                 }
@@ -347,8 +347,8 @@ namespace CALTADEX.Service.ConfigurationManager
                 _AdminUserName = string.Empty;
                 if (result)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                    _policyStatus = 4;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                    _policyStatus = (int)TW_CM_Status.Released;
                     releaseSet = true;
                 }
             }
