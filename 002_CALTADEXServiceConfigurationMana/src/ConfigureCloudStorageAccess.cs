@@ -14,7 +14,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private readonly IEvroRiaAction _evroRiaAction;
 
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
         private string _monitorFixedMessage;
         private string _blockedSites;
         private string _allowedSites;
@@ -46,18 +46,18 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0: //Disabled
+                    case TW_CM_State.PolicyOff: //Disabled
                         retvalue = true;
                         break;
 
-                    case 1: //Enabled
+                    case TW_CM_State.Enable: //Enabled
                         if (ValidateMonitorIsActive())
                         {
                             retvalue = true;
-                            if (_policyStatus == 1)
+                            if (_policyStatus == (int)TW_CM_Status.Applying)
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                             else
                             {
@@ -69,9 +69,9 @@ namespace CALTADEX.Service.ConfigurationManager
                             if (ApplyMonitorSettings())
                             {
                                 retvalue = true;
-                                //_policyStatus == 2 New Configuration being applied for the first Time.
-                                //_policyStatus == 3 Policy Adjustment being applied.    
-                                ReturnResponse(_policyStatus == 2 ? _monitorAppliedMessage : _monitorFixedMessage, true);
+                                //_policyStatus == (int)TW_CM_Status.PolicyApplied New Configuration being applied for the first Time.
+                                //_policyStatus == (int)TW_CM_Status.PolicyFixed Policy Adjustment being applied.    
+                                ReturnResponse(_policyStatus == (int)TW_CM_Status.PolicyApplied ? _monitorAppliedMessage : _monitorFixedMessage, true);
                             }
                             else
                             {
@@ -81,7 +81,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         }
                         break;
 
-                    case -1: //Release
+                    case TW_CM_State.Release: //Release
                         bool releaseSet = false;
                         if (ReleaseMonitorSettings(out releaseSet))
                         {
@@ -123,10 +123,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 //Set Policy Status
                 _policyStatusName = string.Format("Policy{0}_Status", Policy.TWConfigurationID);
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
 
             }
@@ -244,13 +244,13 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 if (retvalue)
                 {
-                    if (_policyStatus == 1)
+                    if (_policyStatus == (int)TW_CM_Status.Applying)
                     {
-                        _policyStatus = 2;
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
                     }
-                    else if (_policyStatus == 2)
+                    else if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
                 }
@@ -272,7 +272,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
             try
             {
-                if (_policyStatus == 4)
+                if (_policyStatus == (int)TW_CM_Status.Released)
                 {
                     //release settings already applied to this device.
                     return true;
@@ -309,8 +309,8 @@ namespace CALTADEX.Service.ConfigurationManager
                 retvalue = returnvalue;
                 if (retvalue)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                    _policyStatus = 4;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                    _policyStatus = (int)TW_CM_Status.Released;
                     releaseSet = true;
                 }
             }
