@@ -25,7 +25,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _AttributeValue = string.Empty;
         public CALTADEX.Service.Common.Models.ITWPolicy Policy { get; set; }
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         public ConfigureSmartScreen(IRegistryUtil registryUtil, IEvroRiaAction evroRiaAction, IGlobalOps globalOps)
         {
