@@ -36,7 +36,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorCouldNotBeAppliedMessage;
         private string _monitorReleaseMessage;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         private List<string> _ActiveUserList = new List<string>();
 
@@ -67,11 +67,11 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0:     //process no change 
+                    case TW_CM_State.PolicyOff:     //process no change 
                         result = true;
                         break;
 
-                    case 1:     //apply policy
+                    case TW_CM_State.Enable:     //apply policy
                         foreach (var regValue in Policy.RegistryValues)
                         {
                             result = false;
@@ -87,24 +87,24 @@ namespace CALTADEX.Service.ConfigurationManager
 
                         if (result)
                         {
-                            if(_policyStatus == 1)
+                            if(_policyStatus == (int)TW_CM_Status.Applying)
                             {
                                 ReturnResponse($"{_monitorAppliedMessage} Idle/Wait Time: {Policy.Attributes.EPPSSIdleTime} min(s).", true);
-                                _policyStatus = 2;
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
-                            else if(_policyStatus == 3)
+                            else if(_policyStatus == (int)TW_CM_Status.PolicyFixed)
                             {
                                 ReturnResponse($"{_monitorFixedMessage} Idle/Wait Time: {Policy.Attributes.EPPSSIdleTime} min(s).", true);
-                                _policyStatus = 2;
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
 
                             _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);                      
                         }
                         break;
 
-                    case -1:    //release
+                    case TW_CM_State.Release:    //release
                         bool releaseSet = false;
-                        if (_policyStatus == 4)
+                        if (_policyStatus == (int)TW_CM_Status.Released)
                         {
                             return true;
                         }
@@ -120,8 +120,8 @@ namespace CALTADEX.Service.ConfigurationManager
 
                         if(result)
                         {
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                            _policyStatus = 4;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                            _policyStatus = (int)TW_CM_Status.Released;
                         }
                         break;
                 }
@@ -153,10 +153,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
                 //If this is the first time or has just been toggled, set settings to 1 in preparation of adding/deleting.
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception e)
@@ -189,9 +189,9 @@ namespace CALTADEX.Service.ConfigurationManager
                     {
                         if (!currentValue.ToString().Equals(expectedValueData.ToString()))
                         {
-                            if (_policyStatus == 2)
+                            if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                             {
-                                _policyStatus = 3;
+                                _policyStatus = (int)TW_CM_Status.PolicyFixed;
                             }
                             if (_registryUtil.SetUserRegistryValue(userAccountSID, regValue.KeyPath, regValue.ValueName, regValue.ValueType, expectedValueData))
                             {
@@ -210,9 +210,9 @@ namespace CALTADEX.Service.ConfigurationManager
                     {
                         if (!currentValue.ToString().Equals(regValue.ValueData))
                         {
-                            if (_policyStatus == 2)
+                            if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                             {
-                                _policyStatus = 3;
+                                _policyStatus = (int)TW_CM_Status.PolicyFixed;
                             }
 
                             //user registry settings are troublesome - no error notification from _registryUtil.SetRegistryValue();
