@@ -39,7 +39,7 @@ namespace CALTADEX.Service.ConfigurationManager
         public ITWPolicy Policy { get; set; }
 
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
         private List<bool> _policyUpdated = new List<bool>();
 
         #endregion Variables
@@ -104,26 +104,26 @@ namespace CALTADEX.Service.ConfigurationManager
                         {
                             if(_policyStatus.IsIn(1,4))
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
-                            } else if(_policyStatus == 3)
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
+                            } else if(_policyStatus == (int)TW_CM_Status.PolicyFixed)
                             {
                                 ReturnResponse(_monitorFixedMessage, true);
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }                            
                         }
 
-                        if(_policyStatus == 1)
+                        if(_policyStatus == (int)TW_CM_Status.Applying)
                         {
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                            _policyStatus = 2;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                            _policyStatus = (int)TW_CM_Status.PolicyApplied;
                         }
                         break;
                     case QueueState.Reset:
                         break;
                     case QueueState.Release:
-                        if (_policyStatus == 4)
+                        if (_policyStatus == (int)TW_CM_Status.Released)
                         {
                             return true;
                         }
@@ -162,10 +162,10 @@ namespace CALTADEX.Service.ConfigurationManager
 
                         result = _policyUpdated.Count(item => item == true) > 0;
 
-                        if (result && !(_policyStatus == 4))
+                        if (result && !(_policyStatus == (int)TW_CM_Status.Released))
                         {
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                            _policyStatus = 4;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                            _policyStatus = (int)TW_CM_Status.Released;
                         }
                         break;                    
                 }
@@ -194,10 +194,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 _policyStatusName = $"Policy{Policy.TWConfigurationID}_Status";
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == QueueState.Applying)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == QueueState.Applying)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -226,9 +226,9 @@ namespace CALTADEX.Service.ConfigurationManager
 
                         retVal = _registryUtil.SetUserRegistryValue(sid, regValue.KeyPath, regValue.ValueName, regValue.ValueType, data);
                         ReturnResponse($"{Policy.PolicyName} registry information updated. Name:{regValue.ValueName} Old Value:{valueData} New Value:{data}", true);
-                        if(_policyStatus == 2)
+                        if(_policyStatus == (int)TW_CM_Status.PolicyApplied)
                         {
-                            _policyStatus = 3;
+                            _policyStatus = (int)TW_CM_Status.PolicyFixed;
                         }                        
                         this._policyUpdated.Add(retVal);
                         continue;
@@ -257,9 +257,9 @@ namespace CALTADEX.Service.ConfigurationManager
                     retVal = _registryUtil.SetRegistryValue(regValue.HiveName, regValue.KeyPath, regValue.ValueName, regValue.ValueType, data);
                     ReturnResponse($"{Policy.PolicyName} registry information updated. KeyPath: {regValue.KeyPath} Name: {regValue.ValueName} Old Value: {valueData} New Value: {data}", true);
                     this._policyUpdated.Add(retVal);
-                    if (_policyStatus == 2)
+                    if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
                 } else
                 {
