@@ -42,7 +42,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
         private string _policyStatusName = string.Empty;
 
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
 
         /// <summary>
@@ -69,18 +69,18 @@ namespace CALTADEX.Service.ConfigurationManager
                 SetMonitorObjects();
                 switch (Policy.State)
                 {
-                    case 0: // Not Enforced/Forced Off
+                    case TW_CM_State.PolicyOff: // Not Enforced/Forced Off
                         returnResult = true;
                         break;
 
-                    case 1: // Policy is Forced ON, perform validation checks:
+                    case TW_CM_State.Enable: // Policy is Forced ON, perform validation checks:
                         if (ValidateMonitorIsActive())
                         {
                             returnResult = true;
-                            if (_policyStatus == 1 /*Active Policy was changed to Forced On - so therefor valid since its already setup*/)
+                            if (_policyStatus == (int)TW_CM_Status.Applying /*Active Policy was changed to Forced On - so therefor valid since its already setup*/)
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                             else
                             {
@@ -92,7 +92,7 @@ namespace CALTADEX.Service.ConfigurationManager
                             if (ApplyMonitorSettings() == true)
                             {
                                 returnResult = true;
-                                if (_policyStatus == 3 /*Triggers Issue - so Apply was run SECONDTIME since snapshot - aka Fixed*/)
+                                if (_policyStatus == (int)TW_CM_Status.PolicyFixed /*Triggers Issue - so Apply was run SECONDTIME since snapshot - aka Fixed*/)
                                 {
                                     ReturnResponse(_monitorFixedMessage, true); // Return response to server
                                 }
@@ -104,7 +104,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         }
                         break;
 
-                    case -1: // Release previously applied policies
+                    case TW_CM_State.Release: // Release previously applied policies
                         bool releaseSet = false;
                         if (ReleaseMonitorSettings(out releaseSet) == false)
                         {
@@ -140,10 +140,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 // Status Object
                 _policyStatusName = string.Format("Policy{0}_Status", Policy.TWConfigurationID);
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -216,13 +216,13 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 if (applyResult == true)
                 {
-                    if (_policyStatus == 1)
+                    if (_policyStatus == (int)TW_CM_Status.Applying)
                     {
-                        _policyStatus = 2; // First time running apply
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied; // First time running apply
                     }
-                    else if (_policyStatus == 2)
+                    else if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3; // Second time running, meaning it stopped working after being set
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed; // Second time running, meaning it stopped working after being set
                     }
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
                 }
@@ -247,7 +247,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
             try
             {
-                if (_policyStatus == 4 /*off policy, already released*/)
+                if (_policyStatus == (int)TW_CM_Status.Released /*off policy, already released*/)
                 {
                     return true;
                 }
@@ -261,8 +261,8 @@ namespace CALTADEX.Service.ConfigurationManager
                 result = (ConfigMgrHelper.UpdateUserAccount(_CurrentName, false) == 1) ? true : false;
                 if (result == true)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                    _policyStatus = 4;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                    _policyStatus = (int)TW_CM_Status.Released;
                     releaseSet = true;
                 }
                 _CurrentName = string.Empty;
