@@ -28,7 +28,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
         //GloabOp Status Variables
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         private readonly string _RegPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\DataCollection";
         private readonly string _RegTarget = "AllowTelemetry";
@@ -68,10 +68,10 @@ namespace CALTADEX.Service.ConfigurationManager
                         {
                             result = true;
 
-                            if (_policyStatus == 1)
+                            if (_policyStatus == (int)TW_CM_Status.Applying)
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                             else
                             {
@@ -83,7 +83,7 @@ namespace CALTADEX.Service.ConfigurationManager
                             if(ApplyMonitorSettings())
                             {
                                 result = true;
-                                if (_policyStatus == 3) {
+                                if (_policyStatus == (int)TW_CM_Status.PolicyFixed) {
                                     this.ReturnResponse(_monitorFixedMessage, true);
                                 }
                             } else
@@ -131,10 +131,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 _policyStatusName = $"Policy{Policy.TWConfigurationID}_Status";
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == QueueState.Applying)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == QueueState.Applying)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -188,12 +188,12 @@ namespace CALTADEX.Service.ConfigurationManager
                 retVal = true;
                 if (retVal)
                 {
-                    if (_policyStatus == 1)
+                    if (_policyStatus == (int)TW_CM_Status.Applying)
                     {
-                        _policyStatus = 2;
-                    } else if (_policyStatus == 2)
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
+                    } else if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
                 }
@@ -212,7 +212,7 @@ namespace CALTADEX.Service.ConfigurationManager
             releaseSet = false;
             try
             {
-                if(_policyStatus == 4)
+                if(_policyStatus == (int)TW_CM_Status.Released)
                 {
                     return true;
                 }
@@ -227,8 +227,8 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 if (retVal)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                    _policyStatus = 4;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                    _policyStatus = (int)TW_CM_Status.Released;
                     releaseSet = true;
                 }
 
