@@ -30,7 +30,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
         private string _policyStatusName = string.Empty;
 
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         private List<bool> _policyUpdated = new List<bool>();
         #endregion Variables
@@ -114,10 +114,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 _policyStatusName = $"Policy{Policy.TWConfigurationID}_Status";
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == QueueState.Applying)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == QueueState.Applying)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -136,9 +136,9 @@ namespace CALTADEX.Service.ConfigurationManager
                 {                    
                     retVal = _registryUtil.SetRegistryValue(regValue.HiveName, regValue.KeyPath, regValue.ValueName, regValue.ValueType, data);
                     ReturnResponse($"{Policy.PolicyName} registry information updated. Name:{regValue.ValueName} Old Value:{valueData} New Value:{data}", true);
-                    if (_policyStatus == 2)
+                    if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
                 } else
                 {
