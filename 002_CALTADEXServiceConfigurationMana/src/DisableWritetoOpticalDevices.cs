@@ -35,7 +35,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorCouldNotBeAppliedMessage;
         private string _monitorReleaseMessage;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         #endregion MONITOR OBJECT PROPERTIES
 
@@ -63,11 +63,11 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0:     //process no change 
+                    case TW_CM_State.PolicyOff:     //process no change 
                         result = true;
                         break;
 
-                    case 1:     //apply policy
+                    case TW_CM_State.Enable:     //apply policy
                         bool applied = true;
                         foreach (var regValue in Policy.RegistryValues)
                         {
@@ -81,8 +81,8 @@ namespace CALTADEX.Service.ConfigurationManager
                         }
                         break;
 
-                    case -1:    //release
-                        if (_policyStatus == 4)
+                    case TW_CM_State.Release:    //release
+                        if (_policyStatus == (int)TW_CM_Status.Released)
                         {
                             return true;
                         }
@@ -110,8 +110,8 @@ namespace CALTADEX.Service.ConfigurationManager
 
                         if (released)
                         {
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                            _policyStatus = 4;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                            _policyStatus = (int)TW_CM_Status.Released;
                         }
 
                         break;
@@ -144,10 +144,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
                 //If this is the first time or has just been toggled, set settings to 1 in preparation of adding/deleting.
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception e)
@@ -174,16 +174,16 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 if (result)
                 {
-                    if(_policyStatus == 1)
+                    if(_policyStatus == (int)TW_CM_Status.Applying)
                     {
-                        _policyStatus = 2;
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
                     }
-                    else if(_policyStatus == 2)
+                    else if(_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                         ReturnResponse($"{Policy.PolicyName} Policy set/fixed. ValueName: {regValue.ValueName} Old Value: {currentValue} New Value: {expectedValue}", true);
                     }
-                    else if(_policyStatus == 3 && !currentValue.ToString().Equals(expectedValue))
+                    else if(_policyStatus == (int)TW_CM_Status.PolicyFixed && !currentValue.ToString().Equals(expectedValue))
                     {
                         ReturnResponse($"{Policy.PolicyName} Policy set/fixed. ValueName: {regValue.ValueName} Old Value: {currentValue} New Value: {expectedValue}", true);
                     }
