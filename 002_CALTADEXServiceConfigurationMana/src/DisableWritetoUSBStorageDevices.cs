@@ -36,7 +36,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorCouldNotBeAppliedMessage;
         private string _monitorReleaseMessage;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         #endregion MONITOR OBJECT PROPERTIES
 
@@ -65,11 +65,11 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0:     //process no change 
+                    case TW_CM_State.PolicyOff:     //process no change 
                         result = true;
                         break;
 
-                    case 1:     //apply policy
+                    case TW_CM_State.Enable:     //apply policy
                         foreach (var regValue in Policy.RegistryValues)
                         {
                             result = false;
@@ -83,8 +83,8 @@ namespace CALTADEX.Service.ConfigurationManager
                         result = !results.Any(item => item == false);
                         break;
 
-                    case -1:    //release
-                        if (_policyStatus == 4)
+                    case TW_CM_State.Release:    //release
+                        if (_policyStatus == (int)TW_CM_Status.Released)
                         {
                             return true;
                         }
@@ -107,8 +107,8 @@ namespace CALTADEX.Service.ConfigurationManager
 
                         if (result)
                         {
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                            _policyStatus = 4;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                            _policyStatus = (int)TW_CM_Status.Released;
                         }
 
                         break;
@@ -141,10 +141,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
                 //If this is the first time or has just been toggled, set settings to 1 in preparation of adding/deleting.
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception e)
