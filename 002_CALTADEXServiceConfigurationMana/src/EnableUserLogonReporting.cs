@@ -19,7 +19,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorCouldNotBeAppliedMessage = string.Empty;
         private string _monitorReleaseMessage = string.Empty;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
         private readonly IGlobalOps _globalOps;
         private readonly IRegistryUtil _registryUtil;
         private readonly IEventLogHandler _EventLogHandler;
