@@ -19,7 +19,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorCouldNotBeAppliedMessage;
 
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0; //(0)None, (1)Validate, (2)Validated, (3)Fixed, (4)Released
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy; //(0)None, (1)Validate, (2)Validated, (3)Fixed, (4)Released
 
         public ITWPolicy Policy { get; set; }
 
@@ -41,25 +41,25 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0:
+                    case TW_CM_State.PolicyOff:
                         policyMonitored = true;
                         break;
-                    case 1:
+                    case TW_CM_State.Enable:
                         if (GetComplexity() == "1")
                         {
                             policyMonitored = true;
-                            if (_policyStatus == 1)
+                            if (_policyStatus == (int)TW_CM_Status.Applying)
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                         }
                         else if (SetComplexity(1))
                         {
                             policyMonitored = true;
-                            _policyStatus = _policyStatus == 2 ? 3 : 2;
+                            _policyStatus = _policyStatus == (int)TW_CM_Status.PolicyApplied ? 3 : 2;
                             _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
-                            if (_policyStatus == 3)
+                            if (_policyStatus == (int)TW_CM_Status.PolicyFixed)
                             {
                                 ReturnResponse(_monitorFixedMessage);
                             }
@@ -69,12 +69,12 @@ namespace CALTADEX.Service.ConfigurationManager
                             ReturnResponse(_monitorCouldNotBeAppliedMessage);
                         }
                         break;
-                    case -1:
-                        policyMonitored = _policyStatus == 4 || SetComplexity(0);
-                        if (policyMonitored && _policyStatus != 4)
+                    case TW_CM_State.Release:
+                        policyMonitored = _policyStatus == (int)TW_CM_Status.Released || SetComplexity(0);
+                        if (policyMonitored && _policyStatus != (int)TW_CM_Status.Released)
                         {
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                            _policyStatus = 4;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                            _policyStatus = (int)TW_CM_Status.Released;
                         }
                         break;
                 }
@@ -96,10 +96,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 _policyStatusName = string.Format("Policy{0}_Status", Policy.TWConfigurationID);
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex) { Log.Exception(ex); }
