@@ -29,7 +29,7 @@ namespace CALTADEX.Service.ConfigurationManager
         /// <summary>
         /// global memory status of policy
         /// </summary>
-        int _policyStatus = 0;
+        int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         /// <summary>
         /// Items that failed polling process
