@@ -26,7 +26,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorAppliedMessage;
         private string _monitorCouldNotBeAppliedMessage;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
         private string _monitorReleaseMessage;
 
         public ITWPolicy Policy { get; set; }
