@@ -39,7 +39,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorAppliedMessage;
         private string _monitorCouldNotBeAppliedMessage;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
         private string strLocale = "en-US";
         private string CompareSuccessAndFailure = "Success and Failure";
         private string CompareSuccess = "Success";
