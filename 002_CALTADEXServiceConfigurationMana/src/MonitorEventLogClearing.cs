@@ -33,7 +33,7 @@ namespace CALTADEX.Service.ConfigurationManager
         public ITWPolicy Policy { get; set; }
 
 
-        int _policyStatus = 0;
+        int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
 
         public MonitorEventLogClearing(IEvroRiaAction evroRiaAction, IGlobalOps globalOps, IHealthCenterAlert healthCenterAlert,
