@@ -28,7 +28,7 @@ namespace CALTADEX.Service.ConfigurationManager
         private string _monitorCouldNotBeAppliedMessage;
         private string _monitorReleaseMessage;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
         private List<bool> _policyUpdated = new List<bool>();
 
         /// <summary>
@@ -90,25 +90,25 @@ namespace CALTADEX.Service.ConfigurationManager
                         {
                             if (_policyStatus.IsIn(new[] { 1, 4 }))
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
-                            else if (_policyStatus == 3)
+                            else if (_policyStatus == (int)TW_CM_Status.PolicyFixed)
                             {
                                 ReturnResponse(_monitorFixedMessage, true);
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                         }
-                        if (_policyStatus == 1)
+                        if (_policyStatus == (int)TW_CM_Status.Applying)
                         {
                             //Maybe there wasn't an update, but the status hasn't been updated
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                            _policyStatus = 2;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                            _policyStatus = (int)TW_CM_Status.PolicyApplied;
                         }
                         break;
                     case TWPolicyState.Monitoring:
-                        if (_policyStatus == 4)
+                        if (_policyStatus == (int)TW_CM_Status.Released)
                         {
                             return true;
                         }
@@ -145,10 +145,10 @@ namespace CALTADEX.Service.ConfigurationManager
                         }
 
                         result = (_policyUpdated.Count(item => item == true)>0); //Some Policies may have mixed results, meaning both true/false doesn't mean fail, any false is fail, If updated is true - review policy
-                        if (result && _policyStatus != 4)
+                        if (result && _policyStatus != (int)TW_CM_Status.Released)
                         {
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                            _policyStatus = 4;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                            _policyStatus = (int)TW_CM_Status.Released;
                         }
                         break;
                 }
@@ -174,10 +174,10 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 _policyStatusName = string.Format("Policy{0}_Status", Policy.TWConfigurationID);
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == TWPolicyState.Warning)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TWPolicyState.Warning)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -204,9 +204,9 @@ namespace CALTADEX.Service.ConfigurationManager
                     {
                         result = _registryUtil.SetUserRegistryValue(userSid, regValue.KeyPath, regValue.ValueName, regValue.ValueType, policyData);
                         ReturnResponse(string.Format("{0} registry information updated. Name:{1} Old Value:{2} New Value:{3}", Policy.PolicyName, regValue.ValueName, regUserValueResult, policyData), true);
-                        if (_policyStatus == 2)
+                        if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                         {
-                            _policyStatus = 3;
+                            _policyStatus = (int)TW_CM_Status.PolicyFixed;
                         }
                         _policyUpdated.Add(result);
                     }
@@ -253,9 +253,9 @@ namespace CALTADEX.Service.ConfigurationManager
                     }
                     if (_policyUpdated.Any(item => item == true)) //Some policies may only need some settings updated
                     {
-                        if (_policyStatus == 2)
+                        if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                         {
-                            _policyStatus = 3;
+                            _policyStatus = (int)TW_CM_Status.PolicyFixed;
                         }
                     }
                     result = true; //OverRide since different NIC interfaces which don't have the value
@@ -266,9 +266,9 @@ namespace CALTADEX.Service.ConfigurationManager
                     {
                         result = _registryUtil.SetRegistryValue(regValue.HiveName, regValue.KeyPath, regValue.ValueName, regValue.ValueType, policyResultValue);
                         ReturnResponse(string.Format("{0} registry information updated. Name:{1} Old Value:{2} New Value:{3}", Policy.PolicyName, regValue.ValueName, currentRegValue, policyResultValue), true);
-                        if (_policyStatus == 2)
+                        if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                         {
-                            _policyStatus = 3;
+                            _policyStatus = (int)TW_CM_Status.PolicyFixed;
                         }
                         _policyUpdated.Add(result);
                     }
