@@ -27,7 +27,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
         // Policy status variable and name (for reporting)
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         public RenameLocalAdminAccount(IEvroRiaAction evroRiaAction, IGlobalOps globalOps)
         {
@@ -47,17 +47,17 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0: // Deploy
+                    case TW_CM_State.PolicyOff: // Deploy
                         returnValue = true;
                         break;
-                    case 1: // install / Detect / validate
+                    case TW_CM_State.Enable: // install / Detect / validate
                         if (ValidateMonitorIsActive())
                         {
                             returnValue = true;
-                            if (_policyStatus == 1)
+                            if (_policyStatus == (int)TW_CM_Status.Applying)
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                             else
                             {
@@ -67,7 +67,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         else if (ApplyMonitorSettings())
                         {
                             returnValue = true;
-                            if (_policyStatus == 3)
+                            if (_policyStatus == (int)TW_CM_Status.PolicyFixed)
                             {
                                 ReturnResponse(_monitorFixedMessage, true);
                             }
@@ -77,11 +77,11 @@ namespace CALTADEX.Service.ConfigurationManager
                             ReturnResponse(_monitorCouldNotBeAppliedMessage, false);
                         }
                         break;
-                    case -1: // release
-                        if (_policyStatus != 4)
+                    case TW_CM_State.Release: // release
+                        if (_policyStatus != (int)TW_CM_Status.Released)
                         {
-                            _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                            _policyStatus = 4;
+                            _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                            _policyStatus = (int)TW_CM_Status.Released;
                         }
                         break;
                 }
@@ -105,10 +105,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 // get policy logged state: 0 = new, 1 = Applying, 2 = Validated, 3 = corrected to validated, 4 = released
                 _policyStatusName = String.Format("Policy{0}_Status", Policy.TWConfigurationID);
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -154,13 +154,13 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 if (returnValue)
                 {
-                    if (_policyStatus == 1)
+                    if (_policyStatus == (int)TW_CM_Status.Applying)
                     {
-                        _policyStatus = 2;
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
                     }
-                    else if (_policyStatus == 2)
+                    else if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
 
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
