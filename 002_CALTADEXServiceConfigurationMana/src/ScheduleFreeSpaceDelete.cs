@@ -48,7 +48,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
         string _monitorFixedMessage, _validationPassedMessage, _monitorAppliedMessage, _monitorCouldNotBeAppliedMessage, _monitorReleaseMessage;
 
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
         private string _policyStatusName = string.Empty;
 
         public ScheduleFreeSpaceDelete(IGlobalOps globalOps, IOSUtil oSUtil, IRegistryUtil registryUtil, IEvroRiaAction evroRiaAction)
@@ -74,19 +74,19 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0:
+                    case TW_CM_State.PolicyOff:
                         booOpSuccessful = true; // Learning
                         break;
-                    case 1:  //state 1 is monitor
+                    case TW_CM_State.Enable:  //state 1 is monitor
                         if (ValidateMonitorIsActive())
                         {
                             booOpSuccessful = true;
                             // Status 1 means the policy was newly assigned, so a passing check
                             // moves it to 2 and sends no audit.
-                            if (_policyStatus == 1)
+                            if (_policyStatus == (int)TW_CM_Status.Applying)
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                             else
                             {
@@ -103,7 +103,7 @@ namespace CALTADEX.Service.ConfigurationManager
                                 // Status 3 is set only by ApplyMonitorSettings when it reruns
                                 // while already at 2, so the fixed-policy audit goes out once per
                                 // drift.
-                                if (_policyStatus == 3)
+                                if (_policyStatus == (int)TW_CM_Status.PolicyFixed)
                                 {
                                     ReturnResponse(_monitorFixedMessage, true);
                                 }
@@ -116,7 +116,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         }
 
                         break;
-                    case -1: //state -1 is release
+                    case TW_CM_State.Release: //state -1 is release
                         bool unregister = false;
                         if (ReleaseMonitorSettings(out unregister))
                         {
@@ -160,10 +160,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 // A policy that has never been applied (0) or was released (4) and is now in
                 // monitor state restarts at 1. This makes the next successful check or apply count
                 // as the first time.
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -265,13 +265,13 @@ namespace CALTADEX.Service.ConfigurationManager
                 // status is written back unchanged.
                 if (matched)
                 {
-                    if (_policyStatus == 1)// First time we are applying it
-                        _policyStatus = 2;
-                    else if (_policyStatus == 2)
+                    if (_policyStatus == (int)TW_CM_Status.Applying)// First time we are applying it
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
+                    else if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
                         //We are forcing a minor change from 2 to 3, in order to produce an audit once due to a drift. We always want to see an audit but
                         //we do not want them every minute
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
                 }
@@ -294,7 +294,7 @@ namespace CALTADEX.Service.ConfigurationManager
             releaseSet = false;
             try
             {
-                if (_policyStatus == 4)
+                if (_policyStatus == (int)TW_CM_Status.Released)
                 {
                     return true; //It is already released
                 }
@@ -302,8 +302,8 @@ namespace CALTADEX.Service.ConfigurationManager
                 matched = true;
                 if (matched)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                    _policyStatus = 4;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                    _policyStatus = (int)TW_CM_Status.Released;
                     releaseSet = true;
                 }
             }
