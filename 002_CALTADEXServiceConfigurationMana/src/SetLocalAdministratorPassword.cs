@@ -45,7 +45,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
         // Policy status variable and name (for reporting)
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
 
         // Policy Failure - Pass to Logs
         private string _MonitorFailureReason = string.Empty;
@@ -81,18 +81,18 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0: // Deploy
+                    case TW_CM_State.PolicyOff: // Deploy
                         returnValue = true;
                         break;
-                    case 1: // install / Detect / validate
+                    case TW_CM_State.Enable: // install / Detect / validate
                         if (ValidateMonitorIsActive())
                         {
                             returnValue = true;
-                            if (_policyStatus == 1)
+                            if (_policyStatus == (int)TW_CM_Status.Applying)
                             {
                                 // updated logged status
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2; // for the rest of the loop
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied; // for the rest of the loop
                             }
                             else
                             {
@@ -106,7 +106,7 @@ namespace CALTADEX.Service.ConfigurationManager
                             if (ApplyMonitorSettings())
                             {
                                 returnValue = true;
-                                if (_policyStatus == 3)
+                                if (_policyStatus == (int)TW_CM_Status.PolicyFixed)
                                 {
                                     ReturnResponse(_monitorFixedMessage, true);
                                 }
@@ -119,7 +119,7 @@ namespace CALTADEX.Service.ConfigurationManager
                             }
                         }
                         break;
-                    case -1: // release
+                    case TW_CM_State.Release: // release
 
                         bool releaseSet = false;
                         if (!ReleaseMonitorSettings(out releaseSet))
@@ -161,11 +161,11 @@ namespace CALTADEX.Service.ConfigurationManager
                 // get policy logged state: 0 = new, 1 = Applying, 2 = Validated, 3 = corrected to validated, 4 = released 
                 _policyStatusName = String.Format("Policy{0}_Status", Policy.TWConfigurationID);
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
                     // Although policy was previously logged as released, new assignment has been made, update logged status with new status
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -276,14 +276,14 @@ namespace CALTADEX.Service.ConfigurationManager
                 if (returnValue)
                 {
                     // Update the policy status - show that the policy has been updated in this method
-                    if (_policyStatus == 1)
+                    if (_policyStatus == (int)TW_CM_Status.Applying)
                     {
-                        _policyStatus = 2;
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
 
                     }
-                    else if (_policyStatus == 2)
+                    else if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
 
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
@@ -317,12 +317,12 @@ namespace CALTADEX.Service.ConfigurationManager
             try
             {
                 // If it was already log released exit
-                if (_policyStatus == 4) {
+                if (_policyStatus == (int)TW_CM_Status.Released) {
                     return true;
                 }
 
-                _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                _policyStatus = 4;
+                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                _policyStatus = (int)TW_CM_Status.Released;
                 releaseSet = true;
 
                 _CurrentName = string.Empty;
