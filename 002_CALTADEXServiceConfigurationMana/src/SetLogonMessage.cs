@@ -17,7 +17,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
         private string _monitorFixedMessage;
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0;
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy;
         private string _validationPassedMessage;
 
         private string _monitorAppliedMessage;
@@ -51,19 +51,19 @@ namespace CALTADEX.Service.ConfigurationManager
             {
                 switch (Policy.State)
                 {
-                    case 0: // Policy not applied to Dvice - do nothing
+                    case TW_CM_State.PolicyOff: // Policy not applied to Dvice - do nothing
                         success = true;
                         break;
-                    case 1: // Policy applied to Device
+                    case TW_CM_State.Enable: // Policy applied to Device
                     {
                         if (ValidateAndSetMonitor())
                         {
                             success = true;
                             // check for fixed max
-                            if (_policyStatus == 1)
+                            if (_policyStatus == (int)TW_CM_Status.Applying)
                             {
-                                _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                _policyStatus = 2;
+                                _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                _policyStatus = (int)TW_CM_Status.PolicyApplied;
                             }
                             else
                             {
@@ -85,7 +85,7 @@ namespace CALTADEX.Service.ConfigurationManager
                         }
                         break;
                     }
-                    case -1: // Policy released from Device
+                    case TW_CM_State.Release: // Policy released from Device
                     {
                         var releaseSet = false;
                         if (ReleaseMonitorSettings(out releaseSet))
@@ -132,10 +132,10 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex)
@@ -187,13 +187,13 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 if (monitorIsActive)
                 {
-                    if (_policyStatus == 1)
+                    if (_policyStatus == (int)TW_CM_Status.Applying)
                     {
-                        _policyStatus = 2;
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
                     }
-                    else if (_policyStatus == 2)
+                    else if (_policyStatus == (int)TW_CM_Status.PolicyApplied)
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
                 }
@@ -231,7 +231,7 @@ namespace CALTADEX.Service.ConfigurationManager
 
             try
             {
-                if (_policyStatus == 4)
+                if (_policyStatus == (int)TW_CM_Status.Released)
                 {
                     return true;
                 }
@@ -254,8 +254,8 @@ namespace CALTADEX.Service.ConfigurationManager
 
                 if (monitorRelease)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                    _policyStatus = 4;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                    _policyStatus = (int)TW_CM_Status.Released;
 
                     releaseSet = true;
                 }
