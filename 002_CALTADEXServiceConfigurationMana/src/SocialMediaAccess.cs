@@ -26,7 +26,7 @@ namespace CALTADEX.Service.ConfigurationManager
         public ITWPolicy Policy { get; set; }
 
         private string _policyStatusName = string.Empty;
-        private int _policyStatus = 0; //(0)None, (1)Validate, (2)Validated, (3)Fixed, (4)Released
+        private int _policyStatus = (int)TW_CM_Status.NewPolicy; //(0)None, (1)Validate, (2)Validated, (3)Fixed, (4)Released
 
         public SocialMediaAccess(IGlobalOps globalOps, IEvroRiaAction evroRiaAction)
         {
@@ -54,11 +54,11 @@ namespace CALTADEX.Service.ConfigurationManager
                             if (ValidateMonitorIsActive())
                             {
                                 policyMonitored = true;
-                                if (_policyStatus == 1) //Switch to validated since it was already in proper state
+                                if (_policyStatus == (int)TW_CM_Status.Applying) //Switch to validated since it was already in proper state
                                 {
 
-                                    _globalOps.SetPolicyStatusValue(_policyStatusName, 2);
-                                    _policyStatus = 2;
+                                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.PolicyApplied);
+                                    _policyStatus = (int)TW_CM_Status.PolicyApplied;
                                 }
                                 else
                                 {
@@ -71,7 +71,7 @@ namespace CALTADEX.Service.ConfigurationManager
                                 {
                                     policyMonitored = true;
 
-                                    ReturnResponse(_policyStatus == 2 ? _monitorAppliedMessage : _monitorFixedMessage, true);
+                                    ReturnResponse(_policyStatus == (int)TW_CM_Status.PolicyApplied ? _monitorAppliedMessage : _monitorFixedMessage, true);
 
                                 }
                                 else
@@ -129,10 +129,10 @@ namespace CALTADEX.Service.ConfigurationManager
                 _policyStatusName = string.Format("Policy{0}_Status", Policy.TWConfigurationID);
                 _policyStatus = _globalOps.GetPolicyStatusValue(_policyStatusName);
 
-                if ((_policyStatus == 0 || _policyStatus == 4) && Policy.State == 1)
+                if ((_policyStatus == (int)TW_CM_Status.NewPolicy || _policyStatus == (int)TW_CM_Status.Released) && Policy.State == TW_CM_State.Enable)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 1);
-                    _policyStatus = 1;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Applying);
+                    _policyStatus = (int)TW_CM_Status.Applying;
                 }
             }
             catch (Exception ex) { Log.Exception(ex); }
@@ -246,13 +246,13 @@ namespace CALTADEX.Service.ConfigurationManager
                 policyApplied = host && host2;
                 if (policyApplied)
                 {
-                    if (_policyStatus == 1)// Policy status was in validate mode, so no changes were actually applied
+                    if (_policyStatus == (int)TW_CM_Status.Applying)// Policy status was in validate mode, so no changes were actually applied
                     {
-                        _policyStatus = 2;
+                        _policyStatus = (int)TW_CM_Status.PolicyApplied;
                     }
-                    else if (_policyStatus == 2)//Policy validation failed, so policy validated status was not reported and changes were applied
+                    else if (_policyStatus == (int)TW_CM_Status.PolicyApplied)//Policy validation failed, so policy validated status was not reported and changes were applied
                     {
-                        _policyStatus = 3;
+                        _policyStatus = (int)TW_CM_Status.PolicyFixed;
                     }
                     _globalOps.SetPolicyStatusValue(_policyStatusName, _policyStatus);
                 }
@@ -274,7 +274,7 @@ namespace CALTADEX.Service.ConfigurationManager
             releaseSet = false;
             try
             {
-                if (_policyStatus == 4)
+                if (_policyStatus == (int)TW_CM_Status.Released)
                 {
                     return true;
                 }
@@ -308,8 +308,8 @@ namespace CALTADEX.Service.ConfigurationManager
                 policyReleased = host;
                 if (policyReleased)
                 {
-                    _globalOps.SetPolicyStatusValue(_policyStatusName, 4);
-                    _policyStatus = 4;
+                    _globalOps.SetPolicyStatusValue(_policyStatusName, (int)TW_CM_Status.Released);
+                    _policyStatus = (int)TW_CM_Status.Released;
                     releaseSet = true;
                 }
             }
