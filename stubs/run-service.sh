@@ -9,7 +9,7 @@ DIR=${1:-/tmp/solbedor}; PORT=${2:-5890}
 SERVERS="[{\"name\":\"http://127.0.0.1:$PORT/\",\"cost\":10}]"
 KEY="$DIR/reg/LocalMachine/software/evroria"
 mkdir -p "$DIR/bin" "$KEY"
-cp "$ROOT"/004_GalteRo/bin/Debug/*.dll "$ROOT"/004_GalteRo/bin/Debug/*.exe "$ROOT"/004_GalteRo/bin/Debug/*.config "$DIR/bin/"
+cp "$ROOT"/GalteRo/bin/Debug/*.dll "$ROOT"/GalteRo/bin/Debug/*.exe "$ROOT"/GalteRo/bin/Debug/*.config "$DIR/bin/"
 [ -d "$DIR/apidata" ] || cp -r "$ROOT/stubs/ApiServer/data" "$DIR/apidata"
 touch "$DIR/driver.jsonl"
 [ -f "$KEY/values.xml" ] || cat > "$KEY/values.xml" <<XML

@@ -110,7 +110,7 @@ namespace Security.Tests
 				service.WaitFor("Binding Complete");
 
 				Assert.Equal("SolbeDor build 9.1", File.ReadAllText(Path.Combine(service.Bin, "tltmpnewSolbeDor_exe.tmp")));
-				Assert.Equal(File.ReadAllBytes(Path.Combine(ApiStandIn.RepoRoot, "004_GalteRo", "bin", "Debug", "SolbeDor.exe")), File.ReadAllBytes(Path.Combine(service.Bin, "SolbeDor.exe")));
+				Assert.Equal(File.ReadAllBytes(Path.Combine(ApiStandIn.RepoRoot, "GalteRo", "bin", "Debug", "SolbeDor.exe")), File.ReadAllBytes(Path.Combine(service.Bin, "SolbeDor.exe")));
 			}
 		}
 
@@ -200,7 +200,7 @@ namespace Security.Tests
 			public ServiceRun(string apiUrl, params (string Name, string Value)[] values)
 			{
 				Directory.CreateDirectory(Bin);
-				foreach (var file in Directory.GetFiles(Path.Combine(ApiStandIn.RepoRoot, "004_GalteRo", "bin", "Debug")).Where(f => new[] { ".dll", ".exe", ".config" }.Contains(Path.GetExtension(f))))
+				foreach (var file in Directory.GetFiles(Path.Combine(ApiStandIn.RepoRoot, "GalteRo", "bin", "Debug")).Where(f => new[] { ".dll", ".exe", ".config" }.Contains(Path.GetExtension(f))))
 					File.Copy(file, Path.Combine(Bin, Path.GetFileName(file)));
 				using (var core = new SQLiteConnection($"Data Source={Path.Combine(Bin, EvroRia.OSVersion + ".db")};Version=3;"))
 				using (var cmd = core.CreateCommand())
