@@ -38,6 +38,7 @@ namespace CALTADEX.Service.ConfigurationManager
         /// value from the latest check.
         /// </summary>
         int _Frequency = 0;
+        private const string RanTimeFormat = "yyyy-MM-dd HH:mm:ss,fff";
         private static readonly string PrimaryCommand = "start";
         /// <summary>
         /// The system drive is expanded once, when the type is first initialised, and not on each
@@ -191,9 +192,9 @@ namespace CALTADEX.Service.ConfigurationManager
                 // time and returns true straight away.
                 string ranTimeString = _registryUtil.GetBriteRenSetting("Remove/This/Path", "SFSD");
                 DateTime ranTime;
-                if (!DateTime.TryParseExact(ranTimeString, "yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture, DateTimeStyles.None, out ranTime))
+                if (!DateTime.TryParseExact(ranTimeString, RanTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out ranTime))
                 {
-                    _registryUtil.SetBriteRenSetting("Remove/This/Path", "SFSD", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture));
+                    _registryUtil.SetBriteRenSetting("Remove/This/Path", "SFSD", DateTime.UtcNow.ToString(RanTimeFormat, CultureInfo.InvariantCulture));
                     return true; //never ran so force run
                 }
 
@@ -255,9 +256,7 @@ namespace CALTADEX.Service.ConfigurationManager
                 }
                 else
                 {
-                    DateTime ranTime = DateTime.UtcNow;
-                    ranTime = DateTime.ParseExact(ranTime.ToString("yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture), "yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture);
-                    matched = _registryUtil.SetBriteRenSetting("Remove/This/Path", "SFSD", ranTime.ToString("yyyy-MM-dd HH:mm:ss,fff", CultureInfo.InvariantCulture));
+                    matched = _registryUtil.SetBriteRenSetting("Remove/This/Path", "SFSD", DateTime.UtcNow.ToString(RanTimeFormat, CultureInfo.InvariantCulture));
                 }
 
                 // Status moves only after both the command and the registry write succeed. A first
