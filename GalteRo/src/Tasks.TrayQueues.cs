@@ -30,22 +30,28 @@ namespace GalteRo
         {
             if (_processingTrayNotifictionQueue) return;
             _processingTrayNotifictionQueue = true;
-            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(3));
-            Cache.DeployPoliciesManualResetEvent.WaitOne();
-            var trayNotifications = TrayHelper.GetTrayNotifications();
-            foreach (var trayNotification in trayNotifications)
+            try
             {
-                var notification = new EvroRiaNotification
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(3));
+                Cache.DeployPoliciesManualResetEvent.WaitOne();
+                var trayNotifications = TrayHelper.GetTrayNotifications();
+                foreach (var trayNotification in trayNotifications)
                 {
-                    TrayPushNotificationQueueId = trayNotification.TrayPushNotificationQueueId,
-                    Username = trayNotification.Username,
-                    Notification = trayNotification.Notification,
-                    NotificationType = trayNotification.NotificationType,
-                    Payload = trayNotification.Payload
-                };
-                Task.Factory.StartNew(() => TrayHelper.SendPushNotificationToTray(notification, updateLastSent: true));
+                    var notification = new EvroRiaNotification
+                    {
+                        TrayPushNotificationQueueId = trayNotification.TrayPushNotificationQueueId,
+                        Username = trayNotification.Username,
+                        Notification = trayNotification.Notification,
+                        NotificationType = trayNotification.NotificationType,
+                        Payload = trayNotification.Payload
+                    };
+                    Task.Factory.StartNew(() => TrayHelper.SendPushNotificationToTray(notification, updateLastSent: true));
+                }
             }
-            _processingTrayNotifictionQueue = false;
+            finally
+            {
+                _processingTrayNotifictionQueue = false;
+            }
         }
 
     }
