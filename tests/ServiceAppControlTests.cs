@@ -186,5 +186,41 @@ namespace Security.Tests
 				Assert.Contains("PATCH", TestServer.Within(() => api.Received("api/TrayPushNotification/UpdateLastTrayReceived/42"), r => r.Length > 0));
 			}
 		}
+
+		[Fact]
+		public void TheTrayQueueReachesEveryListeningTrayAfterAFailedFetchAndPastATrayThatDoesNotListen()
+		{
+			var users = Cache.ActiveUsers;
+			using (var api = new ApiStandIn())
+			{
+				UseApi(api);
+				var queue = Path.Combine(api.DataDir, "api", "TrayPushNotification", "GetTrayQueue", "4f1c2a7e-0b6d-4c3e-9a58-2d7e1b0c9f31.json");
+				Directory.CreateDirectory(Path.GetDirectoryName(queue));
+				try
+				{
+					File.WriteAllText(queue, "null");
+					Record.Exception(() => Tasks.ProcessTrayNotificationQueue());
+
+					File.WriteAllText(queue, "[{\"TrayPushNotificationQueueId\":5,\"NotificationType\":1,\"Notification\":\"to all\"}]");
+					Cache.ActiveUsers = new Dictionary<int, string> { { 1, "absent-user" }, { 2, "tray-user" } };
+					var tray = Task.Run(() =>
+					{
+						using (var pipe = new NamedPipeServerStream("PushTrayNotificationtray-user", PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
+						{
+							pipe.WaitForConnection();
+							return new StreamReader(pipe).ReadLine();
+						}
+					});
+					Tasks.ProcessTrayNotificationQueue();
+					Assert.True(tray.Wait(TimeSpan.FromSeconds(15)), "no notification reached the listening tray");
+					Assert.Equal("to all", JsonConvert.DeserializeObject<EvroRiaNotification>(tray.Result).Notification);
+					Assert.Contains("PATCH", TestServer.Within(() => api.Received("api/TrayPushNotification/UpdateLastSentToTray/5"), r => r.Length > 0));
+				}
+				finally
+				{
+					Cache.ActiveUsers = users;
+				}
+			}
+		}
 	}
 }

@@ -76,7 +76,8 @@ namespace CALTADEX.Service.Utilities
                             }
                             catch (Exception ex)
                             {
-                                throw ex;
+                                // A tray that does not answer must not keep the notification from the other users.
+                                Log.Exception(string.Format("{0}, Error sending tray notification Id = {1} to {2}", ex.Message, notification.TrayPushNotificationQueueId, notificationUser), ex);
                             }
                         }
                     }
