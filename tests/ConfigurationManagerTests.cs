@@ -118,7 +118,7 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void FreeSpaceWipeIsNotRunBeforeItIsDue()
+		public void FreeSpaceWipeRunsWhenItNeverRanAndNotBeforeItIsDue()
 		{
 			using (var key = Machine.CreateSubKey("Remove/This/Path"))
 				key.DeleteValue("SFSD", false);
@@ -126,11 +126,14 @@ namespace Security.Tests
 				status.DeleteValue("Policy29_Status", false);
 			var policy = new TWPolicy { TWPolicyID = 9, TWConfigurationID = 29, TWConfigurationTypeID = 2, State = 1, PolicyName = "Test free space wipe", Attributes = { SFSDFrequency = 1, SFSDTimeToRun = DateTime.UtcNow.AddDays(-1) } };
 
-			// the first check only records the time; the second, within the day, must not start the wipe (which fails here and keeps the status at 1)
-			Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
-			Assert.True(DateTime.TryParseExact((string)Value("Remove/This/Path", "SFSD"), "yyyy-MM-dd HH:mm:ss,fff", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _));
-			using (var status = Machine.CreateSubKey(StatusKey))
-				status.DeleteValue("Policy29_Status", false);
+			// with no run recorded the wipe is started; it fails here (no cmd.exe), so no run time is stored and the status stays at 1
+			TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy });
+			Assert.Null(Value("Remove/This/Path", "SFSD"));
+			Assert.Equal("1", Value(StatusKey, "Policy29_Status"));
+
+			// a run recorded within the day passes the check without starting the wipe
+			using (var key = Machine.CreateSubKey("Remove/This/Path"))
+				key.SetValue("SFSD", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss,fff", System.Globalization.CultureInfo.InvariantCulture));
 			Assert.True(TLConfigurationManager.ProcessConfiguationManagerPolicies(new List<TWPolicy> { policy }));
 			Assert.Equal("2", Value(StatusKey, "Policy29_Status"));
 		}

@@ -188,14 +188,13 @@ namespace CALTADEX.Service.ConfigurationManager
                 _Frequency = Convert.ToInt32(Policy.Attributes.SFSDFrequency);
 
                 DateTime inTime = Policy.Attributes.SFSDTimeToRun;
-                // An empty stored value, or one not in this exact pattern, stores the current UTC
-                // time and returns true straight away.
+                // An empty stored value, or one not in this exact pattern, counts as a wipe that
+                // never ran, so the schedule check passes.
                 string ranTimeString = _registryUtil.GetBriteRenSetting("Remove/This/Path", "SFSD");
                 DateTime ranTime;
                 if (!DateTime.TryParseExact(ranTimeString, RanTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out ranTime))
                 {
-                    _registryUtil.SetBriteRenSetting("Remove/This/Path", "SFSD", DateTime.UtcNow.ToString(RanTimeFormat, CultureInfo.InvariantCulture));
-                    return true; //never ran so force run
+                    ranTime = DateTime.MinValue; //never ran so force run
                 }
 
 
