@@ -41,7 +41,7 @@ namespace VDISupport
         Point _lastLocation;
         /// <summary>
         /// Maintenance ids already ended from this window; the timer skips them so their panel is
-        /// not rebuilt. Static and never cleared here.
+        /// not rebuilt. Static; an id is taken out again only when ending that mode failed.
         /// </summary>
         static List<string> _endedMaintenanceIds = new List<string>();
         /// <summary>
@@ -143,7 +143,8 @@ namespace VDISupport
         /// Runs on a background task started by the click handlers. Shows a wait message and pauses
         /// seven seconds. Then it calls the maintenance mode API with the auth key, maintenance id
         /// and API URL in headers; the response is not read. Next it sends one pipe line and waits
-        /// for completion. Any exception before the listening loop is logged and ends the method.
+        /// for completion. Any exception before the listening loop is logged, shown in the message
+        /// and ends the method, with the mode's panel built again on the next tick.
         /// </summary>
         static void EndMaintenanceMode(string maintenanceId, string applicationId = "", string applicationName = "",
             bool isDiscarded = false)
@@ -221,6 +222,10 @@ namespace VDISupport
             {
                 Log.Exception(ex);
                 Console.WriteLine(ex.Message);
+                // The mode did not end: the next tick builds its panel again, so that the user can retry.
+                _endedMaintenanceIds.Remove(maintenanceId);
+                _maintenanceModeJson = "";
+                _vdiMessage.ShowMessage("The session could not be ended. Please try again.");
             }
         }
         /// <summary>
