@@ -26,7 +26,7 @@ namespace Security.Tests
     public class TrayTests
     {
         static readonly string User = Environment.UserDomainName + "\\" + Environment.UserName;
-        static readonly Guid ModeA = Guid.NewGuid(), ModeB = Guid.NewGuid(), ModeC = Guid.NewGuid(), ModeD = Guid.NewGuid();
+        static readonly Guid ModeA = Guid.NewGuid(), ModeB = Guid.NewGuid(), ModeC = Guid.NewGuid(), ModeD = Guid.NewGuid(), ModeE = Guid.NewGuid();
         static readonly string AppData = Path.Combine(Path.GetTempPath(), "traytests-" + Guid.NewGuid().ToString("N"));
         static readonly int Port = FreePort();
         static readonly ConcurrentQueue<string> ApiCalls = new ConcurrentQueue<string>();
@@ -42,7 +42,7 @@ namespace Security.Tests
                 key.SetValue("ComputerAuthKey", "tray-key");
                 var mode = "{{\"MaintenanceId\":\"{0}\",\"Type\":\"{1}\",\"Users\":[],\"StartDate\":\"" + DateTime.UtcNow.AddHours(-1).ToString("o") + "\",\"EndDate\":\"" + DateTime.UtcNow.AddHours(1).ToString("o") + "\",\"PermitEnd\":true}}";
                 key.SetValue("ComputerSettingsV6", "{\"ORC\":\"" + Crypto.GenerateSHA256("4711").ToUpper() + "\",\"MaintenanceModes\":[" +
-                    string.Format(mode, ModeB, "learning") + "," + string.Format(mode, ModeC, "learning") + "," + string.Format(mode, ModeD, "learning") + "," + string.Format(mode, ModeA, "elevation") + "]}");
+                    string.Format(mode, ModeB, "learning") + "," + string.Format(mode, ModeC, "learning") + "," + string.Format(mode, ModeD, "learning") + "," + string.Format(mode, ModeA, "elevation") + "," + string.Format(mode, ModeE, "elevation") + "]}");
             }
             StartApi();
         }
@@ -77,6 +77,7 @@ namespace Security.Tests
 
         /// <summary>
         /// Records each call as "METHOD path|MaintenanceId|RequestorReason|IsDiscarded|ApplicationId|ApplicationName|body".
+        /// Calls for ModeE fail after three seconds.
         /// </summary>
         static void StartApi()
         {
@@ -93,6 +94,11 @@ namespace Security.Tests
                         var r = context.Request;
                         var body = new StreamReader(r.InputStream).ReadToEnd();
                         ApiCalls.Enqueue($"{r.HttpMethod} {r.Url.AbsolutePath}|{r.Headers["MaintenanceId"]}|{r.Headers["RequestorReason"]}|{r.Headers["IsDiscarded"]}|{r.Headers["ApplicationId"]}|{r.Headers["ApplicationName"]}|{body}");
+                        if (r.Headers["MaintenanceId"] == ModeE.ToString())
+                        {
+                            Thread.Sleep(3000);
+                            context.Response.StatusCode = 500;
+                        }
                         var reply = System.Text.Encoding.UTF8.GetBytes(r.Url.AbsolutePath.EndsWith("ApplicationList") ? "[{\"ApplicationId\":\"" + Guid.NewGuid() + "\",\"Name\":\"Office\"}]" : "{\"RequestID\":\"" + Guid.NewGuid() + "\"}");
                         context.Response.OutputStream.Write(reply, 0, reply.Length);
                         context.Response.Close();
@@ -307,6 +313,16 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AModeWhoseEndFailsComesBackToTheMaintenanceWindow()
+        {
+            _ = Tray;
+            var form = Wait(() => Open<frmMaintenanceMode>().FirstOrDefault(f => Find<Button>(f, "btn" + ModeE) != null), "maintenance panel");
+            Click(form, "btn" + ModeE);
+            Until(() => Find<Button>(form, "btn" + ModeE) == null, "row hidden");
+            Wait(() => Find<Button>(form, "btn" + ModeE), "row shown again");
+        }
+
+        [Fact]
         public void WithVdiFlagTheTrayStartsTheVdiWindow()
         {
             Assert.IsType<fmMainVDI>(Vdi);
@@ -380,6 +396,17 @@ namespace Security.Tests
             OnUi(form, () => ((RadioButton)second.Controls.Find("rbInstallNewVDI", true)[0]).Checked = true);
             Click(second, "btnMerge_" + second.Name.Substring(3));
             Assert.Equal("Please enter a name for a new application", OnUi(form, () => second.Controls.Find("lblErrorVDI", true)[0].Text));
+        }
+
+        [Fact]
+        public void AVdiModeWhoseEndFailsSaysSoAndComesBack()
+        {
+            _ = Vdi;
+            var form = VdiPanel();
+            Click(form, "btnDiscard_" + ModeE);
+            Until(() => Find<Button>(form, "btnDiscard_" + ModeE) == null, "panel hidden");
+            Until(() => Open<frmVDIMessage>().Any(m => OnUi(m, () => m.Controls[0].Text) == "The session could not be ended. Please try again."), "failure text", 30);
+            Wait(() => Find<Button>(form, "btnDiscard_" + ModeE), "panel shown again");
         }
     }
 }

@@ -26,8 +26,8 @@ namespace PritaVio
     public class frmMaintenanceMode : Form
     {
         /// <summary>
-        /// Ids whose End button was clicked; this code only adds to the list, so an ended mode
-        /// stays hidden until the process restarts.
+        /// Ids whose End button was clicked; an id is taken out again only when ending that mode
+        /// failed, so an ended mode stays hidden until the process restarts.
         /// </summary>
         private static List<string> _endedMaintenanceIds = new List<string>();
         /// <summary>
@@ -120,10 +120,11 @@ namespace PritaVio
 
             catch (Exception ex)
             {
-                // A failed request is only logged, so the mode stays hidden locally even if the
-                // server never received the request.
+                // The mode did not end: the next tick shows its row again, so that the user can retry.
                 Log.Exception(ex);
                 Console.WriteLine(ex.Message);
+                _endedMaintenanceIds.Remove(maintenanceId);
+                _maintenanceModeJson = "";
             }
         }
 
