@@ -19,6 +19,8 @@ namespace CALTADEX.Service.Utilities
         private static readonly List<IDisposable> _eventLogWatchers = new List<IDisposable>();
         private static string _username = "N/A";
         public static bool IsWatching { get; private set; } = false;
+        // Raised by each start; a queue loop of an earlier start sees the change and ends.
+        private static int _queueGeneration = 0;
 
         public static void StartWindowsEventLogWatcher()
         {
@@ -105,7 +107,8 @@ namespace CALTADEX.Service.Utilities
                 }
 
                 // process the event queue items
-                Task.Factory.StartNew(() => ProcessEventLogQueue());
+                var generation = Interlocked.Increment(ref _queueGeneration);
+                Task.Factory.StartNew(() => ProcessEventLogQueue(generation));
 
                 IsWatching = true;
 
@@ -165,17 +168,17 @@ namespace CALTADEX.Service.Utilities
             }
         }
 
-        private static void ProcessEventLogQueue()
+        private static void ProcessEventLogQueue(int generation)
         {
             Log.InfoNoCache("Starting ProcessEventLogQueue");
 
             EventRecordWrittenEventArgs eventArg;
 
-            while (Cache.IsRunning)
+            while (Cache.IsRunning && generation == _queueGeneration)
             {
                 Thread.Sleep(TimeSpan.FromSeconds(1));
 
-                while ((IsWatching && Cache.EventLogQueue.TryDequeue(out eventArg)))
+                while ((IsWatching && generation == _queueGeneration && Cache.EventLogQueue.TryDequeue(out eventArg)))
                 {
                     ProcessEventLogArg(eventArg);
                 }
