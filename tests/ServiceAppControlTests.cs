@@ -188,7 +188,20 @@ namespace Security.Tests
 		}
 
 		[Fact]
-		public void TheTrayQueueReachesEveryListeningTrayAfterAFailedFetchAndPastATrayThatDoesNotListen()
+		public void EachEndOfVdiLearningAsksTheServerToRecycle()
+		{
+			ServicePipes.Start();
+			using (var api = new ApiStandIn())
+			{
+				UseApi(api);
+				for (var i = 0; i < 3; i++)
+					Ask("EvroRiaEndVDILearning", "EndVDILearning|" + Guid.NewGuid() + "|True", false);
+				Assert.Equal(3, TestServer.Within(() => api.Received("api/VDI/Recycle").Split(new[] { "MaintenanceId" }, StringSplitOptions.None).Length - 1, n => n == 3));
+			}
+		}
+
+		[Fact]
+		public void TheTrayQueueAndTheShutDownReachEveryListeningTrayPastATrayThatDoesNotListenAndAfterAFailedFetch()
 		{
 			var users = Cache.ActiveUsers;
 			using (var api = new ApiStandIn())
@@ -215,6 +228,18 @@ namespace Security.Tests
 					Assert.True(tray.Wait(TimeSpan.FromSeconds(15)), "no notification reached the listening tray");
 					Assert.Equal("to all", JsonConvert.DeserializeObject<EvroRiaNotification>(tray.Result).Notification);
 					Assert.Contains("PATCH", TestServer.Within(() => api.Received("api/TrayPushNotification/UpdateLastSentToTray/5"), r => r.Length > 0));
+
+					tray = Task.Run(() =>
+					{
+						using (var pipe = new NamedPipeServerStream("EvroRiaTrayShutDowntray-user", PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
+						{
+							pipe.WaitForConnection();
+							return new StreamReader(pipe).ReadLine();
+						}
+					});
+					TrayHelper.NotifyTrayShutDown();
+					Assert.True(tray.Wait(TimeSpan.FromSeconds(5)), "the listening tray was not told to shut down");
+					Assert.Equal("ShutDownTray", tray.Result);
 				}
 				finally
 				{

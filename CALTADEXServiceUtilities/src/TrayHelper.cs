@@ -10,6 +10,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CALTADEX.Service.Common;
 using CALTADEX.Service.Common.Models;
 using CALTADEX.Service.Logger;
@@ -532,7 +533,8 @@ namespace CALTADEX.Service.Utilities
                                     request.Headers.Add("ApplicationId", applicationId.ToString());
                                     request.Headers.Add("ApplicationName", applicationName);
                                     request.Headers.Add("TLAPIURL", ApiHelper.APIUrl);
-                                    request.GetResponseAsync();
+                                    // The response is closed once it comes, as an open one keeps its connection to the API.
+                                    request.GetResponseAsync().ContinueWith(task => task.Result.Close(), TaskContinuationOptions.OnlyOnRanToCompletion);
 
                                     NotifyTrayVDILearningCompleted();
                                 }
@@ -576,13 +578,21 @@ namespace CALTADEX.Service.Utilities
             {
                 foreach (var user in Cache.ActiveUsers)
                 {
-                    using (var pipeClient = new NamedPipeClientStream("EvroRiaTrayShutDown" + user.Value))
+                    try
                     {
-                        pipeClient.Connect(5000);
-                        StreamWriter writer = new StreamWriter(pipeClient);
-                        writer.WriteLine("ShutDownTray");
-                        writer.Flush();
-                        pipeClient.Dispose();
+                        using (var pipeClient = new NamedPipeClientStream("EvroRiaTrayShutDown" + user.Value))
+                        {
+                            pipeClient.Connect(5000);
+                            StreamWriter writer = new StreamWriter(pipeClient);
+                            writer.WriteLine("ShutDownTray");
+                            writer.Flush();
+                            pipeClient.Dispose();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A tray that does not answer must not keep the other trays from closing.
+                        if (!ex.Message.Contains("The operation has timed out.")) Log.Exception(ex);
                     }
                 }
             }
