@@ -78,14 +78,7 @@ namespace Security.Tests
 				try
 				{
 					const string user = "S-1-5-21-7-7-7-1001";
-					var tray = Task.Run(() =>
-					{
-						using (var pipe = new NamedPipeServerStream("EvroRia" + user, PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
-						{
-							pipe.WaitForConnection();
-							return new StreamReader(pipe).ReadLine();
-						}
-					});
+					var tray = TrayLine("EvroRia" + user);
 					EvroRia.AppFiles["appctl"] = new ApplicationFileV2 { ApplicationId = "appctl", FullPath = @"\\srv\share\allowed.exe" };
 					Cache.ApplicationPolicies.Add(new ApplicationPolicy { ApplicationId = "appctl", PolicyId = Guid.NewGuid().ToString(), RFUsers = user });
 					foreach (var (id, file) in new[] { (7, "tool.exe"), (8, "allowed.exe") })
@@ -160,6 +153,16 @@ namespace Security.Tests
 			}
 		}
 
+		/// <summary>Listens on a pipe as a tray does and gives the first line it is sent.</summary>
+		private static Task<string> TrayLine(string pipeName) => Task.Run(() =>
+		{
+			using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
+			{
+				pipe.WaitForConnection();
+				return new StreamReader(pipe).ReadLine();
+			}
+		});
+
 		/// <summary>Sends a line as the tray does and reads the reply line when one is awaited.</summary>
 		private static string Ask(string pipeName, string line, bool readReply)
 		{
@@ -216,27 +219,13 @@ namespace Security.Tests
 
 					File.WriteAllText(queue, "[{\"TrayPushNotificationQueueId\":5,\"NotificationType\":1,\"Notification\":\"to all\"}]");
 					Cache.ActiveUsers = new Dictionary<int, string> { { 1, "absent-user" }, { 2, "tray-user" } };
-					var tray = Task.Run(() =>
-					{
-						using (var pipe = new NamedPipeServerStream("PushTrayNotificationtray-user", PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
-						{
-							pipe.WaitForConnection();
-							return new StreamReader(pipe).ReadLine();
-						}
-					});
+					var tray = TrayLine("PushTrayNotificationtray-user");
 					Tasks.ProcessTrayNotificationQueue();
 					Assert.True(tray.Wait(TimeSpan.FromSeconds(15)), "no notification reached the listening tray");
 					Assert.Equal("to all", JsonConvert.DeserializeObject<EvroRiaNotification>(tray.Result).Notification);
 					Assert.Contains("PATCH", TestServer.Within(() => api.Received("api/TrayPushNotification/UpdateLastSentToTray/5"), r => r.Length > 0));
 
-					tray = Task.Run(() =>
-					{
-						using (var pipe = new NamedPipeServerStream("EvroRiaTrayShutDowntray-user", PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
-						{
-							pipe.WaitForConnection();
-							return new StreamReader(pipe).ReadLine();
-						}
-					});
+					tray = TrayLine("EvroRiaTrayShutDowntray-user");
 					TrayHelper.NotifyTrayShutDown();
 					Assert.True(tray.Wait(TimeSpan.FromSeconds(5)), "the listening tray was not told to shut down");
 					Assert.Equal("ShutDownTray", tray.Result);
